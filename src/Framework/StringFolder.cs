@@ -1,0 +1,19 @@
+using System.Collections;
+using Newtonsoft.Json;
+
+namespace Belvirex.Framework;
+
+/// <summary>
+/// A named folder of strings and sub-folders. Enumerating it yields every string in it and below.
+/// </summary>
+[JsonObject]
+public class StringFolder(string name) : IEnumerable<string>
+{
+    public string Name { get; set; } = name;
+    public List<StringFolder> Folders { get; } = [];
+    public List<string> Strings { get; } = [];
+
+    public IEnumerator<string> GetEnumerator() => Strings.Concat(Folders.SelectMany(f => f)).GetEnumerator();
+
+    IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
+}

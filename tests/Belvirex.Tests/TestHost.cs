@@ -1,0 +1,35 @@
+using System.Runtime.CompilerServices;
+using Belvirex.Components;
+using Microsoft.Extensions.DependencyInjection;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Belvirex.Tests;
+
+/// <summary>
+/// Points the program's folders at a temporary folder before anything reads them, and renders the
+/// real components with the services that Program registers.
+/// </summary>
+public static class TestHost
+{
+    public static readonly string RootFolder = Path.Combine(Path.GetTempPath(), "belvirex-tests-" + Guid.NewGuid().ToString("N"));
+
+    [ModuleInitializer]
+    internal static void PointFoldersAtTemp()
+    {
+        File.WriteAllText(Path.Combine(AppContext.BaseDirectory, "belvirex-path.json"),
+            Newtonsoft.Json.JsonConvert.SerializeObject(new
+            {
+                StorageFolderPath = Path.Combine(RootFolder, "Storage"),
+                RuntimeFolderPath = Path.Combine(RootFolder, "Runtime"),
+            }));
+    }
+
+    public static BunitContext CreateContext()
+    {
+        var context = new BunitContext();
+        context.JSInterop.Mode = JSRuntimeMode.Loose;
+        Program.AddBelvirexServices(context.Services);
+        return context;
+    }
+}
