@@ -181,16 +181,15 @@ namespace Belvirex.Components.Pages.SystemManagement
 			builder.AddComponentParameter(85, "Options", authorOptions);
 			builder.AddComponentParameter(86, "Placeholder", "作者筛选");
 			builder.AddComponentParameter(87, "Style", "flex: 1; min-width: 180px;");
-			builder.AddAttribute(88, "Filter", "true");
-			builder.AddComponentParameter(89, "AllowClear", true);
+			builder.AddComponentParameter(88, "AllowFilter", true);
 			// Picking a suggestion and editing the text both apply the author filter immediately
 			// and return to page 1.
-			builder.AddComponentParameter(90, "OnSelectOption", EventCallback.Factory.Create<AutoCompleteOption>(this, (AutoCompleteOption e) =>
+			builder.AddComponentParameter(90, "OnSelectionChange", EventCallback.Factory.Create<AutoCompleteOption>(this, (AutoCompleteOption e) =>
 			{
 				authorSearchText = e.Value?.ToString() ?? "";
 				FilterPlugins(true);
 			}));
-			builder.AddComponentParameter(91, "OnChange", EventCallback.Factory.Create<ChangeEventArgs>(this, (ChangeEventArgs e) =>
+			builder.AddComponentParameter(91, "OnInput", EventCallback.Factory.Create<ChangeEventArgs>(this, (ChangeEventArgs e) =>
 			{
 				authorSearchText = e.Value?.ToString() ?? "";
 				FilterPlugins(true);
