@@ -1,0 +1,81 @@
+using Belvirex.Components.Pages.SystemManagement;
+using Belvirex.Components.Pages.WelcomePage;
+using Belvirex.Foundation;
+using Newtonsoft.Json.Linq;
+
+namespace Belvirex.Tests;
+
+public class WizardAndMirrorTests
+{
+    private static JObject SavedMirrors() =>
+        JObject.Parse(File.ReadAllText(Path.Combine(BelvirexPath.StorageFolderPath, "Settings", "Mirror.json")));
+
+    /// <summary>
+    /// AntDesign's Input takes the typed value on input and reports it on change, as a browser sends them.
+    /// </summary>
+    private static void Commit(AngleSharp.Dom.IElement input, string value)
+    {
+        input.Input(value);
+        input.Change(value);
+    }
+
+    [Fact]
+    public void MirrorTabAddsRenamesRemovesAndClears_EachSaved()
+    {
+        using var context = TestHost.CreateContext();
+        var tab = context.Render<MirrorSettingsTab>();
+
+        tab.FindAll("button").Single(b => b.TextContent.Contains("添加映射")).Click();
+        tab.FindAll("button").Single(b => b.TextContent.Contains("添加环境变量")).Click();
+        Assert.Equal("https://mirror.example.com", SavedMirrors()["UrlMap"]!["https://example.com"]!.ToString());
+
+        Commit(tab.Find("input[placeholder='原始地址']"), "https://pypi.org");
+        Commit(tab.Find("input[placeholder='变量值']"), "https://mirror.example.com/simple");
+        Assert.Equal("https://mirror.example.com", BelvirexMirror.MirrorUrlMap["https://pypi.org"]);
+        Assert.Equal("https://mirror.example.com/simple", SavedMirrors()["EnvironmentVariables"]!["NEW_VARIABLE"]!.ToString());
+
+        // A new tab reads the saved maps back.
+        var reloaded = context.Render<MirrorSettingsTab>();
+        Assert.Equal("https://pypi.org", reloaded.Find("input[placeholder='原始地址']").GetAttribute("value"));
+
+        reloaded.FindAll("button.ant-btn-dangerous.ant-btn-sm")[0].Click();
+        Assert.Empty(SavedMirrors()["UrlMap"]!);
+        Assert.NotEmpty(SavedMirrors()["EnvironmentVariables"]!);
+
+        reloaded.FindAll("button").Single(b => b.TextContent.Contains("清空镜像")).Click();
+        Assert.Empty(BelvirexMirror.MirrorEnvironmentVariables);
+        Assert.Empty(SavedMirrors()["EnvironmentVariables"]!);
+    }
+
+    [Fact]
+    public void PathStepRefusesNonAsciiAndSavesAsciiForTheNextStart()
+    {
+        var settingsFile = Path.Combine(AppContext.BaseDirectory, "belvirex-path.json");
+        var original = File.ReadAllText(settingsFile);
+        try
+        {
+            using var context = TestHost.CreateContext();
+            var step = context.Render<PathSetup>();
+            // The edit box only shows for a non-ASCII folder, which this run's folders are not, so the
+            // step's save is driven as its button would.
+            void Save(string path) => step.InvokeAsync(() =>
+            {
+                var flags = System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance;
+                typeof(PathSetup).GetField("newStoragePath", flags)!.SetValue(step.Instance, path);
+                typeof(PathSetup).GetMethod("SaveStoragePath", flags)!.Invoke(step.Instance, null);
+            });
+
+            Save("/数据");
+            Assert.Equal(original, File.ReadAllText(settingsFile));
+
+            var asciiPath = Path.Combine(TestHost.RootFolder, "NextStorage");
+            Save(asciiPath);
+            Assert.Equal(asciiPath, JObject.Parse(File.ReadAllText(settingsFile))["StorageFolderPath"]!.ToString());
+            Assert.NotEqual(asciiPath, BelvirexPath.StorageFolderPath);
+        }
+        finally
+        {
+            File.WriteAllText(settingsFile, original);
+        }
+    }
+}
