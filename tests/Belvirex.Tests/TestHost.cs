@@ -30,6 +30,8 @@ public static class TestHost
         var context = new BunitContext();
         context.JSInterop.Mode = JSRuntimeMode.Loose;
         Program.AddBelvirexServices(context.Services);
+        // The host's settings: empty, so no outside server is ever called.
+        context.Services.AddSingleton<Microsoft.Extensions.Configuration.IConfiguration>(new Microsoft.Extensions.Configuration.ConfigurationBuilder().Build());
         return context;
     }
 }
