@@ -76,13 +76,13 @@ public sealed class TestMarket : IDisposable
         return context;
     }
 
-    public static byte[] Zip(Dictionary<string, string> files)
+    public static byte[] Zip(Dictionary<string, byte[]> files)
     {
         var buffer = new MemoryStream();
         using (var archive = new ZipArchive(buffer, ZipArchiveMode.Create))
-            foreach (var (name, text) in files)
-                using (var writer = new StreamWriter(archive.CreateEntry(name).Open()))
-                    writer.Write(text);
+            foreach (var (name, content) in files)
+                using (var entry = archive.CreateEntry(name).Open())
+                    entry.Write(content);
         return buffer.ToArray();
     }
 
@@ -90,7 +90,7 @@ public sealed class TestMarket : IDisposable
     /// A plug-in folder as a zip: only its manifest, enough for what is read without loading it.
     /// </summary>
     public static byte[] ManifestZip(string id, string version) =>
-        Zip(new() { ["manifest.json"] = JsonConvert.SerializeObject(new { Id = id, Version = version }) });
+        Zip(new() { ["manifest.json"] = Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(new { Id = id, Version = version })) });
 
     public void Dispose() => listener.Close();
 }
