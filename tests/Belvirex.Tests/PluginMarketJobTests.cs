@@ -71,6 +71,17 @@ public class PluginMarketJobTests
     private static PluginPackage Add(TestMarket market, string id, params string[] versions) =>
         market.Add(id, DateTime.Now, versions.Select(v => (v, (byte[]?)Release(id, v))).ToArray());
 
+    /// <summary>
+    /// Release 1.0.0 loads; 1.3.0 unpacks but cannot load, as its folder has no project.
+    /// </summary>
+    private static PluginPackage AddBroken(TestMarket market)
+    {
+        var package = Add(market, NewId(), "1.0.0");
+        package.Releases!["1.3.0"] = new PluginRelease { Date = DateTime.Now, File = market.BaseUrl + $"zips/{package.Id}-1.3.0.zip" };
+        market.Files[$"zips/{package.Id}-1.3.0.zip"] = TestMarket.ManifestZip(package.Id, "1.3.0");
+        return package;
+    }
+
     private static string NewId() => "Test.Market." + Guid.NewGuid().ToString("N")[..8];
 
     private static bool IsLoaded(BunitContext context, string id) =>
@@ -194,12 +205,9 @@ public class PluginMarketJobTests
         try
         {
             var good = Add(market, NewId(), "1.0.0", "1.1.0");
-            var broken = Add(market, NewId(), "1.0.0");
+            var broken = AddBroken(market);
             await plugins.SyncOnlinePluginPackages();
             await plugins.InstallPlugins([new(good, "1.0.0"), new(broken, "1.0.0")]);
-            // A newer release that unpacks but cannot load: its folder has no project.
-            broken.Releases!["1.3.0"] = new PluginRelease { Date = DateTime.Now, File = market.BaseUrl + "zips/broken.zip" };
-            market.Files["zips/broken.zip"] = TestMarket.ManifestZip(broken.Id, "1.3.0");
 
             var button = context.Render<PluginUpgradeButton>();
             Assert.Equal(2, button.FindComponent<AntDesign.Badge>().Instance.Count);
@@ -208,6 +216,28 @@ public class PluginMarketJobTests
             // The error shows once the batch failed; the rollback to the old versions then runs.
             button.WaitForAssertion(() => Assert.Contains("加载失败", button.Markup), TimeSpan.FromSeconds(60));
             button.WaitForAssertion(() => Assert.DoesNotContain("回滚中", button.Markup), TimeSpan.FromSeconds(60));
+            Assert.Equal("1.0.0", plugins.GetInstalledVersion(good.Id));
+            Assert.Equal("1.0.0", plugins.GetInstalledVersion(broken.Id));
+            Assert.True(IsLoaded(context, good.Id) && IsLoaded(context, broken.Id));
+        }
+        finally
+        {
+            await Cleanup(market, context, plugins);
+        }
+    }
+
+    [Fact]
+    public async Task PluginThatFailsToLoadRestoresTheWholeBatch()
+    {
+        var (market, context, plugins) = Start();
+        try
+        {
+            var good = Add(market, NewId(), "1.0.0", "1.1.0");
+            var broken = AddBroken(market);
+            await plugins.InstallPlugins([new(good, "1.0.0"), new(broken, "1.0.0")]);
+
+            var error = await Assert.ThrowsAsync<InvalidOperationException>(() => plugins.InstallPlugins([new(good, "1.1.0"), new(broken, "1.3.0")]));
+            Assert.Contains(broken.Id, error.Message);
             Assert.Equal("1.0.0", plugins.GetInstalledVersion(good.Id));
             Assert.Equal("1.0.0", plugins.GetInstalledVersion(broken.Id));
             Assert.True(IsLoaded(context, good.Id) && IsLoaded(context, broken.Id));
