@@ -10,7 +10,7 @@ public static class BelvirexUtility
     /// Runs a program to its end. Throws when it cannot start or exits with a non-zero code, so callers
     /// treat a failed command like a missing one.
     /// </summary>
-    public static CommandResult Command(string fileName, string arguments)
+    public static CommandResult Command(string fileName, string arguments, string? workingDirectory = null)
     {
         var startInfo = new ProcessStartInfo(fileName, arguments)
         {
@@ -18,6 +18,7 @@ public static class BelvirexUtility
             RedirectStandardError = true,
             UseShellExecute = false,
             CreateNoWindow = true,
+            WorkingDirectory = workingDirectory ?? "",
         };
         using var process = Process.Start(startInfo) ?? throw new InvalidOperationException($"无法启动 {fileName}");
         var errorTask = process.StandardError.ReadToEndAsync();
