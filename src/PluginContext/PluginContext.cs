@@ -117,8 +117,8 @@ public class PluginContext(ModuleSystem moduleSystem)
     }
 
     /// <summary>
-    /// Unloads the plug-in and loads it again; force rebuilds it first. Its module types replace the
-    /// old ones.
+    /// Unloads the plug-in and loads it again; force builds it first, so changed sources take effect.
+    /// Its module types replace the old ones.
     /// </summary>
     public void ReloadPluginDll(string pluginId, bool force)
     {
@@ -148,7 +148,10 @@ public class PluginContext(ModuleSystem moduleSystem)
             && JsonConvert.DeserializeObject<PluginManifest>(File.ReadAllText(builtManifestPath))?.Version == manifest.Version;
         if (rebuild || !built)
         {
-            DeleteBuild(folder);
+            // A new version may be unpacked with old file times, so only a forced rebuild of the same
+            // version may reuse the incremental build.
+            if (!built)
+                DeleteBuild(folder);
             BelvirexLog.LogInfo($"正在编译插件 {manifest.Id} {manifest.Version}");
             BelvirexUtility.Command("dotnet", $"build \"{project}\" -c Release -o \"{buildFolder}\" -nologo -nodeReuse:false -p:UseSharedCompilation=false "
                 + $"-p:BelvirexClientDirectory=\"{AppContext.BaseDirectory}\" -p:BelvirexPluginDirectory=\"{PluginRootDirectory}{Path.DirectorySeparatorChar}\"");

@@ -1,0 +1,215 @@
+using AngleSharp.Dom;
+using Belvirex.Components.Pages.SystemManagement;
+using Belvirex.Components.Shared.Modules;
+using Belvirex.Framework;
+using Belvirex.PluginContext;
+using Microsoft.Extensions.DependencyInjection;
+
+namespace Belvirex.Tests;
+
+/// <summary>
+/// Writes a tiny plug-in into the temporary plug-in folder for this class's tests; the first sync
+/// builds it and the later ones reuse the build. The folders go when the class ends.
+/// </summary>
+public sealed class TinyPluginFixture : IDisposable
+{
+    public const string Id = "Belvirex.Test.Tiny";
+    public const string ModuleId = "Belvirex.Test.Tiny.TinyModule";
+
+    public TinyPluginFixture()
+    {
+        using var context = TestHost.CreateContext();
+        WritePlugin(Root(context), Id, "[Belvirex.Framework.Module(Name = \"Tiny\")] public class TinyModule { }");
+    }
+
+    public static string Root(BunitContext context) => context.Services.GetRequiredService<PluginContext.PluginContext>().PluginRootDirectory;
+
+    public static void WritePlugin(string root, string id, string code, string dependencies = "{}")
+    {
+        var folder = Directory.CreateDirectory(Path.Combine(root, id)).FullName;
+        File.WriteAllText(Path.Combine(folder, "manifest.json"), $$"""{ "Id": "{{id}}", "Version": "1.0.0", "Dependencies": {{dependencies}} }""");
+        File.WriteAllText(Path.Combine(folder, id + ".csproj"), """
+            <Project Sdk="Microsoft.NET.Sdk">
+              <PropertyGroup><TargetFramework>net10.0</TargetFramework></PropertyGroup>
+              <ItemGroup><Reference Include="belvirex-client" HintPath="$(BelvirexClientDirectory)belvirex-client.dll" Private="false" /></ItemGroup>
+            </Project>
+            """);
+        File.WriteAllText(Path.Combine(folder, "Module.cs"), $"namespace {id};\n{code}\n");
+    }
+
+    public void Dispose()
+    {
+        using var context = TestHost.CreateContext();
+        Directory.Delete(Path.Combine(Root(context), Id), true);
+    }
+}
+
+public class PluginContextTests : IClassFixture<TinyPluginFixture>
+{
+    private static readonly TimeSpan BuildTimeout = TimeSpan.FromMinutes(3);
+
+    private static (BunitContext, PluginContext.PluginContext, ModuleSystem) Create()
+    {
+        var context = TestHost.CreateContext();
+        return (context, context.Services.GetRequiredService<PluginContext.PluginContext>(), context.Services.GetRequiredService<ModuleSystem>());
+    }
+
+    private static IElement Button(IRenderedComponent<PluginContextTab> tab, string label) =>
+        tab.FindAll("button").First(button => button.TextContent.Contains(label));
+
+    [Fact]
+    public void SyncButtonLoadsThePluginAndTheTabShowsIt()
+    {
+        var (context, plugins, modules) = Create();
+        using var _ = context;
+        var tab = context.Render<PluginContextTab>();
+
+        Button(tab, "同步环境").Click();
+
+        tab.WaitForAssertion(() => Assert.Contains("已加载", tab.Markup), BuildTimeout);
+        Assert.Contains(TinyPluginFixture.Id, tab.Markup);
+        Assert.Contains("1.0.0", tab.Markup);
+        Assert.Single(tab.FindAll(".ant-badge-status-processing"));
+        Assert.NotNull(modules.GetModule(TinyPluginFixture.ModuleId));
+        Assert.Equal(TinyPluginFixture.Id, plugins.GetTypeAttachedPlugin(modules.GetModule(TinyPluginFixture.ModuleId)!));
+        Assert.Null(plugins.GetTypeAttachedPlugin(typeof(ModuleSystem)));
+    }
+
+    [Fact]
+    public void ReloadButtonReplacesTheModuleTypesUnloadingFirst()
+    {
+        var (context, plugins, modules) = Create();
+        using var _ = context;
+        plugins.SyncPluginEnvironment();
+        var oldType = modules.GetModule(TinyPluginFixture.ModuleId)!;
+        var events = new List<string>();
+        modules.ModulesUnloadedAsync += types => { events.Add("unloaded " + string.Join(",", types.Select(ModuleSystem.GetModuleID))); return Task.CompletedTask; };
+        modules.ModulesLoadedAsync += types => { events.Add("loaded " + string.Join(",", types.Select(ModuleSystem.GetModuleID))); return Task.CompletedTask; };
+        var tab = context.Render<PluginContextTab>();
+
+        Button(tab, "重载此插件").Click();
+
+        tab.WaitForAssertion(() => Assert.Equal(2, events.Count), BuildTimeout);
+        Assert.Equal(["unloaded " + TinyPluginFixture.ModuleId, "loaded " + TinyPluginFixture.ModuleId], events);
+        var newType = modules.GetModule(TinyPluginFixture.ModuleId)!;
+        Assert.NotSame(oldType, newType);
+        Assert.Single(modules.GetAllModules(), type => type.FullName == TinyPluginFixture.ModuleId);
+        Assert.Equal(TinyPluginFixture.Id, plugins.GetTypeAttachedPlugin(newType));
+        Assert.Null(plugins.GetTypeAttachedPlugin(oldType));
+    }
+
+    [Fact]
+    public void ModuleDetailReloadButtonReloadsTheModulesPlugin()
+    {
+        var (context, plugins, modules) = Create();
+        using var _ = context;
+        plugins.SyncPluginEnvironment();
+        var oldType = modules.GetModule(TinyPluginFixture.ModuleId)!;
+        var detail = context.Render<ModuleDetailView>(parameters => parameters.Add(view => view.ModuleType, oldType));
+        Assert.Contains(TinyPluginFixture.Id, detail.Markup);
+
+        detail.Find("button").Click();
+
+        detail.WaitForAssertion(() => Assert.NotSame(oldType, modules.GetModule(TinyPluginFixture.ModuleId) ?? oldType), BuildTimeout);
+        Assert.True(plugins.CurrentPluginLoadContexts.ContainsKey(TinyPluginFixture.Id));
+    }
+
+    [Fact]
+    public void RecompileButtonRebuildsEveryPlugin()
+    {
+        var (context, plugins, modules) = Create();
+        using var _ = context;
+        plugins.SyncPluginEnvironment();
+        var assembly = Path.Combine(plugins.GetPluginDirectoryPath(TinyPluginFixture.Id), "bin", TinyPluginFixture.Id + ".dll");
+        var builtAt = File.GetLastWriteTimeUtc(assembly);
+        var tab = context.Render<PluginContextTab>();
+
+        Button(tab, "重新编译所有插件").Click();
+
+        tab.WaitForAssertion(() => Assert.DoesNotContain("ant-btn-loading", Button(tab, "重新编译所有插件").ClassName), BuildTimeout);
+        Assert.True(File.GetLastWriteTimeUtc(assembly) > builtAt);
+        Assert.Contains("已加载", tab.Markup);
+        Assert.NotNull(modules.GetModule(TinyPluginFixture.ModuleId));
+    }
+
+    [Fact]
+    public void SyncReportsBrokenAndMissingPluginsAndStillLoadsTheOthers()
+    {
+        var (context, plugins, modules) = Create();
+        using var _ = context;
+        var root = TinyPluginFixture.Root(context);
+        var broken = "Belvirex.Test.Broken" + Guid.NewGuid().ToString("N");
+        var dependent = "Belvirex.Test.Dependent" + Guid.NewGuid().ToString("N");
+        TinyPluginFixture.WritePlugin(root, broken, "public class Broken { int }");
+        TinyPluginFixture.WritePlugin(root, dependent, "public class Dependent { }", """{ "Belvirex.Test.Missing": "1.0" }""");
+        try
+        {
+            var report = plugins.SyncPluginEnvironment();
+
+            Assert.Contains("error CS", report.Failed[broken].Message);
+            Assert.Contains("Belvirex.Test.Missing", report.Failed[dependent].Message);
+            Assert.Contains(TinyPluginFixture.Id, report.Loaded);
+            Assert.NotNull(modules.GetModule(TinyPluginFixture.ModuleId));
+        }
+        finally
+        {
+            Directory.Delete(Path.Combine(root, broken), true);
+            Directory.Delete(Path.Combine(root, dependent), true);
+        }
+    }
+
+    [Fact]
+    public void SyncUnloadsAPluginWhoseFolderIsGone()
+    {
+        var (context, plugins, modules) = Create();
+        using var _ = context;
+        Assert.Empty(plugins.SyncPluginEnvironment().Failed);
+        var folder = plugins.GetPluginDirectoryPath(TinyPluginFixture.Id);
+        var aside = Path.Combine(TestHost.RootFolder, TinyPluginFixture.Id);
+        Directory.Move(folder, aside);
+        try
+        {
+            var report = plugins.SyncPluginEnvironment();
+
+            Assert.Equal([TinyPluginFixture.Id], report.Unloaded);
+            Assert.Empty(plugins.CurrentPluginLoadContexts);
+            Assert.Null(modules.GetModule(TinyPluginFixture.ModuleId));
+        }
+        finally
+        {
+            Directory.Move(aside, folder);
+        }
+    }
+
+    [Fact]
+    public void VersionsCompareNumericallyBySegment()
+    {
+        Assert.True(DependencyResolver.CompareVersions("1.10", "1.9") > 0);
+        Assert.True(DependencyResolver.CompareVersions("2.0", "10.0") < 0);
+        Assert.Equal(0, DependencyResolver.CompareVersions("1.0", "1.0.0"));
+        Assert.Equal(3, DependencyResolver.GetMajorVersion("3.2.1"));
+        Assert.Equal(2, DependencyResolver.GetMajorVersion("v2"));
+    }
+
+    [Fact]
+    public void LoadOrderPutsDependenciesFirstAndRejectsMissingAndCyclicOnes()
+    {
+        static PluginManifest Manifest(string id, params string[] dependencies) =>
+            new() { Id = id, Version = "1.0", Dependencies = dependencies.ToDictionary(d => d, _ => "1.0") };
+        var manifests = new[]
+        {
+            Manifest("A", "B"), Manifest("B", "C"), Manifest("C"),
+            Manifest("D", "Missing"), Manifest("E", "D"),
+            Manifest("F", "G"), Manifest("G", "F"),
+        }.ToDictionary(m => m.Id);
+        var errors = new Dictionary<string, Exception>();
+
+        var order = DependencyResolver.GetLoadOrder(manifests, errors);
+
+        Assert.Equal(["C", "B", "A"], order);
+        Assert.Equal(["D", "E", "F", "G"], errors.Keys.Order());
+        Assert.Contains("Missing", errors["D"].Message);
+        Assert.Contains("D", errors["E"].Message);
+        Assert.Contains("循环依赖", errors["F"].Message + errors["G"].Message + errors["G"].InnerException?.Message);
+    }
+}
