@@ -1,4 +1,4 @@
-// Stand-in data: a small plug-in standing in for a published Belvirex plug-in (stubs/README.md).
+// Stand-in data: a small plug-in standing in for a published Belvirex plug-in.
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
 
