@@ -72,11 +72,8 @@ public class PluginContext(ModuleSystem moduleSystem)
             var manifests = AllPluginManifests;
             foreach (var (id, context) in CurrentPluginLoadContexts)
             {
-                if (manifests.GetValueOrDefault(id)?.Version != ((PluginLoadContext)context).Version)
-                {
-                    Unload(id);
-                    report.Unloaded.Add(id);
-                }
+                if (manifests.GetValueOrDefault(id)?.Version != ((PluginLoadContext)context).Version && CurrentPluginLoadContexts.ContainsKey(id))
+                    report.Unloaded.AddRange(UnloadWithDependents(id));
             }
             var order = DependencyResolver.GetLoadOrder(manifests, report.Failed);
             foreach (var id in order.Where(id => !CurrentPluginLoadContexts.ContainsKey(id)))
@@ -118,7 +115,8 @@ public class PluginContext(ModuleSystem moduleSystem)
 
     /// <summary>
     /// Unloads the plug-in and loads it again; force builds it first, so changed sources take effect.
-    /// Its module types replace the old ones.
+    /// Its module types replace the old ones. Loaded plug-ins that depend on it are loaded again too, so
+    /// they use its new types.
     /// </summary>
     public void ReloadPluginDll(string pluginId, bool force)
     {
@@ -126,9 +124,10 @@ public class PluginContext(ModuleSystem moduleSystem)
         {
             var manifest = AllPluginManifests.GetValueOrDefault(pluginId)
                 ?? throw new InvalidOperationException($"插件 {pluginId} 未安装");
-            if (CurrentPluginLoadContexts.ContainsKey(pluginId))
-                Unload(pluginId);
+            var unloaded = CurrentPluginLoadContexts.ContainsKey(pluginId) ? UnloadWithDependents(pluginId) : [];
             Load(manifest, force);
+            foreach (var dependent in Enumerable.Reverse(unloaded).Where(id => id != pluginId))
+                Load(AllPluginManifests[dependent], false);
         }
     }
 
@@ -158,7 +157,10 @@ public class PluginContext(ModuleSystem moduleSystem)
             File.Copy(Path.Combine(folder, ManifestFileName), builtManifestPath, true);
         }
 
-        var context = new PluginLoadContext(manifest.Id, manifest.Version, buildFolder, this);
+        var context = new PluginLoadContext(manifest.Id, manifest.Version, buildFolder, this)
+        {
+            Dependencies = manifest.Dependencies?.Keys.ToList() ?? [],
+        };
         try
         {
             var assembly = context.LoadFromBuild(assemblyPath);
@@ -173,6 +175,22 @@ public class PluginContext(ModuleSystem moduleSystem)
             loadContexts[manifest.Id] = context;
         moduleSystem.AddModules(context.ModuleTypes).GetAwaiter().GetResult();
         BelvirexLog.LogInfo($"插件 {manifest.Id} {manifest.Version} 已加载, 含 {context.ModuleTypes.Count} 个模块");
+    }
+
+    /// <summary>
+    /// Unloads the plug-in after the loaded plug-ins that depend on it; returns the ids in that order.
+    /// </summary>
+    private List<string> UnloadWithDependents(string pluginId)
+    {
+        var unloaded = new List<string>();
+        foreach (var (id, context) in CurrentPluginLoadContexts)
+        {
+            if (((PluginLoadContext)context).Dependencies.Contains(pluginId) && CurrentPluginLoadContexts.ContainsKey(id))
+                unloaded.AddRange(UnloadWithDependents(id));
+        }
+        Unload(pluginId);
+        unloaded.Add(pluginId);
+        return unloaded;
     }
 
     private void Unload(string pluginId)
@@ -233,6 +251,7 @@ public class PluginContext(ModuleSystem moduleSystem)
     {
         public string Version { get; } = version;
         public List<Type> ModuleTypes { get; set; } = [];
+        public List<string> Dependencies { get; init; } = [];
 
         public Assembly LoadFromBuild(string path)
         {

@@ -9,17 +9,21 @@ namespace Belvirex.Tests;
 
 /// <summary>
 /// Writes a tiny plug-in into the temporary plug-in folder for this class's tests; the first sync
-/// builds it and the later ones reuse the build. The folders go when the class ends.
+/// builds it, and a second one that uses its types, and the later ones reuse the builds. The folders go when the class ends.
 /// </summary>
 public sealed class TinyPluginFixture : IDisposable
 {
     public const string Id = "Belvirex.Test.Tiny";
     public const string ModuleId = "Belvirex.Test.Tiny.TinyModule";
+    public const string UserId = "Belvirex.Test.TinyUser";
+    public const string UserModuleId = "Belvirex.Test.TinyUser.UserModule";
 
     public TinyPluginFixture()
     {
         using var context = TestHost.CreateContext();
         WritePlugin(Root(context), Id, "[Belvirex.Framework.Module(Name = \"Tiny\")] public class TinyModule { }");
+        WritePlugin(Root(context), UserId, "[Belvirex.Framework.Module] public class UserModule { public Belvirex.Test.Tiny.TinyModule Tiny = new(); }",
+            $$"""{ "{{Id}}": "1.0.0" }""");
     }
 
     public static string Root(BunitContext context) => context.Services.GetRequiredService<PluginContext.PluginContext>().PluginRootDirectory;
@@ -28,10 +32,15 @@ public sealed class TinyPluginFixture : IDisposable
     {
         var folder = Directory.CreateDirectory(Path.Combine(root, id)).FullName;
         File.WriteAllText(Path.Combine(folder, "manifest.json"), $$"""{ "Id": "{{id}}", "Version": "1.0.0", "Dependencies": {{dependencies}} }""");
-        File.WriteAllText(Path.Combine(folder, id + ".csproj"), """
+        // Only the plug-ins that depend on another use its types.
+        var reference = dependencies == "{}" ? "" : """<Reference Include="Belvirex.Test.Tiny" HintPath="$(BelvirexPluginDirectory)Belvirex.Test.Tiny/bin/Belvirex.Test.Tiny.dll" Private="false" />""";
+        File.WriteAllText(Path.Combine(folder, id + ".csproj"), $$"""
             <Project Sdk="Microsoft.NET.Sdk">
               <PropertyGroup><TargetFramework>net10.0</TargetFramework></PropertyGroup>
-              <ItemGroup><Reference Include="belvirex-client" HintPath="$(BelvirexClientDirectory)belvirex-client.dll" Private="false" /></ItemGroup>
+              <ItemGroup>
+                <Reference Include="belvirex-client" HintPath="$(BelvirexClientDirectory)belvirex-client.dll" Private="false" />
+                {{reference}}
+              </ItemGroup>
             </Project>
             """);
         File.WriteAllText(Path.Combine(folder, "Module.cs"), $"namespace {id};\n{code}\n");
@@ -41,6 +50,7 @@ public sealed class TinyPluginFixture : IDisposable
     {
         using var context = TestHost.CreateContext();
         Directory.Delete(Path.Combine(Root(context), Id), true);
+        Directory.Delete(Path.Combine(Root(context), UserId), true);
     }
 }
 
@@ -69,14 +79,14 @@ public class PluginContextTests : IClassFixture<TinyPluginFixture>
         tab.WaitForAssertion(() => Assert.Contains("已加载", tab.Markup), BuildTimeout);
         Assert.Contains(TinyPluginFixture.Id, tab.Markup);
         Assert.Contains("1.0.0", tab.Markup);
-        Assert.Single(tab.FindAll(".ant-badge-status-processing"));
+        Assert.Equal(2, tab.FindAll(".ant-badge-status-processing").Count);
         Assert.NotNull(modules.GetModule(TinyPluginFixture.ModuleId));
         Assert.Equal(TinyPluginFixture.Id, plugins.GetTypeAttachedPlugin(modules.GetModule(TinyPluginFixture.ModuleId)!));
         Assert.Null(plugins.GetTypeAttachedPlugin(typeof(ModuleSystem)));
     }
 
     [Fact]
-    public void ReloadButtonReplacesTheModuleTypesUnloadingFirst()
+    public void ReloadButtonReplacesTheModuleTypesAndReloadsDependents()
     {
         var (context, plugins, modules) = Create();
         using var _ = context;
@@ -89,13 +99,16 @@ public class PluginContextTests : IClassFixture<TinyPluginFixture>
 
         Button(tab, "重载此插件").Click();
 
-        tab.WaitForAssertion(() => Assert.Equal(2, events.Count), BuildTimeout);
-        Assert.Equal(["unloaded " + TinyPluginFixture.ModuleId, "loaded " + TinyPluginFixture.ModuleId], events);
+        tab.WaitForAssertion(() => Assert.Equal(4, events.Count), BuildTimeout);
+        Assert.Equal(["unloaded " + TinyPluginFixture.UserModuleId, "unloaded " + TinyPluginFixture.ModuleId,
+            "loaded " + TinyPluginFixture.ModuleId, "loaded " + TinyPluginFixture.UserModuleId], events);
         var newType = modules.GetModule(TinyPluginFixture.ModuleId)!;
         Assert.NotSame(oldType, newType);
         Assert.Single(modules.GetAllModules(), type => type.FullName == TinyPluginFixture.ModuleId);
         Assert.Equal(TinyPluginFixture.Id, plugins.GetTypeAttachedPlugin(newType));
         Assert.Null(plugins.GetTypeAttachedPlugin(oldType));
+        var tinyField = modules.GetModule(TinyPluginFixture.UserModuleId)!.GetField("Tiny")!;
+        Assert.Same(newType, tinyField.FieldType);
     }
 
     [Fact]
@@ -171,7 +184,8 @@ public class PluginContextTests : IClassFixture<TinyPluginFixture>
         {
             var report = plugins.SyncPluginEnvironment();
 
-            Assert.Equal([TinyPluginFixture.Id], report.Unloaded);
+            Assert.Equal([TinyPluginFixture.UserId, TinyPluginFixture.Id], report.Unloaded);
+            Assert.Contains(TinyPluginFixture.Id, report.Failed[TinyPluginFixture.UserId].Message);
             Assert.Empty(plugins.CurrentPluginLoadContexts);
             Assert.Null(modules.GetModule(TinyPluginFixture.ModuleId));
         }
