@@ -152,8 +152,10 @@ public class PluginContext(ModuleSystem moduleSystem)
             if (!built)
                 DeleteBuild(folder);
             BelvirexLog.LogInfo($"正在编译插件 {manifest.Id} {manifest.Version}");
+            // Build servers left running would hold the redirected output open, so none are kept. The
+            // folders end in '/', because a '\' before the closing quote would escape it on Windows.
             BelvirexUtility.Command("dotnet", $"build \"{project}\" -c Release -o \"{buildFolder}\" -nologo -nodeReuse:false -p:UseSharedCompilation=false "
-                + $"-p:BelvirexClientDirectory=\"{AppContext.BaseDirectory}\" -p:BelvirexPluginDirectory=\"{PluginRootDirectory}{Path.DirectorySeparatorChar}\"");
+                + $"-p:BelvirexClientDirectory=\"{AppContext.BaseDirectory.TrimEnd('\\', '/')}/\" -p:BelvirexPluginDirectory=\"{PluginRootDirectory}/\"");
             File.Copy(Path.Combine(folder, ManifestFileName), builtManifestPath, true);
         }
 
