@@ -109,13 +109,16 @@ public class PluginMarketJobTests
 
             var cart = context.Render<PluginCartView>(p => p.Add(c => c.CartItems, [first, second]));
             cart.FindAll("button").First(b => b.TextContent.Contains("安装 (2)")).Click();
-            cart.WaitForAssertion(() => Assert.True(IsLoaded(context, first.Id) && IsLoaded(context, second.Id)), TimeSpan.FromSeconds(60));
+            // The cart empties once the batch is done.
+            cart.WaitForAssertion(() => Assert.Contains("购物车为空", cart.Markup), TimeSpan.FromSeconds(60));
+            Assert.True(IsLoaded(context, first.Id) && IsLoaded(context, second.Id));
             Assert.Equal("1.1.0", plugins.GetInstalledVersion(first.Id));
             Assert.Equal("1.0.0", plugins.GetInstalledVersion(second.Id));
 
             cart = context.Render<PluginCartView>(p => p.Add(c => c.CartItems, [first, second]));
             cart.FindAll("button").First(b => b.TextContent.Contains("卸载 (2)")).Click();
-            cart.WaitForAssertion(() => Assert.False(plugins.IsInstalled(first.Id) || plugins.IsInstalled(second.Id)), TimeSpan.FromSeconds(60));
+            cart.WaitForAssertion(() => Assert.Contains("购物车为空", cart.Markup), TimeSpan.FromSeconds(60));
+            Assert.False(plugins.IsInstalled(first.Id) || plugins.IsInstalled(second.Id));
             Assert.False(IsLoaded(context, first.Id) || IsLoaded(context, second.Id));
         }
         finally
@@ -139,7 +142,11 @@ public class PluginMarketJobTests
             var detail = context.Render<PluginDetailView>(p => p.Add(d => d.PluginPackage, package));
             Assert.Single(detail.FindAll("button").Where(b => b.TextContent.Contains("切换到此版本")));
             detail.FindAll("button").First(b => b.TextContent.Contains("切换到此版本")).Click();
-            detail.WaitForAssertion(() => Assert.Equal("1.0.0", plugins.GetInstalledVersion(package.Id)), TimeSpan.FromSeconds(60));
+            detail.WaitForAssertion(() =>
+            {
+                Assert.DoesNotContain("ant-btn-loading", detail.Markup);
+                Assert.Equal("1.0.0", plugins.GetInstalledVersion(package.Id));
+            }, TimeSpan.FromSeconds(60));
             Assert.True(IsLoaded(context, package.Id));
             Assert.False(File.Exists(stray));
         }
@@ -188,7 +195,9 @@ public class PluginMarketJobTests
             Assert.Contains("必须升级", overlay.Markup);
 
             overlay.FindAll("button").First(b => b.TextContent.Contains("一键升级")).Click();
-            overlay.WaitForAssertion(() => Assert.Equal("1.1.0", plugins.GetInstalledVersion(forced.Id)), TimeSpan.FromSeconds(60));
+            // The modal closes once the batch is done.
+            overlay.WaitForAssertion(() => Assert.DoesNotContain("一键升级", overlay.Markup), TimeSpan.FromSeconds(60));
+            Assert.Equal("1.1.0", plugins.GetInstalledVersion(forced.Id));
             Assert.Equal("1.0.0", plugins.GetInstalledVersion(optional.Id));
             Assert.True(IsLoaded(context, forced.Id));
         }
