@@ -121,14 +121,14 @@ namespace Belvirex.Components.Shared.Modules
                     builder2.AddAttribute(10, "onmouseenter", EventCallback.Factory.Create<MouseEventArgs>(this, () => OnMouseEnter(folder)));
 
                     builder2.OpenComponent<Flex>(11);
-                    builder2.AddComponentParameter(12, "Justify", FlexJustify.SpaceBetween);
-                    builder2.AddComponentParameter(13, "Align", FlexAlign.Center);
+                    builder2.AddComponentParameter(12, "Justify", (OneOf.OneOf<FlexJustify, string>)FlexJustify.SpaceBetween);
+                    builder2.AddComponentParameter(13, "Align", (OneOf.OneOf<FlexAlign, string>)FlexAlign.Center);
                     builder2.AddComponentParameter(14, "Style", "width: 100%;");
 
                     builder2.AddAttribute(15, "ChildContent", (RenderFragment)(builder3 =>
                     {
                         builder3.OpenComponent<Space>(16);
-                        builder3.AddComponentParameter(17, "Size", SpaceSize.Small);
+                        builder3.AddComponentParameter(17, "Size", (OneOf.OneOf<SpaceSize, string, (string, string)>)SpaceSize.Small);
 
                         builder3.AddAttribute(18, "ChildContent", (RenderFragment)(builder4 =>
                         {
@@ -171,7 +171,7 @@ namespace Belvirex.Components.Shared.Modules
                             builder3.AddEventStopPropagationAttribute(20, "onmouseup", true);
 
                             builder3.OpenComponent<Space>(21);
-                            builder3.AddComponentParameter(22, "Size", SpaceSize.Small);
+                            builder3.AddComponentParameter(22, "Size", (OneOf.OneOf<SpaceSize, string, (string, string)>)SpaceSize.Small);
 
                             builder3.AddAttribute(23, "ChildContent", (RenderFragment)(builder4 =>
                             {
