@@ -1,0 +1,267 @@
+using AntDesign;
+using AntDesign.Internal;
+using AntDesign.JsInterop;
+using Belvirex.Components.Overlay;
+using Belvirex.Components.Pages.CharacterWorkspacePage;
+using Belvirex.Components.Pages.SystemManagement;
+using Belvirex.Components.Shared.Modules;
+using Belvirex.Foundation;
+using Belvirex.Framework;
+using Microsoft.AspNetCore.Components;
+using Microsoft.AspNetCore.Components.Rendering;
+using Microsoft.AspNetCore.Components.Web;
+using Microsoft.Extensions.DependencyInjection;
+
+namespace Belvirex.Tests;
+
+public class TestConfig
+{
+    public string Greeting { get; set; } = "默认问候";
+}
+
+[Module(Name = "测试模块", Description = "测试用的模块", Url = "http://127.0.0.1/doc", LaunchOrder = 3, GlobalUI = typeof(TestGlobalUI))]
+public class TestModule : IConfigurable<TestConfig>
+{
+    public object Configuration { get; set; } = new TestConfig();
+}
+
+[Module(Name = "测试编辑器模块", EditorUI = typeof(TestEditor))]
+public class TestEditorModule : IConfigurable<TestConfig>
+{
+    public object Configuration { get; set; } = new TestConfig();
+}
+
+public class TestGlobalUI : ComponentBase
+{
+    protected override void BuildRenderTree(RenderTreeBuilder builder) => builder.AddMarkupContent(0, "<div id=\"test-global-ui\"></div>");
+}
+
+public class TestEditor : ComponentBase
+{
+    [Parameter] public Character? Character { get; set; }
+    [Parameter] public ChatActivity? ChatActivity { get; set; }
+    [Parameter] public object? Module { get; set; }
+    [Parameter] public object? Configuration { get; set; }
+    [Parameter] public RenderFragment? DefaultUI { get; set; }
+
+    protected override void BuildRenderTree(RenderTreeBuilder builder)
+    {
+        builder.AddContent(0, $"编辑器:{Character?.Name}:{(Configuration as TestConfig)?.Greeting}:{Module != null}");
+        builder.AddContent(1, DefaultUI);
+    }
+}
+
+/// <summary>
+/// Registers the test module types the way plug-in loading does; the shared module tree is put back
+/// as it was after each test.
+/// </summary>
+public class ModuleTests : IDisposable
+{
+    private static readonly string FolderFile = Path.Combine(BelvirexPath.StorageFolderPath, "Settings", "ModuleFolder.json");
+    private static readonly string ModuleId = ModuleSystem.GetModuleID(typeof(TestModule));
+    private readonly string? savedFolder = File.Exists(FolderFile) ? File.ReadAllText(FolderFile) : null;
+    private readonly List<BunitContext> contexts = [];
+
+    public void Dispose()
+    {
+        contexts.ForEach(c => c.Dispose());
+        if (savedFolder == null)
+            File.Delete(FolderFile);
+        else
+            File.WriteAllText(FolderFile, savedFolder);
+    }
+
+    private async Task<BunitContext> StartAsync(params Type[] moduleTypes)
+    {
+        var context = TestHost.CreateContext();
+        contexts.Add(context);
+        // AntDesign's Row and TextArea read these after their first render; loose mode would answer null.
+        context.JSInterop.Setup<Window>("AntDesign.interop.domInfoHelper.getWindow").SetResult(new Window());
+        context.JSInterop.Setup<TextAreaInfo>("AntDesign.interop.inputHelper.getTextAreaInfo", _ => true).SetResult(new TextAreaInfo());
+        await context.Services.GetRequiredService<ModuleSystem>().AddModules([.. moduleTypes]);
+        return context;
+    }
+
+    private static void DeleteFolder(string storageKey)
+    {
+        if (Directory.Exists(Path.Combine(BelvirexPath.StorageFolderPath, storageKey)))
+            Directory.Delete(Path.Combine(BelvirexPath.StorageFolderPath, storageKey), true);
+    }
+
+    private static T Service<T>(BunitContext context) where T : notnull => context.Services.GetRequiredService<T>();
+
+    [Fact]
+    public async Task ModuleCenter_EditsTheTree_AndTheTreeSurvivesARestart()
+    {
+        var context = await StartAsync(typeof(TestModule));
+        Assert.Contains(ModuleId, Service<ModuleSystem>(context).GetModuleFolder().Strings);
+        var cut = context.Render<ModuleCenterTab>();
+
+        // 新建子分类 twice on the root, then rename the first one.
+        await cut.Find(".node-actions button").ClickAsync(new MouseEventArgs());
+        await cut.Find(".node-actions button").ClickAsync(new MouseEventArgs());
+        await cut.FindAll(".node-actions button").First(b => b.InnerHtml.Contains("edit")).ClickAsync(new MouseEventArgs());
+        await cut.Find(".ant-modal input").InputAsync(new ChangeEventArgs { Value = "对话类" });
+        await cut.Find(".ant-modal input").ChangeAsync(new ChangeEventArgs { Value = "对话类" });
+        await cut.Find(".ant-modal .ant-btn-primary").ClickAsync(new MouseEventArgs());
+
+        // Drag the module into 对话类, then the other category into 对话类.
+        await Node("测试模块").MouseDownAsync(new MouseEventArgs());
+        await Node("对话类").TriggerEventAsync("onmouseenter", new MouseEventArgs());
+        await Node("对话类").MouseUpAsync(new MouseEventArgs());
+        await Node("未命名分类").MouseDownAsync(new MouseEventArgs());
+        await Node("对话类").MouseUpAsync(new MouseEventArgs());
+
+        var restarted = Service<ModuleSystem>(await StartAsync()).GetModuleFolder();
+        var category = Assert.Single(restarted.Folders, f => f.Name == "对话类");
+        Assert.Contains(ModuleId, category.Strings);
+        Assert.DoesNotContain(ModuleId, restarted.Strings);
+        Assert.Equal("未命名分类", Assert.Single(category.Folders).Name);
+
+        // Deleting 对话类 hands its module and sub-category to the root.
+        await Node("对话类").QuerySelectorAll(".node-actions button").Last().ClickAsync(new MouseEventArgs());
+        restarted = Service<ModuleSystem>(await StartAsync()).GetModuleFolder();
+        Assert.DoesNotContain(restarted.Folders, f => f.Name == "对话类");
+        Assert.Contains(ModuleId, restarted.Strings);
+        Assert.Contains(restarted.Folders, f => f.Name == "未命名分类");
+
+        AngleSharp.Dom.IElement Node(string text) => cut.FindAll(".node-item").First(n => n.TextContent.Trim().StartsWith(text));
+    }
+
+    [Fact]
+    public async Task ModuleDetails_ShowTheAttribute_TheGeneratedForm_AndTheCustomEditor()
+    {
+        var context = await StartAsync(typeof(TestModule), typeof(TestEditorModule));
+        var detail = context.Render<ModuleDetailView>(p => p.Add(v => v.ModuleType, typeof(TestModule)));
+        foreach (var text in new[] { "测试模块", "内置插件", ModuleId, "启动顺序: 3", "测试用的模块", "href=\"http://127.0.0.1/doc\"", "value=\"默认问候\"" })
+            Assert.Contains(text, detail.Markup);
+
+        var character = new Character { Name = "详情角色" };
+        var editor = context.Render<ModuleDetailView>(p => p
+            .Add(v => v.ModuleType, typeof(TestEditorModule))
+            .Add(v => v.Character, character)
+            .Add(v => v.ChatActivity, new ChatActivity(character, null!, new ModuleContainer([new TestEditorModule()]))));
+        Assert.Contains("编辑器:详情角色:默认问候:True", editor.Markup);
+        Assert.Contains("value=\"默认问候\"", editor.Markup);
+    }
+
+    [Fact]
+    public async Task ConfigSaveUI_SavesGloballyAndForTheCharacter_AndCancellingShowsTheGlobalValues()
+    {
+        var context = await StartAsync(typeof(TestModule));
+        var character = new Character { Name = "配置角色" + Guid.NewGuid().ToString("N") };
+        var running = new TestModule();
+        var cut = context.Render<ModuleDetailView>(p => p
+            .Add(v => v.ModuleType, typeof(TestModule))
+            .Add(v => v.Character, character)
+            .Add(v => v.ChatActivity, new ChatActivity(character, null!, new ModuleContainer([running]))));
+        var configurations = Service<ConfigurationSystem>(context);
+        try
+        {
+            await Edit("全局问候");
+            Assert.Equal("全局问候", ((TestConfig)running.Configuration).Greeting);
+            await Confirm(0);
+            await Edit("角色问候");
+            await cut.FindAll("button").First(b => b.TextContent.Contains("应用到角色")).ClickAsync(new MouseEventArgs());
+            Assert.True(configurations.HasConfiguration(typeof(TestModule), character.StorageKey));
+            Assert.Equal("角色问候", ((TestConfig)new ConfigurationSystem().GetConfiguration(typeof(TestModule), character.StorageKey)).Greeting);
+
+            await Confirm(1);
+            Assert.False(configurations.HasConfiguration(typeof(TestModule), character.StorageKey));
+            Assert.Contains("value=\"全局问候\"", cut.Markup);
+            Assert.Equal("全局问候", ((TestConfig)running.Configuration).Greeting);
+        }
+        finally
+        {
+            configurations.DeleteConfiguration(typeof(TestModule), "");
+            DeleteFolder(character.StorageKey);
+        }
+
+        async Task Edit(string text)
+        {
+            await cut.Find("input.ant-input").InputAsync(new ChangeEventArgs { Value = text });
+            await cut.Find("input.ant-input").ChangeAsync(new ChangeEventArgs { Value = text });
+        }
+        Task Confirm(int index) => cut.InvokeAsync(() => cut.FindComponents<Popconfirm>()[index].Instance.OnConfirm.InvokeAsync(new MouseEventArgs()));
+    }
+
+    [Fact]
+    public void Configuration_FallsBackFromCharacterToGlobalToDefault_AndNamesTheFileItReads()
+    {
+        var configurations = new ConfigurationSystem();
+        var type = typeof(TestModule);
+        var key = "规则角色" + Guid.NewGuid().ToString("N");
+        var globalFile = Path.Combine(BelvirexPath.StorageFolderPath, "Configurations", ModuleId + ".json");
+        var characterFile = Path.Combine(BelvirexPath.StorageFolderPath, key, "Configurations", ModuleId + ".json");
+        string Greeting(string storageKey) => ((TestConfig)configurations.GetConfiguration(type, storageKey)).Greeting;
+        try
+        {
+            Assert.True(configurations.CanConfiguration(type));
+            Assert.False(configurations.CanConfiguration(typeof(TestGlobalUI)));
+            Assert.Null(configurations.GetConfigurationFilePath(type, key));
+            Assert.Equal("默认问候", Greeting(key));
+
+            configurations.SetConfiguration(type, new TestConfig { Greeting = "全局" }, "");
+            Assert.Equal(("全局", globalFile, false), (Greeting(key), configurations.GetConfigurationFilePath(type, key), configurations.HasConfiguration(type, key)));
+
+            configurations.SetConfiguration(type, new TestConfig { Greeting = "角色" }, key);
+            Assert.Equal(("角色", characterFile, true), (Greeting(key), configurations.GetConfigurationFilePath(type, key), configurations.HasConfiguration(type, key)));
+            Assert.Equal(("全局", globalFile), (Greeting(""), configurations.GetConfigurationFilePath(type, "")));
+
+            configurations.DeleteConfiguration(type, key);
+            Assert.Equal(("全局", globalFile, false), (Greeting(key), configurations.GetConfigurationFilePath(type, key), configurations.HasConfiguration(type, key)));
+        }
+        finally
+        {
+            configurations.DeleteConfiguration(type, "");
+            DeleteFolder(key);
+        }
+    }
+
+    [Fact]
+    public async Task CharacterModules_TickingACategoryTicksItsModules_AndIsSavedWithTheCharacter()
+    {
+        var context = await StartAsync(typeof(TestModule), typeof(TestEditorModule));
+        var modules = Service<ModuleSystem>(context);
+        var category = new StringFolder("选择测试");
+        category.Strings.AddRange([ModuleId, ModuleSystem.GetModuleID(typeof(TestEditorModule))]);
+        modules.GetModuleFolder().Strings.RemoveAll(category.Strings.Contains);
+        modules.GetModuleFolder().Folders.Add(category);
+        modules.GetModuleFolder().Strings.Add("Belvirex.Tests.VanishedModule");
+        var characters = Service<CharacterSystem>(context);
+        var character = characters.CreateCharacter("模块选择" + Guid.NewGuid().ToString("N"));
+        try
+        {
+            var cut = context.Render<CharacterConfigUI>(p => p.Add(v => v.Character, character));
+            Assert.Contains("[无法识别的模块] Belvirex.Tests.VanishedModule", cut.Markup);
+            Assert.Contains("测试编辑器模块", cut.Markup);
+
+            await cut.FindAll(".ant-tree-treenode").First(n => n.TextContent.Trim() == "选择测试")
+                .QuerySelector(".ant-tree-checkbox")!.ClickAsync(new MouseEventArgs());
+            Assert.Equal(category.Strings.ToHashSet(), character.Modules);
+
+            await cut.FindAll("button").First(b => b.TextContent.Contains("应用设定")).ClickAsync(new MouseEventArgs());
+            var saved = new CharacterSystem().GetAllCharacters().Single(c => c.Name == character.Name);
+            Assert.Equal(category.Strings.ToHashSet(), saved.Modules);
+        }
+        finally
+        {
+            characters.DeleteCharacter(character);
+        }
+    }
+
+    [Fact]
+    public async Task GlobalUIOverlay_ShowsAModulesGlobalUI_UntilItsPluginUnloads()
+    {
+        var context = await StartAsync();
+        var cut = context.Render<GlobalUIOverlay>();
+        Assert.Empty(cut.FindAll("#test-global-ui"));
+
+        await Service<ModuleSystem>(context).AddModules([typeof(TestModule)]);
+        cut.WaitForAssertion(() => Assert.Single(cut.FindAll("#test-global-ui")));
+
+        await Service<ModuleSystem>(context).RemoveModules([typeof(TestModule)]);
+        cut.WaitForAssertion(() => Assert.Empty(cut.FindAll("#test-global-ui")));
+        Assert.Contains(ModuleId, Service<ModuleSystem>(context).GetModuleFolder());
+    }
+}
