@@ -31,6 +31,9 @@ public class TestEditorModule : IConfigurable<TestConfig>
     public object Configuration { get; set; } = new TestConfig();
 }
 
+[Module(Name = "无配置测试模块")]
+public class TestPlainModule;
+
 public class TestGlobalUI : ComponentBase
 {
     protected override void BuildRenderTree(RenderTreeBuilder builder) => builder.AddMarkupContent(0, "<div id=\"test-global-ui\"></div>");
@@ -135,6 +138,10 @@ public class ModuleTests : IDisposable
         var detail = context.Render<ModuleDetailView>(p => p.Add(v => v.ModuleType, typeof(TestModule)));
         foreach (var text in new[] { "测试模块", "内置插件", ModuleId, "启动顺序: 3", "测试用的模块", "href=\"http://127.0.0.1/doc\"", "value=\"默认问候\"" })
             Assert.Contains(text, detail.Markup);
+        // The same view switched to a module that is not configurable keeps no form of the earlier one.
+        detail.Render(p => p.Add(v => v.ModuleType, typeof(TestPlainModule)));
+        Assert.Empty(detail.FindAll("input"));
+        Assert.DoesNotContain("应用到全局", detail.Markup);
 
         var character = new Character { Name = "详情角色" };
         var editor = context.Render<ModuleDetailView>(p => p
@@ -197,7 +204,7 @@ public class ModuleTests : IDisposable
         try
         {
             Assert.True(configurations.CanConfiguration(type));
-            Assert.False(configurations.CanConfiguration(typeof(TestGlobalUI)));
+            Assert.False(configurations.CanConfiguration(typeof(TestPlainModule)));
             Assert.Null(configurations.GetConfigurationFilePath(type, key));
             Assert.Equal("默认问候", Greeting(key));
 

@@ -257,12 +257,16 @@ public class ModuleDetailView : ComponentBase
     // Null when there is no ChatActivity or no running instance of exactly this type; a derived
     // type does not match. The view then edits only the stored configuration.
     module = ChatActivity?.Container.Instances.FirstOrDefault(instance => instance.GetType() == ModuleType);
-    // The previous configuration is not cleared when the new type is not configurable, so the form
-    // and save panel can keep showing the earlier module's configuration.
+    // A type that is not configurable clears the earlier module's configuration, so neither its form
+    // nor its save panel stays.
     if (ConfigurationSystem.CanConfiguration(ModuleType))
     {
       // Without a character, configuration is looked up under the empty storage key.
       configuration = ConfigurationSystem.GetConfiguration(ModuleType, Character?.StorageKey ?? "");
+    }
+    else
+    {
+      configuration = null;
     }
     attachedPluginId = PluginContext.GetTypeAttachedPlugin(ModuleType);
   }
