@@ -126,6 +126,10 @@ public class ChatMessageService
                 MessageChanged?.Invoke(characterName);
             }
         }
+        catch (OperationCanceledException) when (chatBot.ChatBreakTokenSource.IsCancellationRequested)
+        {
+            // Interrupted by the user: the part that arrived stays, no error is shown.
+        }
         catch (Exception exception)
         {
             ChatExceptionThrew?.Invoke(characterName, exception);
