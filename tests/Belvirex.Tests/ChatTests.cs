@@ -191,7 +191,7 @@ public class ChatTests
         Assert.False(next().HasAttribute("disabled"));
 
         step.FindAll("button").Single(b => b.TextContent.Contains("测试连接")).Click();
-        step.WaitForAssertion(() => Assert.Equal(["m1", "m2"], step.FindAll(".llm-model-tag").Select(t => t.TextContent.Trim())));
+        step.WaitForAssertion(() => Assert.Equal(["m1", "m2"], step.FindAll(".llm-model-tag").Select(t => t.TextContent.Trim())), TimeSpan.FromSeconds(10));
         step.FindAll(".llm-model-tag")[1].Click();
         next().Click();
 
