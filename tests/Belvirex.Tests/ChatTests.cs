@@ -173,7 +173,7 @@ public class ChatTests
     }
 
     [Fact]
-    public void LlmStepNeedsEndpointAndKey_ListsTheModels_AndSavesOnNext()
+    public async Task LlmStepNeedsEndpointAndKey_ListsTheModels_AndSavesOnNext()
     {
         using var model = new FakeModel();
         using var context = CreateContext(model);
@@ -195,7 +195,7 @@ public class ChatTests
         step.FindAll(".llm-model-tag")[1].Click();
         next().Click();
 
-        Assert.True(advanced);
+        await Until(() => advanced);
         var saved = storage.GetObject(LlmSettings.StorageKey, new LlmSettings());
         Assert.Equal((model.Endpoint, "k", "m2"), (saved.Endpoint, saved.ApiKey, saved.ModelId));
     }
@@ -289,11 +289,13 @@ public class ChatTests
             var board = context.Render<ChatWindowUI>(ps => ps.Add(p => p.Character, character).Add(p => p.ChatActivity, system.GetChatActivity(character)));
             var send = () => board.FindAll("button").Single(b => b.TextContent.Contains("发送")).Click();
 
-            Type(board.Find("#chatInput"), "  \n ");
+            // The send button reads the live textarea through JS, as in the browser.
+            var typed = context.JSInterop.Setup<string>("getElementValue", "chatInput");
+            typed.SetResult("  \n ");
             send();
             Assert.Empty(service.GetMessages(character.Name)!);
 
-            Type(board.Find("#chatInput"), "\n你好\n世界 \n");
+            typed.SetResult("\n你好\n世界 \n");
             send();
             board.WaitForAssertion(() => Assert.Contains("回声:标签:\n你好\n世界", board.Markup), TimeSpan.FromSeconds(10));
             Assert.Contains("思考:标签:\n你好\n世界", board.Find(".chat-reasoning-content").TextContent);
@@ -305,7 +307,9 @@ public class ChatTests
             board.FindAll("button").Single(b => b.TextContent.Contains("清理对话日志")).Click();
             Assert.Empty(service.GetMessages(character.Name)!);
 
+            // The TextArea hands typed text on after its debounce.
             Type(board.Find("#chatInput"), "没发出的草稿");
+            await Task.Delay(600);
             board.Instance.Dispose();
             Assert.Equal("没发出的草稿", service.GetDraft(character.Name));
         }
