@@ -1,7 +1,5 @@
-using System.Net.Http.Headers;
 using Belvirex.Framework;
 using Microsoft.AspNetCore.Components;
-using Newtonsoft.Json.Linq;
 
 namespace Belvirex.Components.Pages.WelcomePage;
 
@@ -19,9 +17,6 @@ public partial class LlmConfig
 
     // ========== 本地状态 ==========
     private LlmSettings settings = new();
-    private List<string> models = [];
-    private bool isTesting;
-    private string testError = "";
 
     private bool CanProceed => !string.IsNullOrWhiteSpace(settings.Endpoint) && !string.IsNullOrWhiteSpace(settings.ApiKey);
 
@@ -29,37 +24,6 @@ public partial class LlmConfig
     protected override void OnInitialized()
     {
         settings = StorageSystem.GetObject(LlmSettings.StorageKey, new LlmSettings());
-    }
-
-    /// <summary>
-    /// Lists the endpoint's models (GET {endpoint}/models); an empty model field takes the first one.
-    /// </summary>
-    private async Task TestConnection()
-    {
-        isTesting = true;
-        testError = "";
-        try
-        {
-            using var http = new HttpClient { Timeout = TimeSpan.FromSeconds(15) };
-            using var request = new HttpRequestMessage(HttpMethod.Get, settings.Endpoint.Trim().TrimEnd('/') + "/models");
-            request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", settings.ApiKey.Trim());
-            using var response = await http.SendAsync(request);
-            var body = await response.Content.ReadAsStringAsync();
-            if (!response.IsSuccessStatusCode)
-                throw new HttpRequestException($"{(int)response.StatusCode} {body}");
-            models = [.. JObject.Parse(body)["data"]!.Select(model => (string)model["id"]!)];
-            if (string.IsNullOrWhiteSpace(settings.ModelId) && models.Count > 0)
-                settings.ModelId = models[0];
-        }
-        catch (Exception ex)
-        {
-            models = [];
-            testError = ex.Message;
-        }
-        finally
-        {
-            isTesting = false;
-        }
     }
 
     // ========== 导航方法 ==========
