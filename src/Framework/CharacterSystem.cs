@@ -36,9 +36,15 @@ public class CharacterSystem
     }
 
     /// <summary>
-    /// Makes a character without saving it; SaveCharacter adds it to the list.
+    /// Makes a character without saving it; SaveCharacter adds it to the list. A name whose folder is
+    /// taken (compared as Windows does, ignoring case) gives the existing character, so saving it cannot
+    /// overwrite that character's file.
     /// </summary>
-    public Character CreateCharacter(string name) => new() { Name = name };
+    public Character CreateCharacter(string name)
+    {
+        var character = new Character { Name = name };
+        return GetAllCharacters().FirstOrDefault(c => string.Equals(c.StorageKey, character.StorageKey, StringComparison.OrdinalIgnoreCase)) ?? character;
+    }
 
     public void SaveCharacter(Character character)
     {
