@@ -40,7 +40,7 @@ public partial class NavMenu : IDisposable
 
         isCreating = false;
         // The name is read for the route before line 42 clears it.
-        Navigation.NavigateTo($"/agent/{newCharacterName}");
+        Navigation.NavigateTo($"/agent/{Uri.EscapeDataString(newCharacterName)}");
         newCharacterName = "";
     }
 

@@ -39,6 +39,11 @@ public class CharactersTests
         input.Change(value);
     }
 
+    private static string Route(string name) => "/agent/" + Uri.EscapeDataString(name);
+
+    private static string RoutedName(NavigationManager navigation) =>
+        Uri.UnescapeDataString(new Uri(navigation.Uri).AbsolutePath)["/agent/".Length..];
+
     private static void DeleteAll(CharacterSystem characters, params string[] names)
     {
         foreach (var character in characters.GetAllCharacters().Where(c => names.Contains(c.Name)))
@@ -51,7 +56,7 @@ public class CharactersTests
         using var context = CreateContext();
         var characters = context.Services.GetRequiredService<CharacterSystem>();
         var navigation = context.Services.GetRequiredService<NavigationManager>();
-        var name = "猫:娘/" + Guid.NewGuid().ToString("N")[..6];
+        var name = "猫:娘/问?" + Guid.NewGuid().ToString("N")[..6];
         var other = "Bob" + Guid.NewGuid().ToString("N")[..6];
         var before = characters.GetAllCharacters();
         var menu = context.Render<NavMenu>();
@@ -73,12 +78,12 @@ public class CharactersTests
             menu.WaitForAssertion(() => Assert.Empty(menu.FindAll(openDialog)));
             var created = characters.GetAllCharacters().Single(c => c.Name == name);
             Assert.True(File.Exists(Path.Combine(Folder(created.StorageKey), "character.json")));
-            Assert.EndsWith("/agent/" + name, Uri.UnescapeDataString(navigation.Uri));
-            menu.WaitForAssertion(() => Assert.NotNull(menu.Find($"a.character-item[href='/agent/{name}']")));
+            Assert.Equal(name, RoutedName(navigation));
+            menu.WaitForAssertion(() => Assert.NotNull(menu.Find($"a.character-item[href='{Route(name)}']")));
 
             // A character saved elsewhere, off the renderer's thread, shows up too.
             await Task.Run(() => characters.SaveCharacter(characters.CreateCharacter(other)));
-            menu.WaitForAssertion(() => Assert.NotNull(menu.Find($"a.character-item[href='/agent/{other}']")));
+            menu.WaitForAssertion(() => Assert.NotNull(menu.Find($"a.character-item[href='{Route(other)}']")));
         }
         finally
         {
@@ -192,7 +197,7 @@ public class CharactersTests
             page.WaitForAssertion(() => Assert.Equal("/system", new Uri(navigation.Uri).AbsolutePath));
             Assert.False(Directory.Exists(Folder(character.StorageKey)));
             Assert.DoesNotContain(character, characters.GetAllCharacters());
-            menu.WaitForAssertion(() => Assert.Empty(menu.FindAll($"a.character-item[href='/agent/{name}']")));
+            menu.WaitForAssertion(() => Assert.Empty(menu.FindAll($"a.character-item[href='{Route(name)}']")));
         }
         finally
         {
@@ -217,13 +222,13 @@ public class CharactersTests
             Assert.Equal("真央", created.Name);
             Assert.Equal(modules.GetAllModules().Select(ModuleSystem.GetModuleID).ToHashSet(), created.Modules);
             Assert.Contains(ModuleSystem.GetModuleID(typeof(CharactersTestModule)), created.Modules);
-            Assert.EndsWith("/agent/真央", Uri.UnescapeDataString(navigation.Uri));
+            Assert.Equal("真央", RoutedName(navigation));
 
             // An existing character is opened, not a second one made.
             navigation.NavigateTo("/welcome");
             Click("进入角色页");
             Assert.Single(characters.GetAllCharacters());
-            Assert.EndsWith("/agent/真央", Uri.UnescapeDataString(navigation.Uri));
+            Assert.Equal("真央", RoutedName(navigation));
         }
         finally
         {
@@ -249,16 +254,16 @@ public class CharactersTests
     }
 
     [Fact]
-    public void WorkspaceFindsTheCharacterByRouteName_EvenWithASlash_AndWaitsOnAnUnknownName()
+    public void WorkspaceFindsTheCharacterByItsEscapedRouteName_AndWaitsOnAnUnknownName()
     {
         using var context = CreateContext();
         var characters = context.Services.GetRequiredService<CharacterSystem>();
         var navigation = context.Services.GetRequiredService<NavigationManager>();
-        var name = "a:b/" + Guid.NewGuid().ToString("N")[..6];
+        var name = "a:b/c?d#" + Guid.NewGuid().ToString("N")[..6];
         characters.SaveCharacter(characters.CreateCharacter(name));
         try
         {
-            navigation.NavigateTo("/agent/" + name);
+            navigation.NavigateTo(Route(name));
             var router = context.Render<Router>(p => p
                 .Add(r => r.AppAssembly, typeof(CharacterWorkspacePage).Assembly)
                 .Add(r => r.Found, data => b =>
@@ -286,7 +291,6 @@ public class CharactersTests
         var character = characters.CreateCharacter(name);
         Assert.Equal(name, character.Name);
         Assert.Equal("a_b_c_d_e_" + name[10..], character.StorageKey);
-        character.Description = "原有简介";
         characters.SaveCharacter(character);
         try
         {

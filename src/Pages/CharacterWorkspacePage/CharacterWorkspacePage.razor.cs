@@ -11,9 +11,9 @@ namespace Belvirex.Components.Pages.CharacterWorkspacePage;
 
 /// <summary>
 /// The route segment binds to Name. A name that matches no character leaves the page on its loading
-/// view, because character stays null. The parameter is catch-all because a name may hold '/'.
+/// view, because character stays null.
 /// </summary>
-[Route("/agent/{*name}")]
+[Route("/agent/{name}")]
 public class CharacterWorkspacePage : ComponentBase, IDisposable
 {
     [Inject] NavigationManager Navigation { get; set; }

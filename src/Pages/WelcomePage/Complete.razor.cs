@@ -25,7 +25,7 @@ public partial class Complete:ComponentBase {
         //有角色直接跳转角色页
         Character? firstCharacter = CharacterSystem.GetAllCharacters().FirstOrDefault();
         if (firstCharacter != null) {
-            Navigation.NavigateTo("/agent/" + firstCharacter.Name);
+            Navigation.NavigateTo("/agent/" + Uri.EscapeDataString(firstCharacter.Name));
             return;
         }
 
@@ -41,7 +41,7 @@ public partial class Complete:ComponentBase {
         // Enables every installed module; ToHashSet drops any repeated module ID.
         defaultCharacter.Modules = ModuleSystem.GetAllModules().Select(type => ModuleSystem.GetModuleID(type)).ToHashSet();
         CharacterSystem.SaveCharacter(defaultCharacter);
-        Navigation.NavigateTo("/agent/" + defaultCharacter.Name);
+        Navigation.NavigateTo("/agent/" + Uri.EscapeDataString(defaultCharacter.Name));
     }
 
     void GoToPluginMarket() {
