@@ -137,7 +137,7 @@ public class CharactersTests
                 page.Find("input[type=checkbox]").Change(true);
                 Type(page.Find("input.ant-input"), "一个测试角色");
                 Type(page.Find("textarea"), "你是测试角色。");
-                page.Find(".ant-tree-checkbox").Click();
+                page.FindAll(".ant-tree-treenode").Single(n => n.TextContent.Contains(moduleId)).QuerySelector(".ant-tree-checkbox")!.Click();
                 Assert.Contains(moduleId, character.Modules);
                 character.Birthday = birthday; // as the DatePicker's binding sets it
                 await Press("应用设定");
