@@ -22,6 +22,7 @@ public class Program
 
         var app = builder.Build();
         ServiceProvider = app.Services;
+        ClientEnvironment.Configuration = app.Configuration;
 
         app.UseAntiforgery();
         app.MapStaticAssets();

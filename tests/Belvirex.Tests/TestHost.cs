@@ -1,6 +1,10 @@
 using System.Runtime.CompilerServices;
 using Belvirex.Components;
+using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Hosting;
+using Microsoft.Extensions.Hosting.Internal;
+using Microsoft.Extensions.Logging.Abstractions;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
@@ -30,6 +34,10 @@ public static class TestHost
         var context = new BunitContext();
         context.JSInterop.Mode = JSRuntimeMode.Loose;
         Program.AddBelvirexServices(context.Services);
+        // The web host supplies these in the program. No settings here, so nothing reaches outside;
+        // a test that needs one registers its own configuration.
+        context.Services.AddSingleton<IConfiguration>(new ConfigurationBuilder().Build());
+        context.Services.AddSingleton<IHostApplicationLifetime>(new ApplicationLifetime(NullLogger<ApplicationLifetime>.Instance));
         return context;
     }
 }
