@@ -2,7 +2,7 @@
 // It starts the program as Electron does, answers the calls the program makes over ElectronNET's socket
 // bridge (window creation, the folder dialog, App.Exit) and can send the window's request-close.
 //
-// usage: node main.js PROGRAM.dll WEB_PORT
+// usage: node main.js PROGRAM WEB_PORT   (PROGRAM: the built executable, src/bin/Debug/net10.0/belvirex-client)
 // - The folder dialog answers with the folder written in the file $ELECTRON_DIALOG_FILE
 //   (default: stubs/records/dialog-folder); a missing or empty file is a cancelled dialog.
 // - request-close, as a window close would send it: a line "close" on standard input, or SIGUSR2.
@@ -13,7 +13,7 @@ const { spawn } = require('child_process');
 
 const [programPath, webPort] = process.argv.slice(2);
 if (!programPath || !webPort) {
-    console.error('usage: node main.js PROGRAM.dll WEB_PORT');
+    console.error('usage: node main.js PROGRAM WEB_PORT');
     process.exit(2);
 }
 const dialogFile = process.env.ELECTRON_DIALOG_FILE || path.join(__dirname, '..', 'records', 'dialog-folder');
@@ -57,7 +57,7 @@ function end(code) {
 
 server.listen(0, '127.0.0.1', () => {
     const socketPort = server.address().port;
-    program = spawn('dotnet', [path.basename(programPath), `/electronPort=${socketPort}`, `/electronWebPort=${webPort}`],
+    program = spawn(path.resolve(programPath), [`/electronPort=${socketPort}`, `/electronWebPort=${webPort}`],
         { cwd: path.dirname(path.resolve(programPath)), stdio: ['ignore', 'inherit', 'inherit'] });
     program.on('exit', code => {
         log(`program ended (${code})`);

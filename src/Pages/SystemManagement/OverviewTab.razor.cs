@@ -119,7 +119,9 @@ public class OverviewTab : ComponentBase
         builder.CloseComponent();
         builder.OpenComponent<Switch>(77);
         builder.AddComponentParameter(78, "Checked", autoStartOnBoot);
-        builder.AddComponentParameter(79, "OnChange", EventCallback.Factory.Create<bool>(this, ChangeAutoStartOnBoot));
+        // Controlled: the switch shows autoStartOnBoot only, so it stays put when the command fails.
+        builder.AddComponentParameter(79, "Control", true);
+        builder.AddComponentParameter(80, "OnClick", EventCallback.Factory.Create(this, () => ChangeAutoStartOnBoot(!autoStartOnBoot)));
         builder.CloseComponent();
         builder.CloseElement();
         builder.OpenComponent<Text>(81);
