@@ -1,0 +1,324 @@
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using AntDesign;
+using Belvirex.Components.Overlay;
+using Belvirex.Components.Pages.SystemManagement;
+using Belvirex.Components.Pages.WelcomePage;
+using Belvirex.Components.Services;
+using Belvirex.Foundation;
+using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Hosting;
+
+namespace Belvirex.Tests;
+
+/// <summary>
+/// The jobs that rest on outside hosts: start at logon (schtasks), the update feed and installer, the
+/// environment installers. Downloads come from an HTTP server on 127.0.0.1 in the test; the programs the
+/// code asks are the test's own scripts, put first on PATH.
+/// </summary>
+public sealed class HostsTests : IDisposable
+{
+    private readonly string folder = Directory.CreateDirectory(Path.Combine(TestHost.RootFolder, "hosts-" + Guid.NewGuid().ToString("N"))).FullName;
+    private readonly string? originalPath = Environment.GetEnvironmentVariable("PATH");
+    private readonly TestServer server = new();
+    private readonly BunitContext context = TestHost.CreateContext();
+
+    public HostsTests() => Environment.SetEnvironmentVariable("PATH", folder + ":" + originalPath);
+
+    public void Dispose()
+    {
+        Environment.SetEnvironmentVariable("PATH", originalPath);
+        ClientEnvironment.Configuration = null;
+        server.Dispose();
+        context.Dispose();
+    }
+
+    [Fact]
+    public void StartAtLogon_SwitchCreatesAndDeletesTheTask_AndStaysPutWhenSchtasksFails()
+    {
+        // Keeps the task's name in a file; fails while the "deny" file exists, as without admin rights.
+        Program("schtasks", $$"""
+            echo "$*" >> {{folder}}/schtasks.log
+            [ -e {{folder}}/deny ] && { echo "ERROR: Access is denied." >&2; exit 1; }
+            case "$1" in
+              /query) [ -e {{folder}}/task ] && echo '"\Belvirex","N/A","Ready"' || exit 1 ;;
+              /create) echo "$5" > {{folder}}/task ;;
+              /delete) rm {{folder}}/task ;;
+            esac
+            """);
+        var tab = context.Render<OverviewTab>();
+        var isOn = () => tab.FindComponent<Switch>().Find("button").ClassList.Contains("ant-switch-checked");
+        Assert.False(isOn());
+
+        tab.FindComponent<Switch>().Find("button").Click();
+        Assert.True(isOn());
+        Assert.Equal($"\"{BelvirexPath.AppPath}\"", File.ReadAllText(Path.Combine(folder, "task")).Trim());
+        Assert.Contains("/sc onlogon", File.ReadAllText(Path.Combine(folder, "schtasks.log")));
+
+        File.WriteAllText(Path.Combine(folder, "deny"), "");
+        tab.FindComponent<Switch>().Find("button").Click();
+        Assert.True(isOn());
+        Assert.True(File.Exists(Path.Combine(folder, "task")));
+
+        File.Delete(Path.Combine(folder, "deny"));
+        tab.FindComponent<Switch>().Find("button").Click();
+        Assert.False(isOn());
+        Assert.False(File.Exists(Path.Combine(folder, "task")));
+        // A fresh tab asks schtasks and finds the switch off.
+        Assert.DoesNotContain("ant-switch-checked", context.Render<OverviewTab>().FindComponent<Switch>().Markup);
+    }
+
+    [Fact]
+    public void UpdateCheck_OnTheOverview_ShowsTheNewestVersionOnlyWhenNewer()
+    {
+        UseSettings();
+        server.Files["/feed.json"] = Feed("1.0.0", "/setup.exe");
+        var tab = context.Render<OverviewTab>();
+
+        tab.FindAll("button").Single(b => b.TextContent.Contains("检查更新")).Click();
+        tab.WaitForAssertion(() => Assert.True(server.Requests == 1 && !tab.Markup.Contains("正在检查更新")));
+        Assert.Contains("检查更新", tab.Markup);
+        Assert.DoesNotContain("最新版本", tab.Markup);
+
+        server.Files["/feed.json"] = Feed("1.2.0", "/setup.exe");
+        tab.FindAll("button").Single(b => b.TextContent.Contains("检查更新")).Click();
+        tab.WaitForAssertion(() => Assert.Contains("最新版本", tab.Markup));
+        Assert.Contains("v1.2.0", tab.Markup);
+        Assert.Contains("立即升级", tab.Markup);
+    }
+
+    [Fact]
+    public async Task FeedVersion_CountsOnlyWhenNewerThanTheClient_AndABadFeedThrows()
+    {
+        UseSettings();
+        var upgrade = context.Services.GetRequiredService<ClientUpgrade>();
+        Assert.Equal("1.0.0", upgrade.CurrentVersion);
+        foreach (var (version, isNewer) in new[] { ("1.0.1", true), ("1.0.0", false), ("0.10.0", false), ("1.0", false), ("1.0.10", true), ("2.0.0", true) })
+        {
+            server.Files["/feed.json"] = Feed(version, "/setup.exe");
+            await upgrade.FetchNewVersion();
+            Assert.True(isNewer == (upgrade.NewVersion != null), version);
+        }
+        Assert.Equal(new UpdateInfo("2.0.0", "说明 2.0.0", server.Url + "/setup.exe"), upgrade.NewVersion);
+
+        server.Files["/feed.json"] = Encoding.UTF8.GetBytes("""{"version":"3.0.0","releaseNotes":""}""");
+        await Assert.ThrowsAsync<InvalidDataException>(upgrade.FetchNewVersion);
+        server.Files.Remove("/feed.json");
+        await Assert.ThrowsAsync<HttpRequestException>(upgrade.FetchNewVersion);
+    }
+
+    [Fact]
+    public async Task Upgrade_FromTheOverview_DownloadsThroughTheMirror_RunsTheInstaller_AndEndsTheProgram()
+    {
+        UseSettings();
+        var mirrors = BelvirexMirror.MirrorUrlMap.ToDictionary(m => m.Key, m => m.Value);
+        BelvirexMirror.SetMirrorUrlMap(new Dictionary<string, string>(mirrors) { ["https://github.com"] = server.Url + "/mirror" });
+        try
+        {
+            server.Files["/feed.json"] = Feed("1.1.0", "https://github.com/NORDEFEN/Belvirex/releases/download/v1.1.0/belvirex-setup.exe");
+            server.Files["/mirror/NORDEFEN/Belvirex/releases/download/v1.1.0/belvirex-setup.exe"] = Installer("client", 0);
+            await context.Services.GetRequiredService<ClientUpgrade>().FetchNewVersion();
+            var tab = context.Render<OverviewTab>();
+
+            tab.FindAll("button").Single(b => b.TextContent.Contains("立即升级")).Click();
+
+            tab.WaitForAssertion(() => Assert.True(File.Exists(Path.Combine(folder, "installed-client"))), TimeSpan.FromSeconds(10));
+            Assert.True(File.Exists(Path.Combine(BelvirexPath.TempFolderPath, "belvirex-setup.exe")));
+            Assert.True(context.Services.GetRequiredService<IHostApplicationLifetime>().ApplicationStopping.IsCancellationRequested);
+        }
+        finally
+        {
+            BelvirexMirror.SetMirrorUrlMap(mirrors);
+        }
+    }
+
+    [Fact]
+    public async Task DownloadProgress_GrowsToOneHundred_WithAndWithoutALength()
+    {
+        UseSettings();
+        var upgrade = context.Services.GetRequiredService<ClientUpgrade>();
+        server.Files["/feed.json"] = Feed("1.1.0", "/setup.exe");
+        server.Files["/setup.exe"] = Installer("client", 0);
+        await upgrade.FetchNewVersion();
+        foreach (var chunked in new[] { false, true })
+        {
+            server.Chunked = chunked;
+            var reported = new List<int>();
+            await upgrade.ApplyNewVersion(reported.Add);
+            Assert.Equal(100, reported[^1]);
+            Assert.Equal(reported.Order().Distinct(), reported);
+            Assert.True(chunked ? reported.Count >= 1 : reported.Count > 2, string.Join(",", reported));
+        }
+    }
+
+    [Fact]
+    public async Task UpdatePopup_AtStartUp_NamesTheNewVersion_WarnsOfAMajorRise_AndCanWait()
+    {
+        UseSettings();
+        server.Files["/feed.json"] = Feed("2.0.0", "/setup.exe");
+        await context.Services.GetRequiredService<ClientUpgrade>().FetchNewVersion();
+        var popup = context.Render<UpdateNotificationOverlay>();
+
+        Assert.Contains("发现新版本 v2.0.0", popup.Markup);
+        Assert.Contains("说明 2.0.0", popup.Markup);
+        Assert.Contains("此次为非兼容性更新", popup.Markup);
+        popup.FindAll("button").Single(b => b.TextContent.Contains("下次再说")).Click();
+        Assert.DoesNotContain("发现新版本", popup.Markup);
+
+        server.Files["/feed.json"] = Feed("1.3.0", "/setup.exe");
+        await context.Services.GetRequiredService<ClientUpgrade>().FetchNewVersion();
+        Assert.DoesNotContain("此次为非兼容性更新", context.Render<UpdateNotificationOverlay>().Markup);
+    }
+
+    [Fact]
+    public void EnvironmentStep_InstallsWhatIsMissing_ThenCuda_AndShowsAFailedInstaller()
+    {
+        UseSettings();
+        ReadinessPrograms();
+        server.Files["/vc_redist.x64.exe"] = Installer("vc", 0);
+        server.Files["/python-3.12.exe"] = Installer("python", 0);
+        server.Files["/dotnet-sdk-10.exe"] = Installer("dotnet", 0);
+        server.Files["/cuda.exe"] = Installer("cuda", 3);
+        ClientEnvironment.SyncEnvironment();
+        // AntDesign's Alert measures itself after rendering.
+        context.JSInterop.Setup<AntDesign.JsInterop.HtmlElement>("AntDesign.interop.domInfoHelper.getInfo", _ => true).SetResult(new());
+        var step = context.Render<EnvSetup>();
+        Assert.Equal(3, step.FindAll(".ev-msg").Count(m => m.TextContent == "未安装"));
+
+        step.FindAll("button").Single(b => b.TextContent.Contains("一键安装必要环境")).Click();
+
+        step.WaitForAssertion(() => Assert.Contains("必要环境配置完成！", step.Markup), TimeSpan.FromSeconds(15));
+        Assert.Equal(new[] { "python /quiet InstallAllUsers=0 PrependPath=1 Include_test=0", "vc /install /quiet /norestart" },
+            File.ReadAllLines(Path.Combine(folder, "installers.log")).Order());
+        Assert.Equal(new[] { "已就绪", "已就绪", "已就绪", "未安装" }, step.FindAll(".ev-msg").Select(m => m.TextContent));
+        Assert.False(step.FindAll("button").Single(b => b.TextContent.Contains("下一步")).HasAttribute("disabled"));
+
+        step.FindAll("button").Single(b => b.TextContent.Contains("安装 CUDA")).Click();
+        step.WaitForAssertion(() => Assert.Contains("CUDA 安装失败，安装程序退出码 3", step.Markup), TimeSpan.FromSeconds(15));
+        Assert.False(ClientEnvironment.IsCudaReady);
+
+        server.Files["/cuda.exe"] = Installer("cuda", 0);
+        step.FindAll("button").Single(b => b.TextContent.Contains("安装 CUDA")).Click();
+        step.WaitForAssertion(() => Assert.Contains("CUDA 安装完成", step.Markup), TimeSpan.FromSeconds(15));
+        Assert.Equal(new[] { "已就绪", "已就绪", "已就绪", "已就绪" }, step.FindAll(".ev-msg").Select(m => m.TextContent));
+    }
+
+    [Fact]
+    public void Readiness_IsReadFromTheAnswersOfThePrograms()
+    {
+        // Each program prints what the file named after it holds and fails when that file is missing.
+        // dotnet is left out: .NET starts "dotnet" from its own folder before searching PATH.
+        foreach (var name in new[] { "python", "nvidia-smi", "reg" })
+            Program(name, $"cat {folder}/{name}.out || exit 1");
+        void Answer(string name, string? output)
+        {
+            if (output == null) File.Delete(Path.Combine(folder, name + ".out"));
+            else File.WriteAllText(Path.Combine(folder, name + ".out"), output);
+        }
+
+        Answer("python", "Python 3.12.7\n");
+        Answer("nvidia-smi", "NVIDIA-SMI 572.61\n");
+        Answer("reg", "HKEY_LOCAL_MACHINE\\SOFTWARE\\Microsoft\\VisualStudio\\14.0\\VC\\Runtimes\\x64\n    Installed    REG_DWORD    0x1\n");
+        ClientEnvironment.SyncEnvironment();
+        Assert.True(ClientEnvironment.IsPythonReady && ClientEnvironment.IsCudaReady && ClientEnvironment.IsVCRedistReady);
+
+        Answer("python", "Python 3.11.7\n");
+        Answer("nvidia-smi", null);
+        Answer("reg", "    Installed    REG_DWORD    0x0\n");
+        ClientEnvironment.SyncEnvironment();
+        Assert.False(ClientEnvironment.IsPythonReady);
+        Assert.False(ClientEnvironment.IsCudaReady);
+        Assert.False(ClientEnvironment.IsVCRedistReady);
+    }
+
+    /// <summary>
+    /// The settings point at the test's server.
+    /// </summary>
+    private void UseSettings()
+    {
+        var configuration = new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string?>
+        {
+            ["Belvirex:UpdateUrl"] = server.Url + "/feed.json",
+            ["Belvirex:VCRedistInstallerUrl"] = server.Url + "/vc_redist.x64.exe",
+            ["Belvirex:PythonInstallerUrl"] = server.Url + "/python-3.12.exe",
+            ["Belvirex:DotNetSdkInstallerUrl"] = server.Url + "/dotnet-sdk-10.exe",
+            ["Belvirex:CudaInstallerUrl"] = server.Url + "/cuda.exe",
+        }).Build();
+        context.Services.AddSingleton<IConfiguration>(configuration);
+        ClientEnvironment.Configuration = configuration;
+    }
+
+    /// <summary>
+    /// Each part answers as installed once its installer has run; the .NET SDK running the tests is 10.
+    /// </summary>
+    private void ReadinessPrograms()
+    {
+        Program("reg", $"[ -e {folder}/installed-vc ] && echo '    Installed    REG_DWORD    0x1' || exit 1");
+        Program("python", $"[ -e {folder}/installed-python ] && echo 'Python 3.12.10' || echo 'Python 3.11.7'");
+        Program("nvidia-smi", $"[ -e {folder}/installed-cuda ]");
+    }
+
+    private byte[] Installer(string part, int exitCode) => Encoding.UTF8.GetBytes(
+        $"#!/bin/sh\necho \"{part} $*\" >> {folder}/installers.log\n" + (exitCode == 0 ? $"touch {folder}/installed-{part}\n" : $"exit {exitCode}\n")
+        + new string('#', 300_000) + "\n");
+
+    private byte[] Feed(string version, string downloadUrl) => Encoding.UTF8.GetBytes(Newtonsoft.Json.JsonConvert.SerializeObject(new
+    {
+        version,
+        releaseNotes = "说明 " + version,
+        downloadUrl = downloadUrl.StartsWith('/') ? server.Url + downloadUrl : downloadUrl,
+    }));
+
+    private void Program(string name, string script)
+    {
+        var path = Path.Combine(folder, name);
+        File.WriteAllText(path, "#!/bin/sh\n" + script + "\n");
+        File.SetUnixFileMode(path, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+    }
+
+    private sealed class TestServer : IDisposable
+    {
+        private readonly HttpListener listener = new();
+        public readonly Dictionary<string, byte[]> Files = new();
+        public bool Chunked;
+        public int Requests;
+        public string Url { get; }
+
+        public TestServer()
+        {
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            Url = $"http://127.0.0.1:{((IPEndPoint)probe.LocalEndpoint).Port}";
+            probe.Stop();
+            listener.Prefixes.Add(Url + "/");
+            listener.Start();
+            _ = ServeAsync();
+        }
+
+        private async Task ServeAsync()
+        {
+            while (listener.IsListening)
+            {
+                HttpListenerContext request;
+                try { request = await listener.GetContextAsync(); }
+                catch (Exception) { return; }
+                Requests++;
+                if (Files.TryGetValue(request.Request.Url!.AbsolutePath, out var body))
+                {
+                    request.Response.SendChunked = Chunked;
+                    if (!Chunked)
+                        request.Response.ContentLength64 = body.Length;
+                    foreach (var part in body.Chunk(64 * 1024))
+                        await request.Response.OutputStream.WriteAsync(part);
+                }
+                else
+                    request.Response.StatusCode = 404;
+                request.Response.Close();
+            }
+        }
+
+        public void Dispose() => listener.Close();
+    }
+}
