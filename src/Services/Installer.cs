@@ -18,7 +18,8 @@ internal static class Installer
     {
         var mirroredUrl = BelvirexMirror.ApplyMirror(url);
         using var response = await httpClient.GetAsync(mirroredUrl, HttpCompletionOption.ResponseHeadersRead);
-        response.EnsureSuccessStatusCode();
+        if (!response.IsSuccessStatusCode)
+            throw new HttpRequestException($"下载失败 ({(int)response.StatusCode} {response.ReasonPhrase}): {mirroredUrl}");
         var fileName = Path.GetFileName(Uri.UnescapeDataString(new Uri(mirroredUrl).AbsolutePath));
         var filePath = Path.Combine(BelvirexPath.TempFolderPath, string.IsNullOrEmpty(fileName) ? "installer.exe" : fileName);
         var length = response.Content.Headers.ContentLength;
