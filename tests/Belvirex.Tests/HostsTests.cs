@@ -84,7 +84,10 @@ public sealed class HostsTests : IDisposable
 
         server.Files["/feed.json"] = Feed("1.2.0", "/setup.exe");
         tab.FindAll("button").Single(b => b.TextContent.Contains("检查更新")).Click();
-        tab.WaitForAssertion(() => Assert.Contains("最新版本", tab.Markup));
+        tab.WaitForAssertion(() => Assert.True(server.Requests == 2 && !tab.Markup.Contains("检查更新")));
+        // AntDesign's Descriptions may show an item added after its first render only at its next render.
+        tab.Render();
+        Assert.Contains("最新版本", tab.Markup);
         Assert.Contains("v1.2.0", tab.Markup);
         Assert.Contains("立即升级", tab.Markup);
     }
