@@ -127,9 +127,10 @@ public sealed class HostsTests : IDisposable
 
             tab.FindAll("button").Single(b => b.TextContent.Contains("立即升级")).Click();
 
-            tab.WaitForAssertion(() => Assert.True(File.Exists(Path.Combine(folder, "installed-client"))), TimeSpan.FromSeconds(10));
+            // The installer runs on its own, without a render to wake a render-bound wait.
+            var lifetime = context.Services.GetRequiredService<IHostApplicationLifetime>();
+            Assert.True(SpinWait.SpinUntil(() => lifetime.ApplicationStopping.IsCancellationRequested && File.Exists(Path.Combine(folder, "installed-client")), TimeSpan.FromSeconds(10)));
             Assert.True(File.Exists(Path.Combine(BelvirexPath.TempFolderPath, "belvirex-setup.exe")));
-            Assert.True(context.Services.GetRequiredService<IHostApplicationLifetime>().ApplicationStopping.IsCancellationRequested);
         }
         finally
         {
