@@ -18,21 +18,6 @@ public class CharactersTests
 {
     private static string Folder(string storageKey) => Path.Combine(BelvirexPath.StorageFolderPath, storageKey);
 
-    /// <summary>
-    /// AntDesign's TextArea measures itself through JS after its first render and fails on the null that
-    /// loose interop returns, so the measurement gets an empty answer. Its type is internal.
-    /// </summary>
-    private static BunitContext CreateContext()
-    {
-        var context = TestHost.CreateContext();
-        var info = typeof(TextArea).Assembly.GetType("AntDesign.Internal.TextAreaInfo")!;
-        var handler = typeof(BunitJSInteropSetupExtensions)
-            .GetMethod("Setup", [typeof(BunitJSInterop), typeof(string), typeof(InvocationMatcher)])!.MakeGenericMethod(info)
-            .Invoke(null, [context.JSInterop, "AntDesign.interop.inputHelper.getTextAreaInfo", (InvocationMatcher)(_ => true)])!;
-        handler.GetType().GetMethod("SetResult")!.Invoke(handler, [Activator.CreateInstance(info)]);
-        return context;
-    }
-
     private static void Type(AngleSharp.Dom.IElement input, string value)
     {
         input.Input(value);
@@ -53,7 +38,7 @@ public class CharactersTests
     [Fact]
     public async Task SidebarCreatesOnlyForANonBlankName_KeepsItAsTyped_AndFollowsTheList()
     {
-        using var context = CreateContext();
+        using var context = TestHost.CreateContext();
         var characters = context.Services.GetRequiredService<CharacterSystem>();
         var navigation = context.Services.GetRequiredService<NavigationManager>();
         var name = "猫:娘/问?" + Guid.NewGuid().ToString("N")[..6];
@@ -96,7 +81,7 @@ public class CharactersTests
     [Fact]
     public void RootGoesToSystemOnlyOnceACharacterExists()
     {
-        using var context = CreateContext();
+        using var context = TestHost.CreateContext();
         var characters = context.Services.GetRequiredService<CharacterSystem>();
         var navigation = context.Services.GetRequiredService<NavigationManager>();
         Assert.Empty(characters.GetAllCharacters());
@@ -125,7 +110,7 @@ public class CharactersTests
         var birthday = new DateTime(2000, 1, 2, 3, 4, 5);
         try
         {
-            using (var context = CreateContext())
+            using (var context = TestHost.CreateContext())
             {
                 var characters = context.Services.GetRequiredService<CharacterSystem>();
                 context.Services.GetRequiredService<ModuleSystem>().GetModuleFolder().Strings.Add(moduleId);
@@ -153,7 +138,7 @@ public class CharactersTests
             }
 
             // A restart: new systems read the folders again.
-            using (var context = CreateContext())
+            using (var context = TestHost.CreateContext())
             {
                 var saved = context.Services.GetRequiredService<CharacterSystem>().GetAllCharacters().Single(c => c.Name == name);
                 Assert.True(saved.AutoActivate);
@@ -172,7 +157,7 @@ public class CharactersTests
     [Fact]
     public void DeleteAsksFirst_ThenRemovesTheFolderAndTheAvatar_AndGoesToSystem()
     {
-        using var context = CreateContext();
+        using var context = TestHost.CreateContext();
         var characters = context.Services.GetRequiredService<CharacterSystem>();
         var navigation = context.Services.GetRequiredService<NavigationManager>();
         var name = "删除" + Guid.NewGuid().ToString("N")[..6];
@@ -208,7 +193,7 @@ public class CharactersTests
     [Fact]
     public async Task FinishPageOpensOrCreatesTheCharacter_AndOpensTheSystemTabs()
     {
-        using var context = CreateContext();
+        using var context = TestHost.CreateContext();
         var characters = context.Services.GetRequiredService<CharacterSystem>();
         var modules = context.Services.GetRequiredService<ModuleSystem>();
         var navigation = context.Services.GetRequiredService<NavigationManager>();
@@ -256,7 +241,7 @@ public class CharactersTests
     [Fact]
     public void WorkspaceFindsTheCharacterByItsEscapedRouteName_AndWaitsOnAnUnknownName()
     {
-        using var context = CreateContext();
+        using var context = TestHost.CreateContext();
         var characters = context.Services.GetRequiredService<CharacterSystem>();
         var navigation = context.Services.GetRequiredService<NavigationManager>();
         var name = "a:b/c?d#" + Guid.NewGuid().ToString("N")[..6];

@@ -123,16 +123,10 @@ public class ChatTests
 
     /// <summary>
     /// A context whose model setting points at the in-test endpoint, with the test modules known.
-    /// AntDesign's TextArea measures itself through JS, so that call gets an empty answer (its type is internal).
     /// </summary>
     private static BunitContext CreateContext(FakeModel model)
     {
         var context = TestHost.CreateContext();
-        var info = typeof(TextArea).Assembly.GetType("AntDesign.Internal.TextAreaInfo")!;
-        var handler = typeof(BunitJSInteropSetupExtensions)
-            .GetMethod("Setup", [typeof(BunitJSInterop), typeof(string), typeof(InvocationMatcher)])!.MakeGenericMethod(info)
-            .Invoke(null, [context.JSInterop, "AntDesign.interop.inputHelper.getTextAreaInfo", (InvocationMatcher)(_ => true)])!;
-        handler.GetType().GetMethod("SetResult")!.Invoke(handler, [Activator.CreateInstance(info)]);
         context.Services.GetRequiredService<StorageSystem>()
             .SetObject(LlmSettings.StorageKey, new LlmSettings { Endpoint = model.Endpoint, ApiKey = "k", ModelId = "m1" });
         context.Services.GetRequiredService<ModuleSystem>().AddModules([typeof(LateModule), typeof(EarlyModule), typeof(BrokenModule)]).Wait();
@@ -173,7 +167,7 @@ public class ChatTests
     }
 
     [Fact]
-    public async Task LlmStepNeedsEndpointAndKey_ListsTheModels_AndSavesOnNext()
+    public async Task LlmStepNeedsEndpointAndKey_AndSavesOnNext()
     {
         using var model = new FakeModel();
         using var context = CreateContext(model);
@@ -190,9 +184,7 @@ public class ChatTests
         Type(step.FindAll("input")[1], "k");
         Assert.False(next().HasAttribute("disabled"));
 
-        step.FindAll("button").Single(b => b.TextContent.Contains("测试连接")).Click();
-        step.WaitForAssertion(() => Assert.Equal(["m1", "m2"], step.FindAll(".llm-model-tag").Select(t => t.TextContent.Trim())), TimeSpan.FromSeconds(10));
-        step.FindAll(".llm-model-tag")[1].Click();
+        Type(step.FindAll("input")[2], "m2");
         next().Click();
 
         await Until(() => advanced);

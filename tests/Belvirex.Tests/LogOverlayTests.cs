@@ -54,7 +54,8 @@ public class LogOverlayTests
         overlay.WaitForAssertion(() => Assert.Contains("导出这一行", overlay.Find(".log-container").TextContent));
         overlay.FindAll("button").Single(b => b.TextContent.Contains("导出")).Click();
 
-        var text = (string)context.JSInterop.Invocations["belvirexDownloadText"].Single().Arguments[0]!;
+        var text = "";
+        overlay.WaitForAssertion(() => text = (string)context.JSInterop.Invocations["belvirexDownloadText"].Single().Arguments[0]!);
         Assert.Contains("[INFO] 导出这一行", text);
         Assert.DoesNotContain('\u001b', text);
     }

@@ -1,6 +1,4 @@
 using AntDesign;
-using AntDesign.Internal;
-using AntDesign.JsInterop;
 using Belvirex.Components.Overlay;
 using Belvirex.Components.Pages.CharacterWorkspacePage;
 using Belvirex.Components.Pages.SystemManagement;
@@ -78,9 +76,6 @@ public class ModuleTests : IDisposable
     {
         var context = TestHost.CreateContext();
         contexts.Add(context);
-        // AntDesign's Row and TextArea read these after their first render; loose mode would answer null.
-        context.JSInterop.Setup<Window>("AntDesign.interop.domInfoHelper.getWindow").SetResult(new Window());
-        context.JSInterop.Setup<TextAreaInfo>("AntDesign.interop.inputHelper.getTextAreaInfo", _ => true).SetResult(new TextAreaInfo());
         await context.Services.GetRequiredService<ModuleSystem>().AddModules([.. moduleTypes]);
         return context;
     }
