@@ -1,3 +1,4 @@
+using Belvirex.Framework;
 using Microsoft.AspNetCore.Components;
 
 namespace Belvirex.Components.Pages.WelcomePage;
@@ -7,8 +8,42 @@ namespace Belvirex.Components.Pages.WelcomePage;
 /// </summary>
 public partial class LlmConfig
 {
+    // ========== 参数 ==========
     [Parameter] public EventCallback OnPrevStep { get; set; }
     [Parameter] public EventCallback OnNextStep { get; set; }
 
-    protected override void OnInitialized() => throw new NotImplementedException("[chat]");
+    // ========== 依赖注入 ==========
+    [Inject] private StorageSystem StorageSystem { get; set; } = default!;
+
+    // ========== 本地状态 ==========
+    private LlmSettings settings = new();
+
+    private bool CanProceed => !string.IsNullOrWhiteSpace(settings.Endpoint) && !string.IsNullOrWhiteSpace(settings.ApiKey);
+
+    // ========== 生命周期 ==========
+    protected override void OnInitialized()
+    {
+        settings = StorageSystem.GetObject(LlmSettings.StorageKey, new LlmSettings());
+    }
+
+    // ========== 导航方法 ==========
+    private async Task OnPrev()
+    {
+        Save();
+        await OnPrevStep.InvokeAsync();
+    }
+
+    private async Task OnNext()
+    {
+        Save();
+        await OnNextStep.InvokeAsync();
+    }
+
+    private void Save()
+    {
+        settings.Endpoint = settings.Endpoint.Trim();
+        settings.ApiKey = settings.ApiKey.Trim();
+        settings.ModelId = settings.ModelId.Trim();
+        StorageSystem.SetObject(LlmSettings.StorageKey, settings);
+    }
 }
