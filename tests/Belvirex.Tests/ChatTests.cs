@@ -1,6 +1,5 @@
 using System.Collections.Concurrent;
 using System.Net;
-using System.Net.Sockets;
 using System.Text;
 using AntDesign;
 using Belvirex.Components.Overlay;
@@ -59,13 +58,7 @@ public sealed class FakeModel : IDisposable
     public FakeModel()
     {
         Gate.SetResult();
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
-        listener.Prefixes.Add($"http://127.0.0.1:{port}/");
-        listener.Start();
-        Endpoint = $"http://127.0.0.1:{port}/v1";
+        Endpoint = TestHost.StartOnLoopback(listener) + "v1";
         _ = Task.Run(async () =>
         {
             while (listener.IsListening)

@@ -1,5 +1,4 @@
 using System.Net;
-using System.Net.Sockets;
 using System.Text;
 using AntDesign;
 using Belvirex.Components.Overlay;
@@ -292,12 +291,7 @@ public sealed class HostsTests : IDisposable
 
         public TestServer()
         {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            Url = $"http://127.0.0.1:{((IPEndPoint)probe.LocalEndpoint).Port}";
-            probe.Stop();
-            listener.Prefixes.Add(Url + "/");
-            listener.Start();
+            Url = TestHost.StartOnLoopback(listener).TrimEnd('/');
             _ = ServeAsync();
         }
 

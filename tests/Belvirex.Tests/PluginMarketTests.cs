@@ -1,6 +1,5 @@
 using System.IO.Compression;
 using System.Net;
-using System.Net.Sockets;
 using System.Text;
 using AntDesign;
 using Belvirex.Components.Pages.SystemManagement;
@@ -25,12 +24,7 @@ public sealed class TestMarket : IDisposable
 
     public TestMarket()
     {
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        BaseUrl = $"http://127.0.0.1:{((IPEndPoint)probe.LocalEndpoint).Port}/";
-        probe.Stop();
-        listener.Prefixes.Add(BaseUrl);
-        listener.Start();
+        BaseUrl = TestHost.StartOnLoopback(listener);
         _ = Task.Run(Serve);
     }
 

@@ -1,3 +1,5 @@
+using System.Net;
+using System.Net.Sockets;
 using System.Runtime.CompilerServices;
 using Belvirex.Components;
 using Microsoft.Extensions.Configuration;
@@ -42,5 +44,19 @@ public static class TestHost
         context.Services.AddSingleton<IConfiguration>(new ConfigurationBuilder().Build());
         context.Services.AddSingleton<IHostApplicationLifetime>(new ApplicationLifetime(NullLogger<ApplicationLifetime>.Instance));
         return context;
+    }
+
+    /// <summary>
+    /// Starts the listener on a free port of 127.0.0.1 and returns its base URL, ending in '/'.
+    /// </summary>
+    public static string StartOnLoopback(HttpListener listener)
+    {
+        var probe = new TcpListener(IPAddress.Loopback, 0);
+        probe.Start();
+        var url = $"http://127.0.0.1:{((IPEndPoint)probe.LocalEndpoint).Port}/";
+        probe.Stop();
+        listener.Prefixes.Add(url);
+        listener.Start();
+        return url;
     }
 }
