@@ -233,10 +233,10 @@ public class PluginContext(ModuleSystem moduleSystem)
         var installed = File.Exists(installedPath)
             ? JsonConvert.DeserializeObject<HashSet<string>>(File.ReadAllText(installedPath)) ?? []
             : [];
+        BelvirexMirror.SetupEnvironment();
         foreach (var requirement in requirements.Select(pair => pair.Key + pair.Value).Where(r => !installed.Contains(r)))
         {
             BelvirexLog.LogInfo($"正在为 Python 环境 {environment} 安装 {requirement}");
-            BelvirexMirror.SetupEnvironment();
             BelvirexUtility.Command(python, BelvirexMirror.ApplyMirror($"-m pip install --disable-pip-version-check \"{requirement}\""), pluginFolder);
             installed.Add(requirement);
             File.WriteAllText(installedPath, JsonConvert.SerializeObject(installed, Formatting.Indented));
