@@ -16,7 +16,9 @@ public static class BelvirexFramework
         BelvirexMirror.SetupEnvironment();
         services.GetRequiredService<StorageSystem>();
         services.GetRequiredService<ConfigurationSystem>();
-        var characters = services.GetRequiredService<CharacterSystem>().GetAllCharacters();
+        var characterSystem = services.GetRequiredService<CharacterSystem>();
+        characterSystem.LoadCharacters();
+        var characters = characterSystem.GetAllCharacters();
         BelvirexLog.LogInfo($"已加载 {characters.Count} 个角色");
         var modules = services.GetRequiredService<ModuleSystem>().GetAllModules();
         BelvirexLog.LogInfo($"已发现 {modules.Count()} 个内置模块");

@@ -16,13 +16,24 @@ public class CharacterSystem
     public event Action? CharacterListChanged;
     public event Func<Character, Task>? CharacterChangedAsync;
 
-    public CharacterSystem()
+    /// <summary>
+    /// Reads the saved characters; start-up runs it, so a damaged file shows as a start-up error rather
+    /// than breaking every page that injects this system. Start-up runs again for each new window, so a
+    /// character already listed keeps its instance.
+    /// </summary>
+    public void LoadCharacters()
     {
         foreach (var folder in Directory.EnumerateDirectories(BelvirexPath.StorageFolderPath))
         {
             var filePath = Path.Combine(folder, CharacterFileName);
-            if (File.Exists(filePath))
-                characters.Add(JsonConvert.DeserializeObject<Character>(File.ReadAllText(filePath))!);
+            if (!File.Exists(filePath))
+                continue;
+            var character = JsonConvert.DeserializeObject<Character>(File.ReadAllText(filePath))!;
+            lock (listLock)
+            {
+                if (!characters.Any(c => c.StorageKey == character.StorageKey))
+                    characters.Add(character);
+            }
         }
     }
 

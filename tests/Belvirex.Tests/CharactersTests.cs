@@ -140,6 +140,7 @@ public class CharactersTests
             // A restart: new systems read the folders again.
             using (var context = TestHost.CreateContext())
             {
+                await BelvirexFramework.InitBelvirex(context.Services);
                 var saved = context.Services.GetRequiredService<CharacterSystem>().GetAllCharacters().Single(c => c.Name == name);
                 Assert.True(saved.AutoActivate);
                 Assert.Equal(birthday, saved.Birthday);
@@ -150,7 +151,9 @@ public class CharactersTests
         }
         finally
         {
-            DeleteAll(new CharacterSystem(), name);
+            var reloaded = new CharacterSystem();
+            reloaded.LoadCharacters();
+            DeleteAll(reloaded, name);
         }
     }
 
@@ -313,6 +316,8 @@ public class CharactersTests
         Assert.DoesNotContain(character, characters.GetAllCharacters());
         Assert.False(Directory.Exists(Folder(character.StorageKey)));
         Assert.Equal(2, listChanges);
-        Assert.DoesNotContain(new CharacterSystem().GetAllCharacters(), c => c.Name == character.Name);
+        var reloaded = new CharacterSystem();
+        reloaded.LoadCharacters();
+        Assert.DoesNotContain(reloaded.GetAllCharacters(), c => c.Name == character.Name);
     }
 }

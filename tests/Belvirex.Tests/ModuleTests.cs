@@ -243,7 +243,9 @@ public class ModuleTests : IDisposable
             Assert.Equal(category.Strings.ToHashSet(), character.Modules);
 
             await cut.FindAll("button").First(b => b.TextContent.Contains("应用设定")).ClickAsync(new MouseEventArgs());
-            var saved = new CharacterSystem().GetAllCharacters().Single(c => c.Name == character.Name);
+            var reloaded = new CharacterSystem();
+            reloaded.LoadCharacters();
+            var saved = reloaded.GetAllCharacters().Single(c => c.Name == character.Name);
             Assert.Equal(category.Strings.ToHashSet(), saved.Modules);
         }
         finally
