@@ -30,8 +30,9 @@ public static class BelvirexPath
     static BelvirexPath()
     {
         var settings = ReadSettings();
-        StorageFolderPath = Directory.CreateDirectory(settings.StorageFolderPath ?? Path.Combine(AppContext.BaseDirectory, "Storage")).FullName;
-        RuntimeFolderPath = Directory.CreateDirectory(settings.RuntimeFolderPath ?? Path.Combine(AppContext.BaseDirectory, "Runtime")).FullName;
+        // A blank saved path, as the path step lets one be saved, means the default folder too.
+        StorageFolderPath = Directory.CreateDirectory(string.IsNullOrWhiteSpace(settings.StorageFolderPath) ? Path.Combine(AppContext.BaseDirectory, "Storage") : settings.StorageFolderPath).FullName;
+        RuntimeFolderPath = Directory.CreateDirectory(string.IsNullOrWhiteSpace(settings.RuntimeFolderPath) ? Path.Combine(AppContext.BaseDirectory, "Runtime") : settings.RuntimeFolderPath).FullName;
     }
 
     public static void SetStorageFolderPath(string path) => UpdateSettings(s => s.StorageFolderPath = path);
