@@ -22,12 +22,7 @@ public class PluginContext(ModuleSystem moduleSystem)
 
     public string PluginRootDirectory { get; } = Directory.CreateDirectory(Path.Combine(BelvirexPath.RuntimeFolderPath, "Plugins")).FullName;
 
-    public IReadOnlyDictionary<string, PluginManifest> AllPluginManifests =>
-        Directory.EnumerateDirectories(PluginRootDirectory)
-            .Select(folder => Path.Combine(folder, ManifestFileName))
-            .Where(File.Exists)
-            .Select(path => JsonConvert.DeserializeObject<PluginManifest>(File.ReadAllText(path))!)
-            .ToDictionary(manifest => manifest.Id);
+    public IReadOnlyDictionary<string, PluginManifest> AllPluginManifests => ReadManifests([]);
 
     public IReadOnlyDictionary<string, AssemblyLoadContext> CurrentPluginLoadContexts
     {
@@ -69,7 +64,7 @@ public class PluginContext(ModuleSystem moduleSystem)
         var report = new PluginSyncReport([], [], []);
         lock (syncLock)
         {
-            var manifests = AllPluginManifests;
+            var manifests = ReadManifests(report.Failed);
             foreach (var (id, context) in CurrentPluginLoadContexts)
             {
                 if (manifests.GetValueOrDefault(id)?.Version != ((PluginLoadContext)context).Version && CurrentPluginLoadContexts.ContainsKey(id))
@@ -97,6 +92,31 @@ public class PluginContext(ModuleSystem moduleSystem)
         }
         PluginEnvironmentSynced?.Invoke(report);
         return report;
+    }
+
+    /// <summary>
+    /// A folder whose manifest cannot be read, or names an id already read, is skipped and put in failed
+    /// under the folder's name, so the other plug-ins are still listed and loaded.
+    /// </summary>
+    private Dictionary<string, PluginManifest> ReadManifests(Dictionary<string, Exception> failed)
+    {
+        var manifests = new Dictionary<string, PluginManifest>();
+        foreach (var folder in Directory.EnumerateDirectories(PluginRootDirectory))
+        {
+            var path = Path.Combine(folder, ManifestFileName);
+            if (!File.Exists(path))
+                continue;
+            try
+            {
+                var manifest = JsonConvert.DeserializeObject<PluginManifest>(File.ReadAllText(path))!;
+                manifests.Add(manifest.Id, manifest);
+            }
+            catch (Exception exception)
+            {
+                failed[Path.GetFileName(folder)] = exception;
+            }
+        }
+        return manifests;
     }
 
     /// <summary>
