@@ -184,8 +184,8 @@ public class PluginContextTab : ComponentBase, IDisposable
             return;
         }
 
-        // Copies the field so the lambdas below capture the id as it was at this render, not the
-        // field as it is later.
+        // The title captures the id as it was at this render; the Descriptions items below read the
+        // fields instead.
         var pluginId = selectedPluginId;
 
         builder.OpenComponent<Title>(8);
@@ -213,7 +213,9 @@ public class PluginContextTab : ComponentBase, IDisposable
 
             AddDescriptionsItem(items, "加载状态", state =>
             {
-                var loaded = IsPluginLoaded(pluginId);
+                // Reads the field, as 版本 does: Descriptions draws its items' content one render late,
+                // when the captured id may be the previous selection's.
+                var loaded = IsPluginLoaded(selectedPluginId!);
                 state.OpenComponent<Tag>(0);
                 state.AddComponentParameter(1, "Color", (OneOf<TagColor, string>)(loaded ? "green" : "red"));
                 state.AddComponentParameter(2, "ChildContent", (RenderFragment)(tag => tag.AddContent(0, loaded ? "已加载" : "未加载")));
