@@ -39,8 +39,8 @@ public partial class NavMenu : IDisposable
         CharacterSystem.SaveCharacter(newChar);
 
         isCreating = false;
-        // The name is read for the route before line 42 clears it.
-        Navigation.NavigateTo($"/agent/{Uri.EscapeDataString(newCharacterName)}");
+        // The created character's own name: a name whose folder is taken gives the existing character.
+        Navigation.NavigateTo($"/agent/{Uri.EscapeDataString(newChar.Name)}");
         newCharacterName = "";
     }
 
