@@ -2,8 +2,7 @@
 """Stand-in for an OpenAI-compatible model server (the LLM endpoint set in the welcome wizard's
 "LLM 配置" step), for trying the chat without a real model.
 
-Serves GET /v1/models and POST /v1/chat/completions, streamed (server-sent events) and not, on
-127.0.0.1. The reply is computed from the request: it repeats the last user message with a prefix,
+Serves POST /v1/chat/completions, streamed (server-sent events) as the chat asks, on 127.0.0.1. The reply is computed from the request: it repeats the last user message with a prefix,
 and the stream sends reasoning text first as delta.reasoning_content, as reasoning models do.
 Any API key is accepted. Usage: python3 stubs/model_server.py [PORT]   (default 5091)
 """
@@ -40,13 +39,6 @@ class Handler(BaseHTTPRequestHandler):
         self.end_headers()
         self.wfile.write(data)
 
-    def do_GET(self):
-        if self.path.rstrip("/") == "/v1/models":
-            self.send_json(200, {"object": "list", "data": [
-                {"id": MODEL, "object": "model", "created": 0, "owned_by": "stand-in"}]})
-        else:
-            self.send_json(404, {"error": {"message": "not found"}})
-
     def do_POST(self):
         if self.path.rstrip("/") != "/v1/chat/completions":
             self.send_json(404, {"error": {"message": "not found"}})
@@ -55,13 +47,6 @@ class Handler(BaseHTTPRequestHandler):
         reasoning, content = reply_for(request)
         model = request.get("model") or MODEL
         created = int(time.time())
-        if not request.get("stream"):
-            self.send_json(200, {
-                "id": "chatcmpl-standin", "object": "chat.completion", "created": created, "model": model,
-                "choices": [{"index": 0, "finish_reason": "stop", "message": {
-                    "role": "assistant", "content": content, "reasoning_content": reasoning}}],
-                "usage": {"prompt_tokens": 0, "completion_tokens": 0, "total_tokens": 0}})
-            return
         self.send_response(200)
         self.send_header("Content-Type", "text/event-stream")
         self.send_header("Cache-Control", "no-cache")

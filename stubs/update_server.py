@@ -9,8 +9,9 @@ usage: python3 update_server.py PORT
   /installers/NAME    a stand-in environment installer: vc_redist.x64.exe, python-3.12.10-amd64.exe,
                       dotnet-sdk-10.0.100-win-x64.exe, cuda_12.8.1_windows.exe
 Each stand-in installer is a shell script: run, it appends its name and arguments to
-stubs/records/installers.log; an environment installer also marks its part as installed in
-stubs/records/installed/, which the stand-in commands in stubs/bin (reg, python, nvidia-smi) then answer.
+stubs/records/installers.log; the VC++, Python and CUDA installers also mark their part as installed in
+stubs/records/installed/, which the stand-in commands in stubs/bin (reg, python, nvidia-smi) then answer
+(the .NET SDK's status comes from the machine's own dotnet).
 Downloads are sent in slow chunks, so the program's progress bars can be seen moving.
 """
 import json
@@ -23,7 +24,7 @@ RECORDS = os.path.join(os.path.dirname(os.path.abspath(__file__)), "records")
 ENVIRONMENT_INSTALLERS = {
     "vc_redist.x64.exe": "vcredist",
     "python-3.12.10-amd64.exe": "python",
-    "dotnet-sdk-10.0.100-win-x64.exe": "dotnet",
+    "dotnet-sdk-10.0.100-win-x64.exe": None,
     "cuda_12.8.1_windows.exe": "cuda",
 }
 FEEDS = {"/latest.json": ("1.1.0", "新增：插件市场分类\n修复：若干已知问题"),

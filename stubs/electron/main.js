@@ -20,7 +20,9 @@ const dialogFile = process.env.ELECTRON_DIALOG_FILE || path.join(__dirname, '..'
 const log = text => console.log(`[electron] ${text}`);
 
 const server = http.createServer();
-const io = require('socket.io')(server);
+// socket.io 2 drops a program whose ping is 20 s late, and what either side sends meanwhile is lost;
+// a program busy starting up or building plug-ins on a loaded machine can be that slow.
+const io = require('socket.io')(server, { pingTimeout: 60000 });
 let program = null;
 let bridge = null;
 

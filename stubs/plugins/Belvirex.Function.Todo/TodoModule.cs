@@ -4,8 +4,6 @@ using Belvirex.Framework;
 
 namespace Belvirex.Function.Todo;
 
-public enum TodoPriority { Low, Normal, High }
-
 public class TodoConfiguration
 {
     [DisplayName("启用提醒"), Description("到期前提醒角色")]
@@ -16,9 +14,6 @@ public class TodoConfiguration
 
     [DisplayName("列表标题")]
     public string Title { get; set; } = "今日待办";
-
-    [DisplayName("默认优先级")]
-    public TodoPriority DefaultPriority { get; set; } = TodoPriority.Normal;
 
     [DisplayName("待办事项"), Description("每行一项")]
     public List<string> Items { get; set; } = ["喝水"];
