@@ -41,7 +41,7 @@ public class CharactersTests
         using var context = TestHost.CreateContext();
         var characters = context.Services.GetRequiredService<CharacterSystem>();
         var navigation = context.Services.GetRequiredService<NavigationManager>();
-        var name = "猫:娘/问?" + Guid.NewGuid().ToString("N")[..6];
+        var name = "猫:娘/问?Cat" + Guid.NewGuid().ToString("N")[..6];
         var other = "Bob" + Guid.NewGuid().ToString("N")[..6];
         var before = characters.GetAllCharacters();
         var menu = context.Render<NavMenu>();
@@ -65,6 +65,13 @@ public class CharactersTests
             Assert.True(File.Exists(Path.Combine(Folder(created.StorageKey), "character.json")));
             Assert.Equal(name, RoutedName(navigation));
             menu.WaitForAssertion(() => Assert.NotNull(menu.Find($"a.character-item[href='{Route(name)}']")));
+
+            // A name for the same folder (Windows ignores case) opens the existing character.
+            menu.Find("div.nav-item-icon:not(a)").Click();
+            Type(menu.Find(".ant-modal input"), name.ToUpperInvariant());
+            Ok();
+            Assert.Equal(name, RoutedName(navigation));
+            Assert.Equal([created], characters.GetAllCharacters().Except(before));
 
             // A character saved elsewhere, off the renderer's thread, shows up too.
             await Task.Run(() => characters.SaveCharacter(characters.CreateCharacter(other)));

@@ -155,19 +155,32 @@ public class PluginContextTests : IClassFixture<TinyPluginFixture>
         var dependent = "Belvirex.Test.Dependent" + Guid.NewGuid().ToString("N");
         TinyPluginFixture.WritePlugin(root, broken, "public class Broken { int }");
         TinyPluginFixture.WritePlugin(root, dependent, "public class Dependent { }", """{ "Belvirex.Test.Missing": "1.0" }""");
+        var malformed = Directory.CreateDirectory(Path.Combine(root, "Belvirex.Test.Malformed" + Guid.NewGuid().ToString("N"))).FullName;
+        File.WriteAllText(Path.Combine(malformed, "manifest.json"), """{ "Id": """);
         try
         {
             var report = plugins.SyncPluginEnvironment();
 
             Assert.Contains("error CS", report.Failed[broken].Message);
             Assert.Contains("Belvirex.Test.Missing", report.Failed[dependent].Message);
+            Assert.IsAssignableFrom<Newtonsoft.Json.JsonException>(report.Failed[Path.GetFileName(malformed)]);
             Assert.Contains(TinyPluginFixture.Id, report.Loaded);
             Assert.NotNull(modules.GetModule(TinyPluginFixture.ModuleId));
+
+            // The tab lists the others, and the details show the selected plug-in's own state even
+            // right after another plug-in's.
+            var tab = context.Render<PluginContextTab>();
+            void Select(string id) => tab.FindAll("li.ant-menu-item").First(item => item.TextContent.Contains(id)).Click();
+            Select(broken);
+            Assert.Equal("未加载", tab.Find(".ant-descriptions .ant-tag").TextContent.Trim());
+            Select(TinyPluginFixture.Id);
+            Assert.Equal("已加载", tab.Find(".ant-descriptions .ant-tag").TextContent.Trim());
         }
         finally
         {
             Directory.Delete(Path.Combine(root, broken), true);
             Directory.Delete(Path.Combine(root, dependent), true);
+            Directory.Delete(malformed, true);
         }
     }
 

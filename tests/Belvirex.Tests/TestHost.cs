@@ -35,9 +35,10 @@ public static class TestHost
     {
         var context = new BunitContext();
         context.JSInterop.Mode = JSRuntimeMode.Loose;
-        // AntDesign's Row and TextArea read these after their first render; loose mode would answer null.
+        // AntDesign's Row, TextArea and Alert read these after their first render; loose mode would answer null.
         context.JSInterop.Setup<AntDesign.JsInterop.Window>("AntDesign.interop.domInfoHelper.getWindow").SetResult(new());
         context.JSInterop.Setup<AntDesign.Internal.TextAreaInfo>("AntDesign.interop.inputHelper.getTextAreaInfo", _ => true).SetResult(new());
+        context.JSInterop.Setup<AntDesign.JsInterop.HtmlElement>("AntDesign.interop.domInfoHelper.getInfo", _ => true).SetResult(new());
         Program.AddBelvirexServices(context.Services);
         // The web host supplies these in the program. No settings here, so nothing reaches outside;
         // a test that needs one registers its own configuration.

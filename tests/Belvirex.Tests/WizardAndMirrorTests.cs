@@ -48,7 +48,7 @@ public class WizardAndMirrorTests
     }
 
     [Fact]
-    public void PathStepRefusesNonAsciiAndSavesAsciiForTheNextStart()
+    public void PathStepRefusesNonAsciiAndSavesAsciiForTheNextStart_ABlankPathMeaningTheDefault()
     {
         var settingsFile = Path.Combine(AppContext.BaseDirectory, "belvirex-path.json");
         var original = File.ReadAllText(settingsFile);
@@ -68,10 +68,19 @@ public class WizardAndMirrorTests
             Save("/数据");
             Assert.Equal(original, File.ReadAllText(settingsFile));
 
+            // The next start reads the folders afresh, as a new load of the program does.
+            static string NextStartStorage()
+            {
+                var next = new System.Runtime.Loader.AssemblyLoadContext(null, true);
+                var path = next.LoadFromAssemblyPath(typeof(BelvirexPath).Assembly.Location).GetType(typeof(BelvirexPath).FullName!)!;
+                return (string)path.GetProperty(nameof(BelvirexPath.StorageFolderPath))!.GetValue(null)!;
+            }
             var asciiPath = Path.Combine(TestHost.RootFolder, "NextStorage");
             Save(asciiPath);
-            Assert.Equal(asciiPath, JObject.Parse(File.ReadAllText(settingsFile))["StorageFolderPath"]!.ToString());
-            Assert.NotEqual(asciiPath, BelvirexPath.StorageFolderPath);
+            Assert.Equal(asciiPath, NextStartStorage());
+
+            Save("");
+            Assert.Equal(Path.Combine(AppContext.BaseDirectory, "Storage"), NextStartStorage());
         }
         finally
         {
