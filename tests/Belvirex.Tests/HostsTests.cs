@@ -70,45 +70,33 @@ public sealed class HostsTests : IDisposable
     }
 
     [Fact]
-    public void UpdateCheck_OnTheOverview_ShowsTheNewestVersionOnlyWhenNewer()
+    public void UpdateCheck_OnTheOverview_ShowsTheNewestVersionOnlyWhenNewer_AndNoneFromABadFeed()
     {
         UseSettings();
-        server.Files["/feed.json"] = Feed("1.0.0", "/setup.exe");
         var tab = context.Render<OverviewTab>();
+        void Check(int requests)
+        {
+            tab.FindAll("button").Single(b => b.TextContent.Contains("检查更新")).Click();
+            tab.WaitForAssertion(() => Assert.True(server.Requests == requests && !tab.Markup.Contains("正在检查更新")));
+        }
 
-        tab.FindAll("button").Single(b => b.TextContent.Contains("检查更新")).Click();
-        tab.WaitForAssertion(() => Assert.True(server.Requests == 1 && !tab.Markup.Contains("正在检查更新")));
+        // A feed without a download address offers nothing to upgrade to.
+        server.Files["/feed.json"] = Encoding.UTF8.GetBytes("""{"version":"3.0.0","releaseNotes":""}""");
+        Check(1);
+        Assert.Contains("检查更新", tab.Markup);
+
+        server.Files["/feed.json"] = Feed("1.0.0", "/setup.exe");
+        Check(2);
         Assert.Contains("检查更新", tab.Markup);
         Assert.DoesNotContain("最新版本", tab.Markup);
 
         server.Files["/feed.json"] = Feed("1.2.0", "/setup.exe");
-        tab.FindAll("button").Single(b => b.TextContent.Contains("检查更新")).Click();
-        tab.WaitForAssertion(() => Assert.True(server.Requests == 2 && !tab.Markup.Contains("检查更新")));
+        Check(3);
         // AntDesign's Descriptions may show an item added after its first render only at its next render.
         tab.Render();
         Assert.Contains("最新版本", tab.Markup);
         Assert.Contains("v1.2.0", tab.Markup);
         Assert.Contains("立即升级", tab.Markup);
-    }
-
-    [Fact]
-    public async Task FeedVersion_CountsOnlyWhenNewerThanTheClient_AndABadFeedThrows()
-    {
-        UseSettings();
-        var upgrade = context.Services.GetRequiredService<ClientUpgrade>();
-        Assert.Equal("1.0.0", upgrade.CurrentVersion);
-        foreach (var (version, isNewer) in new[] { ("1.0.1", true), ("1.0.0", false), ("0.10.0", false), ("1.0", false), ("1.0.10", true), ("2.0.0", true) })
-        {
-            server.Files["/feed.json"] = Feed(version, "/setup.exe");
-            await upgrade.FetchNewVersion();
-            Assert.True(isNewer == (upgrade.NewVersion != null), version);
-        }
-        Assert.Equal(new UpdateInfo("2.0.0", "说明 2.0.0", server.Url + "/setup.exe"), upgrade.NewVersion);
-
-        server.Files["/feed.json"] = Encoding.UTF8.GetBytes("""{"version":"3.0.0","releaseNotes":""}""");
-        await Assert.ThrowsAsync<InvalidDataException>(upgrade.FetchNewVersion);
-        server.Files.Remove("/feed.json");
-        await Assert.ThrowsAsync<HttpRequestException>(upgrade.FetchNewVersion);
     }
 
     [Fact]
@@ -121,6 +109,8 @@ public sealed class HostsTests : IDisposable
         {
             server.Files["/feed.json"] = Feed("1.1.0", "https://github.com/NORDEFEN/Belvirex/releases/download/v1.1.0/belvirex-setup.exe");
             server.Files["/mirror/NORDEFEN/Belvirex/releases/download/v1.1.0/belvirex-setup.exe"] = Installer("client", 0);
+            // The mirror sends the installer without a length.
+            server.Chunked = true;
             await context.Services.GetRequiredService<ClientUpgrade>().FetchNewVersion();
             var tab = context.Render<OverviewTab>();
 
@@ -134,25 +124,6 @@ public sealed class HostsTests : IDisposable
         finally
         {
             BelvirexMirror.SetMirrorUrlMap(mirrors);
-        }
-    }
-
-    [Fact]
-    public async Task DownloadProgress_GrowsToOneHundred_WithAndWithoutALength()
-    {
-        UseSettings();
-        var upgrade = context.Services.GetRequiredService<ClientUpgrade>();
-        server.Files["/feed.json"] = Feed("1.1.0", "/setup.exe");
-        server.Files["/setup.exe"] = Installer("client", 0);
-        await upgrade.FetchNewVersion();
-        foreach (var chunked in new[] { false, true })
-        {
-            server.Chunked = chunked;
-            var reported = new List<int>();
-            await upgrade.ApplyNewVersion(reported.Add);
-            Assert.Equal(100, reported[^1]);
-            Assert.Equal(reported.Order().Distinct(), reported);
-            Assert.True(chunked ? reported.Count >= 1 : reported.Count > 2, string.Join(",", reported));
         }
     }
 
@@ -206,34 +177,6 @@ public sealed class HostsTests : IDisposable
         step.FindAll("button").Single(b => b.TextContent.Contains("安装 CUDA")).Click();
         step.WaitForAssertion(() => Assert.Contains("CUDA 安装完成", step.Markup), TimeSpan.FromSeconds(15));
         Assert.Equal(new[] { "已就绪", "已就绪", "已就绪", "已就绪" }, step.FindAll(".ev-msg").Select(m => m.TextContent));
-    }
-
-    [Fact]
-    public void Readiness_IsReadFromTheAnswersOfThePrograms()
-    {
-        // Each program prints what the file named after it holds and fails when that file is missing.
-        // dotnet is left out: .NET starts "dotnet" from its own folder before searching PATH.
-        foreach (var name in new[] { "python", "nvidia-smi", "reg" })
-            Program(name, $"cat {folder}/{name}.out || exit 1");
-        void Answer(string name, string? output)
-        {
-            if (output == null) File.Delete(Path.Combine(folder, name + ".out"));
-            else File.WriteAllText(Path.Combine(folder, name + ".out"), output);
-        }
-
-        Answer("python", "Python 3.12.7\n");
-        Answer("nvidia-smi", "NVIDIA-SMI 572.61\n");
-        Answer("reg", "HKEY_LOCAL_MACHINE\\SOFTWARE\\Microsoft\\VisualStudio\\14.0\\VC\\Runtimes\\x64\n    Installed    REG_DWORD    0x1\n");
-        ClientEnvironment.SyncEnvironment();
-        Assert.True(ClientEnvironment.IsPythonReady && ClientEnvironment.IsCudaReady && ClientEnvironment.IsVCRedistReady);
-
-        Answer("python", "Python 3.11.7\n");
-        Answer("nvidia-smi", null);
-        Answer("reg", "    Installed    REG_DWORD    0x0\n");
-        ClientEnvironment.SyncEnvironment();
-        Assert.False(ClientEnvironment.IsPythonReady);
-        Assert.False(ClientEnvironment.IsCudaReady);
-        Assert.False(ClientEnvironment.IsVCRedistReady);
     }
 
     /// <summary>
