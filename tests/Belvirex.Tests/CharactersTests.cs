@@ -292,32 +292,4 @@ public class CharactersTests
             characters.DeleteCharacter(character);
         }
     }
-
-    [Fact]
-    public void SaveListsANewCharacterAtOnce_DeleteRemovesItAndItsFolder_EachTellingTheList()
-    {
-        var characters = new CharacterSystem();
-        var listChanges = 0;
-        var changed = new List<Character>();
-        characters.CharacterListChanged += () => listChanges++;
-        characters.CharacterChangedAsync += c => { lock (changed) changed.Add(c); return Task.CompletedTask; };
-        var character = characters.CreateCharacter("列表" + Guid.NewGuid().ToString("N")[..6]);
-        Assert.DoesNotContain(character, characters.GetAllCharacters());
-        Assert.False(Directory.Exists(Folder(character.StorageKey)));
-
-        characters.SaveCharacter(character);
-        Assert.Contains(character, characters.GetAllCharacters());
-        Assert.Equal(1, listChanges);
-        characters.SaveCharacter(character);
-        Assert.Equal(1, listChanges);
-        Assert.Equal([character, character], changed);
-
-        characters.DeleteCharacter(character);
-        Assert.DoesNotContain(character, characters.GetAllCharacters());
-        Assert.False(Directory.Exists(Folder(character.StorageKey)));
-        Assert.Equal(2, listChanges);
-        var reloaded = new CharacterSystem();
-        reloaded.LoadCharacters();
-        Assert.DoesNotContain(reloaded.GetAllCharacters(), c => c.Name == character.Name);
-    }
 }

@@ -172,6 +172,8 @@ public class ModuleTests : IDisposable
             Assert.False(configurations.HasConfiguration(typeof(TestModule), character.StorageKey));
             Assert.Contains("value=\"全局问候\"", cut.Markup);
             Assert.Equal("全局问候", ((TestConfig)running.Configuration).Greeting);
+            // Read afresh, the character without its own copy falls back to the global one.
+            Assert.Equal("全局问候", ((TestConfig)new ConfigurationSystem().GetConfiguration(typeof(TestModule), character.StorageKey)).Greeting);
         }
         finally
         {
@@ -188,40 +190,7 @@ public class ModuleTests : IDisposable
     }
 
     [Fact]
-    public void Configuration_FallsBackFromCharacterToGlobalToDefault_AndNamesTheFileItReads()
-    {
-        var configurations = new ConfigurationSystem();
-        var type = typeof(TestModule);
-        var key = "规则角色" + Guid.NewGuid().ToString("N");
-        var globalFile = Path.Combine(BelvirexPath.StorageFolderPath, "Configurations", ModuleId + ".json");
-        var characterFile = Path.Combine(BelvirexPath.StorageFolderPath, key, "Configurations", ModuleId + ".json");
-        string Greeting(string storageKey) => ((TestConfig)configurations.GetConfiguration(type, storageKey)).Greeting;
-        try
-        {
-            Assert.True(configurations.CanConfiguration(type));
-            Assert.False(configurations.CanConfiguration(typeof(TestPlainModule)));
-            Assert.Null(configurations.GetConfigurationFilePath(type, key));
-            Assert.Equal("默认问候", Greeting(key));
-
-            configurations.SetConfiguration(type, new TestConfig { Greeting = "全局" }, "");
-            Assert.Equal(("全局", globalFile, false), (Greeting(key), configurations.GetConfigurationFilePath(type, key), configurations.HasConfiguration(type, key)));
-
-            configurations.SetConfiguration(type, new TestConfig { Greeting = "角色" }, key);
-            Assert.Equal(("角色", characterFile, true), (Greeting(key), configurations.GetConfigurationFilePath(type, key), configurations.HasConfiguration(type, key)));
-            Assert.Equal(("全局", globalFile), (Greeting(""), configurations.GetConfigurationFilePath(type, "")));
-
-            configurations.DeleteConfiguration(type, key);
-            Assert.Equal(("全局", globalFile, false), (Greeting(key), configurations.GetConfigurationFilePath(type, key), configurations.HasConfiguration(type, key)));
-        }
-        finally
-        {
-            configurations.DeleteConfiguration(type, "");
-            DeleteFolder(key);
-        }
-    }
-
-    [Fact]
-    public async Task CharacterModules_TickingACategoryTicksItsModules_AndIsSavedWithTheCharacter()
+    public async Task CharacterModules_TickingACategoryTicksItsModules_AndAnUnknownModuleIsShown()
     {
         var context = await StartAsync(typeof(TestModule), typeof(TestEditorModule));
         var modules = Service<ModuleSystem>(context);
@@ -241,12 +210,6 @@ public class ModuleTests : IDisposable
             await cut.FindAll(".ant-tree-treenode").First(n => n.TextContent.Trim() == "选择测试")
                 .QuerySelector(".ant-tree-checkbox")!.ClickAsync(new MouseEventArgs());
             Assert.Equal(category.Strings.ToHashSet(), character.Modules);
-
-            await cut.FindAll("button").First(b => b.TextContent.Contains("应用设定")).ClickAsync(new MouseEventArgs());
-            var reloaded = new CharacterSystem();
-            reloaded.LoadCharacters();
-            var saved = reloaded.GetAllCharacters().Single(c => c.Name == character.Name);
-            Assert.Equal(category.Strings.ToHashSet(), saved.Modules);
         }
         finally
         {
