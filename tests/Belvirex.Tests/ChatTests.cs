@@ -45,7 +45,7 @@ public sealed class BrokenModule
 }
 
 /// <summary>
-/// An OpenAI-compatible endpoint on 127.0.0.1: lists two models and streams, for the last user message,
+/// An OpenAI-compatible endpoint on 127.0.0.1: streams, for the last user message,
 /// a reasoning piece, then (once Gate is open) the message echoed.
 /// </summary>
 public sealed class FakeModel : IDisposable
@@ -74,12 +74,6 @@ public sealed class FakeModel : IDisposable
         try
         {
             var response = context.Response;
-            if (context.Request.HttpMethod == "GET")
-            {
-                await response.OutputStream.WriteAsync(Encoding.UTF8.GetBytes("""{"object":"list","data":[{"id":"m1"},{"id":"m2"}]}"""));
-                response.Close();
-                return;
-            }
             var request = JObject.Parse(await new StreamReader(context.Request.InputStream).ReadToEndAsync());
             Requests.Enqueue(request);
             var last = (string)request["messages"]!.Last(m => (string)m["role"]! == "user")["content"]!;

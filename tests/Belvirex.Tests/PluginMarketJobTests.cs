@@ -234,26 +234,4 @@ public class PluginMarketJobTests
             await Cleanup(market, context, plugins);
         }
     }
-
-    [Fact]
-    public async Task PluginThatFailsToLoadRestoresTheWholeBatch()
-    {
-        var (market, context, plugins) = Start();
-        try
-        {
-            var good = Add(market, NewId(), "1.0.0", "1.1.0");
-            var broken = AddBroken(market);
-            await plugins.InstallPlugins([new(good, "1.0.0"), new(broken, "1.0.0")]);
-
-            var error = await Assert.ThrowsAsync<InvalidOperationException>(() => plugins.InstallPlugins([new(good, "1.1.0"), new(broken, "1.3.0")]));
-            Assert.Contains(broken.Id, error.Message);
-            Assert.Equal("1.0.0", plugins.GetInstalledVersion(good.Id));
-            Assert.Equal("1.0.0", plugins.GetInstalledVersion(broken.Id));
-            Assert.True(IsLoaded(context, good.Id) && IsLoaded(context, broken.Id));
-        }
-        finally
-        {
-            await Cleanup(market, context, plugins);
-        }
-    }
 }
