@@ -1,3 +1,5 @@
+using System.Net;
+using AntDesign;
 using Belvirex.Components.Pages.SystemManagement;
 using Belvirex.Components.Pages.WelcomePage;
 using Belvirex.Foundation;
@@ -76,6 +78,42 @@ public class WizardAndMirrorTests
         finally
         {
             File.WriteAllText(settingsFile, original);
+        }
+    }
+
+    [Fact]
+    public void MirrorStepSavesTheChosenMirrorsOnNext()
+    {
+        var urlMap = BelvirexMirror.MirrorUrlMap.ToDictionary();
+        var variables = BelvirexMirror.MirrorEnvironmentVariables.ToDictionary();
+        // The step's GitHub speed test asks public hosts; a refusing proxy keeps it on this machine.
+        var proxy = HttpClient.DefaultProxy;
+        HttpClient.DefaultProxy = new WebProxy("http://127.0.0.1:9");
+        try
+        {
+            using var context = TestHost.CreateContext();
+            // AntDesign's Alert measures itself after rendering.
+            context.JSInterop.Setup<AntDesign.JsInterop.HtmlElement>("AntDesign.interop.domInfoHelper.getInfo", _ => true).SetResult(new());
+            var advanced = false;
+            var step = context.Render<MirrorSetup>(p => p.Add(s => s.OnNextStep, () => advanced = true));
+            step.WaitForAssertion(() => Assert.Contains("重新测速", step.Markup));
+
+            // All mirrors start on; PyPI is switched off, and GitHub, with no host reached, maps nothing.
+            step.FindComponents<Switch>()[0].Find("button").Click();
+            step.FindAll("button").Single(b => b.TextContent.Contains("下一步")).Click();
+
+            Assert.True(advanced);
+            Assert.Equal(new Dictionary<string, string>
+            {
+                ["--index-url https://download.pytorch.org/whl/cu128"] = "--find-links https://mirrors.aliyun.com/pytorch-wheels/cu128",
+            }, SavedMirrors()["UrlMap"]!.ToObject<Dictionary<string, string>>());
+            Assert.Empty(SavedMirrors()["EnvironmentVariables"]!);
+        }
+        finally
+        {
+            HttpClient.DefaultProxy = proxy;
+            BelvirexMirror.SetMirrorUrlMap(urlMap);
+            BelvirexMirror.SetMirrorEnvironmentVariables(variables);
         }
     }
 }
