@@ -452,4 +452,63 @@ public class ChatTests
             await Cleanup(context, character);
         }
     }
+
+    [Fact]
+    public async Task WorkspaceActivateButtonStartsTheCharacter_AndTurnsIntoStopWhichStopsIt()
+    {
+        using var model = new FakeModel();
+        using var context = CreateContext(model);
+        var system = context.Services.GetRequiredService<ChatActivitySystem>();
+        var character = NewCharacter(context);
+        try
+        {
+            var page = context.Render<CharacterWorkspacePage>(p => p.Add(c => c.Name, character.Name));
+            var buttons = () => page.FindAll("button").Select(b => b.TextContent.Trim()).ToList();
+
+            page.FindAll("button").Single(b => b.TextContent.Contains("激活角色")).Click();
+            await Until(() => system.IsActivated(character));
+            page.WaitForAssertion(() => Assert.Contains("停止运行", buttons()));
+            Assert.DoesNotContain("激活角色", buttons());
+
+            page.FindAll("button").Single(b => b.TextContent.Contains("停止运行")).Click();
+            await Until(() => !system.IsActivated(character));
+            page.WaitForAssertion(() => Assert.Contains("激活角色", buttons()));
+        }
+        finally
+        {
+            await Cleanup(context, character);
+        }
+    }
+
+    [Fact]
+    public async Task FunctionViewListsTheCharactersModules_AndWhileItRunsTheRunningOnes()
+    {
+        using var model = new FakeModel();
+        using var context = CreateContext(model);
+        var system = context.Services.GetRequiredService<ChatActivitySystem>();
+        var character = NewCharacter(context, typeof(LateModule), typeof(EarlyModule));
+        try
+        {
+            var page = context.Render<CharacterWorkspacePage>(p => p.Add(c => c.Name, character.Name));
+            page.FindAll("li.ant-menu-item").Single(i => i.TextContent.Contains("功能检视")).Click();
+            var listed = () => page.FindAll(".node-item").Select(n => n.TextContent.Trim()).ToList();
+            Assert.Contains("先启动", listed());
+            Assert.Contains("后启动", listed());
+            Assert.DoesNotContain("坏模块", listed());
+
+            await system.Activate(character);
+            page.WaitForAssertion(() => Assert.Contains("正在运行", page.Markup));
+            // A module dropped from the saved character keeps running, and is listed, until the next start.
+            character.Modules.Remove(ModuleSystem.GetModuleID(typeof(EarlyModule)));
+            context.Services.GetRequiredService<CharacterSystem>().SaveCharacter(character);
+            Assert.Contains("先启动", listed());
+
+            await system.Deactivate(character);
+            page.WaitForAssertion(() => Assert.DoesNotContain("先启动", listed()));
+        }
+        finally
+        {
+            await Cleanup(context, character);
+        }
+    }
 }
