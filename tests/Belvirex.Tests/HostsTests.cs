@@ -156,8 +156,6 @@ public sealed class HostsTests : IDisposable
         server.Files["/dotnet-sdk-10.exe"] = Installer("dotnet", 0);
         server.Files["/cuda.exe"] = Installer("cuda", 3);
         ClientEnvironment.SyncEnvironment();
-        // AntDesign's Alert measures itself after rendering.
-        context.JSInterop.Setup<AntDesign.JsInterop.HtmlElement>("AntDesign.interop.domInfoHelper.getInfo", _ => true).SetResult(new());
         var step = context.Render<EnvSetup>();
         Assert.Equal(3, step.FindAll(".ev-msg").Count(m => m.TextContent == "未安装"));
 

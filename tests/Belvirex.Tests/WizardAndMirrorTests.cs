@@ -101,8 +101,6 @@ public class WizardAndMirrorTests
         try
         {
             using var context = TestHost.CreateContext();
-            // AntDesign's Alert measures itself after rendering.
-            context.JSInterop.Setup<AntDesign.JsInterop.HtmlElement>("AntDesign.interop.domInfoHelper.getInfo", _ => true).SetResult(new());
             var advanced = false;
             var step = context.Render<MirrorSetup>(p => p.Add(s => s.OnNextStep, () => advanced = true));
             step.WaitForAssertion(() => Assert.Contains("重新测速", step.Markup));
