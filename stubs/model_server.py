@@ -2,8 +2,9 @@
 """Stand-in for an OpenAI-compatible model server (the LLM endpoint set in the welcome wizard's
 "LLM 配置" step), for trying the chat without a real model.
 
-Serves POST /v1/chat/completions, streamed (server-sent events) as the chat asks, on 127.0.0.1. The reply is computed from the request: it repeats the last user message with a prefix,
-and the stream sends reasoning text first as delta.reasoning_content, as reasoning models do.
+Serves POST /v1/chat/completions, streamed (server-sent events) as the chat asks, on 127.0.0.1.
+The reply is computed from the request: it repeats the last user message with a prefix, and the
+stream sends reasoning text first as delta.reasoning_content, as reasoning models do.
 Any API key is accepted. Usage: python3 stubs/model_server.py [PORT]   (default 5091)
 """
 import json
