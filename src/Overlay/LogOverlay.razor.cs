@@ -40,6 +40,7 @@ public partial class LogOverlay : IDisposable
     private bool scrollPending;
 
     private bool isUpdating;
+    private bool updateMissed;
 
     private ElementReference container;
 
@@ -125,9 +126,9 @@ public partial class LogOverlay : IDisposable
     }
 
     /// <summary>
-    /// The isUpdating flag set in OnLogUpdate is cleared here, after a render, so the next burst of
-    /// log events can queue another render. The helpers are installed on the first render, before
-    /// any scroll call can need belvirexLogScroll.
+    /// The isUpdating flag set in OnLogUpdate is cleared here, once the browser has the render, and
+    /// events that arrived before that get one more render, after this one's scroll. The helpers are
+    /// installed on the first render, before any scroll call can need belvirexLogScroll.
     /// </summary>
     protected override async Task OnAfterRenderAsync(bool firstRender)
     {
@@ -139,16 +140,24 @@ public partial class LogOverlay : IDisposable
             scrollPending = false;
             await JsRuntime.InvokeVoidAsync("belvirexLogScroll", container);
         }
+        if (updateMissed)
+        {
+            updateMissed = false;
+            OnLogUpdate();
+        }
     }
 
     /// <summary>
-    /// Coalesces bursts: while a render is already queued, later events only add to the buffers and
-    /// wait for that render to show them.
+    /// Coalesces bursts: while a render is on its way, later events only add to the buffers and are
+    /// drawn together by the render that OnAfterRenderAsync queues for them.
     /// </summary>
     private void OnLogUpdate()
     {
         if (isUpdating)
+        {
+            updateMissed = true;
             return;
+        }
         isUpdating = true;
 
         flashKey++;
