@@ -14,18 +14,16 @@ public static class BelvirexLog
 
     public static void LogInfo(string message) => Write("INFO", "\u001b[32m", message);
 
-    // Raised before the line: the log window draws the first event of a burst at once and later ones
-    // only with the next render, and its button's badge must not wait for that.
     public static void LogWarning(string message)
     {
-        WarningLogged?.Invoke(message);
         Write("WARN", "\u001b[33m", message);
+        WarningLogged?.Invoke(message);
     }
 
     public static void LogError(string message)
     {
-        ErrorLogged?.Invoke(message);
         Write("ERROR", "\u001b[31m", message);
+        ErrorLogged?.Invoke(message);
     }
 
     public static void LogError(Exception exception) => LogError(exception.ToString());
