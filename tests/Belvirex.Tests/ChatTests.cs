@@ -283,7 +283,7 @@ public class ChatTests
             Assert.Equal(["system", "user"], request["messages"]!.Select(m => (string)m["role"]!));
             Assert.Equal("你是测试角色", (string)request["messages"]![0]!["content"]!);
 
-            board.FindAll("button").Single(b => b.TextContent.Contains("清理对话日志")).Click();
+            await board.FindAll("button").Single(b => b.TextContent.Contains("清理对话日志")).ClickAsync(new());
             Assert.Empty(service.GetMessages(character.Name)!);
 
             // The TextArea hands typed text on after its debounce.
