@@ -165,7 +165,7 @@ public class CharactersTests
     }
 
     [Fact]
-    public void DeleteAsksFirst_ThenRemovesTheFolderAndTheAvatar_AndGoesToSystem()
+    public async Task DeleteAsksFirst_ThenRemovesTheFolderAndTheAvatar_AndGoesToSystem()
     {
         using var context = TestHost.CreateContext();
         var characters = context.Services.GetRequiredService<CharacterSystem>();
@@ -179,16 +179,16 @@ public class CharactersTests
             var menu = context.Render<NavMenu>();
             var page = context.Render<CharacterWorkspacePage>(p => p.Add(c => c.Name, name));
             void Delete() => page.FindAll("button").Single(b => b.TextContent.Contains("删除角色")).Click();
-            void Answer(string button) => container.WaitForElements(".ant-modal-confirm-btns button")
-                .Single(b => b.TextContent.Contains(button)).Click();
+            Task Answer(string button) => container.WaitForElements(".ant-modal-confirm-btns button")
+                .Single(b => b.TextContent.Contains(button)).ClickAsync(new());
 
             Delete();
             container.WaitForAssertion(() => Assert.Contains($"确认要删除角色 [{name}] 吗", container.Markup));
-            Answer("Cancel");
+            await Answer("Cancel");
             Assert.True(Directory.Exists(Folder(character.StorageKey)));
 
             Delete();
-            Answer("OK");
+            await Answer("OK");
             page.WaitForAssertion(() => Assert.Equal("/system", new Uri(navigation.Uri).AbsolutePath));
             Assert.False(Directory.Exists(Folder(character.StorageKey)));
             Assert.DoesNotContain(character, characters.GetAllCharacters());

@@ -266,16 +266,16 @@ public class ChatTests
             await system.Activate(character);
             service.MessageTag = "标签:";
             var board = context.Render<ChatWindowUI>(ps => ps.Add(p => p.Character, character).Add(p => p.ChatActivity, system.GetChatActivity(character)));
-            var send = () => board.FindAll("button").Single(b => b.TextContent.Contains("发送")).Click();
+            var send = () => board.FindAll("button").Single(b => b.TextContent.Contains("发送")).ClickAsync(new());
 
             // The send button reads the live textarea through JS, as in the browser.
             var typed = context.JSInterop.Setup<string>("getElementValue", "chatInput");
             typed.SetResult("  \n ");
-            send();
+            await send();
             Assert.Empty(service.GetMessages(character.Name)!);
 
             typed.SetResult("\n你好\n世界 \n");
-            send();
+            await send();
             board.WaitForAssertion(() => Assert.Contains("回声:标签:\n你好\n世界", board.Markup), TimeSpan.FromSeconds(10));
             Assert.Contains("思考:标签:\n你好\n世界", board.Find(".chat-reasoning-content").TextContent);
             Assert.Equal("你好\n世界", board.Find(".chat-bubble-user").TextContent.Trim());
