@@ -91,7 +91,7 @@ public class WizardAndMirrorTests
     }
 
     [Fact]
-    public void MirrorStepSavesTheChosenMirrorsOnNext()
+    public async Task MirrorStepSavesTheChosenMirrorsOnNext()
     {
         var urlMap = BelvirexMirror.MirrorUrlMap.ToDictionary();
         var variables = BelvirexMirror.MirrorEnvironmentVariables.ToDictionary();
@@ -107,7 +107,7 @@ public class WizardAndMirrorTests
 
             // All mirrors start on; PyPI is switched off, and GitHub, with no host reached, maps nothing.
             step.FindComponents<Switch>()[0].Find("button").Click();
-            step.FindAll("button").Single(b => b.TextContent.Contains("下一步")).Click();
+            await step.FindAll("button").Single(b => b.TextContent.Contains("下一步")).ClickAsync(new());
 
             Assert.True(advanced);
             Assert.Equal(new Dictionary<string, string>
