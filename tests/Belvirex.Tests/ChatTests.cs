@@ -351,7 +351,8 @@ public class ChatTests
                 var bot = system.GetChatActivity(character)!.ChatBot;
                 model.Gate = new TaskCompletionSource();
                 service.SendMessage(character.Name, "慢慢说");
-                await Until(() => service.GetMessages(character.Name)!.Any(m => m.Reasoning != null && m.IsInputting));
+                // The last message, not any: the first turn's reply is still inputting for a moment after its stop ended.
+                await Until(() => service.GetMessages(character.Name)!.Last() is { Reasoning: not null, IsInputting: true });
                 Assert.True(bot.IsChatOccupied);
 
                 var stop = system.Deactivate(character);
