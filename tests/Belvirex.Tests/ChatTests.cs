@@ -429,6 +429,9 @@ public class ChatTests
         finally
         {
             await Cleanup(context, character);
+            // The deleted item's popconfirm still shows and hides on the renderer. The context's own dispose would hand
+            // the components' disposal to that thread, beside the services' disposal, over AntDesign's unlocked listener lists.
+            await context.DisposeComponentsAsync();
         }
     }
 
