@@ -47,7 +47,7 @@ public class CharactersTests
         var menu = context.Render<NavMenu>();
         try
         {
-            menu.Find("div.nav-item-icon:not(a)").Click();
+            await menu.Find("div.nav-item-icon:not(a)").ClickAsync(new());
             void Ok() => menu.FindAll(".ant-modal-footer button").Single(b => b.TextContent.Contains("OK")).Click();
             const string openDialog = ".ant-modal-root.ant-modal-open";
             foreach (var blank in new[] { "", "   " })
@@ -67,7 +67,7 @@ public class CharactersTests
             menu.WaitForAssertion(() => Assert.NotNull(menu.Find($"a.character-item[href='{Route(name)}']")));
 
             // A name for the same folder (Windows ignores case) opens the existing character.
-            menu.Find("div.nav-item-icon:not(a)").Click();
+            await menu.Find("div.nav-item-icon:not(a)").ClickAsync(new());
             Type(menu.Find(".ant-modal input"), name.ToUpperInvariant());
             Ok();
             Assert.Equal(name, RoutedName(navigation));
@@ -126,10 +126,10 @@ public class CharactersTests
                 var page = context.Render<CharacterConfigUI>(p => p.Add(c => c.Character, character));
                 Task Press(string text) => page.FindAll("button").Single(b => b.TextContent.Contains(text)).ClickAsync(new());
 
-                page.Find("input[type=checkbox]").Change(true);
+                await page.Find("input[type=checkbox]").ChangeAsync(new() { Value = true });
                 Type(page.Find("input.ant-input"), "一个测试角色");
                 Type(page.Find("textarea"), "你是测试角色。");
-                page.FindAll(".ant-tree-treenode").Single(n => n.TextContent.Contains(moduleId)).QuerySelector(".ant-tree-checkbox")!.Click();
+                await page.FindAll(".ant-tree-treenode").Single(n => n.TextContent.Contains(moduleId)).QuerySelector(".ant-tree-checkbox")!.ClickAsync(new());
                 Assert.Contains(moduleId, character.Modules);
                 character.Birthday = birthday; // as the DatePicker's binding sets it
                 await Press("应用设定");

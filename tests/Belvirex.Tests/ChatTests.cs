@@ -394,9 +394,9 @@ public class ChatTests
             await Until(() => bot.ChatHistory.Count == 3 && !bot.IsChatOccupied);
             var tab = context.Render<ChatHistoryUI>(ps => ps.Add(p => p.ChatActivity, system.GetChatActivity(character)));
             tab.WaitForAssertion(() => Assert.Equal(3, tab.FindAll(".ant-list-item").Count));
-            tab.FindAll("label").Single(l => l.TextContent.Contains("提示")).Click();
+            await tab.FindAll("label").Single(l => l.TextContent.Contains("提示")).ClickAsync(new());
             Assert.Single(tab.FindAll(".ant-list-item"));
-            tab.FindAll("label").Single(l => l.TextContent.Contains("对话")).Click();
+            await tab.FindAll("label").Single(l => l.TextContent.Contains("对话")).ClickAsync(new());
             Assert.Equal(2, tab.FindAll(".ant-list-item").Count);
             tab.FindAll("label").Single(l => l.TextContent.Contains("全部")).Click();
 
@@ -494,7 +494,7 @@ public class ChatTests
         try
         {
             var page = context.Render<CharacterWorkspacePage>(p => p.Add(c => c.Name, character.Name));
-            page.FindAll("li.ant-menu-item").Single(i => i.TextContent.Contains("功能检视")).Click();
+            await page.FindAll("li.ant-menu-item").Single(i => i.TextContent.Contains("功能检视")).ClickAsync(new());
             var listed = () => page.FindAll(".node-item").Select(n => n.TextContent.Trim()).ToList();
             Assert.Contains("先启动", listed());
             Assert.Contains("后启动", listed());

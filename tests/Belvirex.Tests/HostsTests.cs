@@ -35,7 +35,7 @@ public sealed class HostsTests : IDisposable
     }
 
     [Fact]
-    public void StartAtLogon_SwitchCreatesAndDeletesTheTask_AndStaysPutWhenSchtasksFails()
+    public async Task StartAtLogon_SwitchCreatesAndDeletesTheTask_AndStaysPutWhenSchtasksFails()
     {
         // Keeps the task's name in a file; fails while the "deny" file exists, as without admin rights.
         Program("schtasks", $$"""
@@ -51,18 +51,18 @@ public sealed class HostsTests : IDisposable
         var isOn = () => tab.FindComponent<Switch>().Find("button").ClassList.Contains("ant-switch-checked");
         Assert.False(isOn());
 
-        tab.FindComponent<Switch>().Find("button").Click();
+        await tab.FindComponent<Switch>().Find("button").ClickAsync(new());
         Assert.True(isOn());
         Assert.Equal($"\"{BelvirexPath.AppPath}\"", File.ReadAllText(Path.Combine(folder, "task")).Trim());
         Assert.Contains("/sc onlogon", File.ReadAllText(Path.Combine(folder, "schtasks.log")));
 
         File.WriteAllText(Path.Combine(folder, "deny"), "");
-        tab.FindComponent<Switch>().Find("button").Click();
+        await tab.FindComponent<Switch>().Find("button").ClickAsync(new());
         Assert.True(isOn());
         Assert.True(File.Exists(Path.Combine(folder, "task")));
 
         File.Delete(Path.Combine(folder, "deny"));
-        tab.FindComponent<Switch>().Find("button").Click();
+        await tab.FindComponent<Switch>().Find("button").ClickAsync(new());
         Assert.False(isOn());
         Assert.False(File.Exists(Path.Combine(folder, "task")));
         // A fresh tab asks schtasks and finds the switch off.
@@ -138,7 +138,7 @@ public sealed class HostsTests : IDisposable
         Assert.Contains("发现新版本 v2.0.0", popup.Markup);
         Assert.Contains("说明 2.0.0", popup.Markup);
         Assert.Contains("此次为非兼容性更新", popup.Markup);
-        popup.FindAll("button").Single(b => b.TextContent.Contains("下次再说")).Click();
+        await popup.FindAll("button").Single(b => b.TextContent.Contains("下次再说")).ClickAsync(new());
         Assert.DoesNotContain("发现新版本", popup.Markup);
 
         server.Files["/feed.json"] = Feed("1.3.0", "/setup.exe");

@@ -6,7 +6,7 @@ namespace Belvirex.Tests;
 public class LogOverlayTests
 {
     [Fact]
-    public void LoggedErrorReachesErrorTabAndBadge_ClearEmptiesIt()
+    public async Task LoggedErrorReachesErrorTabAndBadge_ClearEmptiesIt()
     {
         using var context = TestHost.CreateContext();
         var overlay = context.Render<LogOverlay>();
@@ -14,17 +14,17 @@ public class LogOverlayTests
         BelvirexLog.LogError("装载失败");
 
         overlay.WaitForAssertion(() => Assert.Equal("1", overlay.Find(".log-fab-badge").TextContent));
-        overlay.Find(".log-floating-button").Click();
-        overlay.FindAll(".ant-tabs-tab").Single(t => t.TextContent.Contains("错误")).Click();
+        await overlay.Find(".log-floating-button").ClickAsync(new());
+        await overlay.FindAll(".ant-tabs-tab").Single(t => t.TextContent.Contains("错误")).ClickAsync(new());
         Assert.Contains("装载失败", overlay.Find(".log-container").TextContent);
         Assert.Empty(overlay.FindAll(".log-fab-badge"));
 
-        overlay.FindAll("button").Single(b => b.TextContent.Contains("清空")).Click();
+        await overlay.FindAll("button").Single(b => b.TextContent.Contains("清空")).ClickAsync(new());
         Assert.Empty(overlay.FindAll(".log-container .log-line"));
     }
 
     [Fact]
-    public void ErrorsAreTrimmedToTheMax()
+    public async Task ErrorsAreTrimmedToTheMax()
     {
         using var context = TestHost.CreateContext();
         var overlay = context.Render<LogOverlay>();
@@ -32,7 +32,7 @@ public class LogOverlayTests
         for (var i = 0; i < 35; i++)
             BelvirexLog.LogError($"错误 {i}");
 
-        overlay.Find(".log-floating-button").Click();
+        await overlay.Find(".log-floating-button").ClickAsync(new());
         overlay.FindAll(".ant-tabs-tab").Single(t => t.TextContent.Contains("错误")).Click();
         overlay.WaitForAssertion(() =>
         {

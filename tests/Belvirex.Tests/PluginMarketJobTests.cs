@@ -220,7 +220,7 @@ public class PluginMarketJobTests
 
             var button = context.Render<PluginUpgradeButton>();
             Assert.Equal(2, button.FindComponent<AntDesign.Badge>().Instance.Count);
-            button.FindAll("button").First(b => b.TextContent.Contains("一键升级")).Click();
+            await button.FindAll("button").First(b => b.TextContent.Contains("一键升级")).ClickAsync(new());
             button.FindAll("button").Last(b => b.TextContent.Contains("一键升级")).Click();
             // The error shows once the batch failed; the rollback to the old versions then runs.
             button.WaitForAssertion(() => Assert.Contains("加载失败", button.Markup), TimeSpan.FromSeconds(60));

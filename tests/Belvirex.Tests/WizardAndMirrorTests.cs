@@ -22,13 +22,13 @@ public class WizardAndMirrorTests
     }
 
     [Fact]
-    public void MirrorTabAddsRenamesRemovesAndClears_EachSaved()
+    public async Task MirrorTabAddsRenamesRemovesAndClears_EachSaved()
     {
         using var context = TestHost.CreateContext();
         var tab = context.Render<MirrorSettingsTab>();
 
         tab.FindAll("button").Single(b => b.TextContent.Contains("添加映射")).Click();
-        tab.FindAll("button").Single(b => b.TextContent.Contains("添加环境变量")).Click();
+        await tab.FindAll("button").Single(b => b.TextContent.Contains("添加环境变量")).ClickAsync(new());
         Assert.Equal("https://mirror.example.com", SavedMirrors()["UrlMap"]!["https://example.com"]!.ToString());
 
         Commit(tab.Find("input[placeholder='原始地址']"), "https://pypi.org");
@@ -40,11 +40,11 @@ public class WizardAndMirrorTests
         var reloaded = context.Render<MirrorSettingsTab>();
         Assert.Equal("https://pypi.org", reloaded.Find("input[placeholder='原始地址']").GetAttribute("value"));
 
-        reloaded.FindAll("button.ant-btn-dangerous.ant-btn-sm")[0].Click();
+        await reloaded.FindAll("button.ant-btn-dangerous.ant-btn-sm")[0].ClickAsync(new());
         Assert.Empty(SavedMirrors()["UrlMap"]!);
         Assert.NotEmpty(SavedMirrors()["EnvironmentVariables"]!);
 
-        reloaded.FindAll("button").Single(b => b.TextContent.Contains("清空镜像")).Click();
+        await reloaded.FindAll("button").Single(b => b.TextContent.Contains("清空镜像")).ClickAsync(new());
         Assert.Empty(BelvirexMirror.MirrorEnvironmentVariables);
         Assert.Empty(SavedMirrors()["EnvironmentVariables"]!);
     }
