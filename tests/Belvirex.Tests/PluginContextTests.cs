@@ -68,13 +68,13 @@ public class PluginContextTests : IClassFixture<TinyPluginFixture>
         tab.FindAll("button").First(button => button.TextContent.Contains(label));
 
     [Fact]
-    public void SyncButtonLoadsThePluginAndTheTabShowsIt()
+    public async Task SyncButtonLoadsThePluginAndTheTabShowsIt()
     {
         var (context, plugins, modules) = Create();
         using var _ = context;
         var tab = context.Render<PluginContextTab>();
 
-        Button(tab, "同步环境").Click();
+        await Button(tab, "同步环境").ClickAsync(new());
 
         tab.WaitForAssertion(() => Assert.Contains("已加载", tab.Markup), BuildTimeout);
         Assert.Contains(TinyPluginFixture.Id, tab.Markup);
@@ -86,7 +86,7 @@ public class PluginContextTests : IClassFixture<TinyPluginFixture>
     }
 
     [Fact]
-    public void ReloadButtonReplacesTheModuleTypesAndReloadsDependents()
+    public async Task ReloadButtonReplacesTheModuleTypesAndReloadsDependents()
     {
         var (context, plugins, modules) = Create();
         using var _ = context;
@@ -97,7 +97,7 @@ public class PluginContextTests : IClassFixture<TinyPluginFixture>
         modules.ModulesLoadedAsync += types => { events.Add("loaded " + string.Join(",", types.Select(ModuleSystem.GetModuleID))); return Task.CompletedTask; };
         var tab = context.Render<PluginContextTab>();
 
-        Button(tab, "重载此插件").Click();
+        await Button(tab, "重载此插件").ClickAsync(new());
 
         tab.WaitForAssertion(() => Assert.Equal(4, events.Count), BuildTimeout);
         Assert.Equal(["unloaded " + TinyPluginFixture.UserModuleId, "unloaded " + TinyPluginFixture.ModuleId,
@@ -112,7 +112,7 @@ public class PluginContextTests : IClassFixture<TinyPluginFixture>
     }
 
     [Fact]
-    public void ModuleDetailReloadButtonReloadsTheModulesPlugin()
+    public async Task ModuleDetailReloadButtonReloadsTheModulesPlugin()
     {
         var (context, plugins, modules) = Create();
         using var _ = context;
@@ -121,14 +121,14 @@ public class PluginContextTests : IClassFixture<TinyPluginFixture>
         var detail = context.Render<ModuleDetailView>(parameters => parameters.Add(view => view.ModuleType, oldType));
         Assert.Contains(TinyPluginFixture.Id, detail.Markup);
 
-        detail.Find("button").Click();
+        await detail.Find("button").ClickAsync(new());
 
         detail.WaitForAssertion(() => Assert.NotSame(oldType, modules.GetModule(TinyPluginFixture.ModuleId) ?? oldType), BuildTimeout);
         Assert.True(plugins.CurrentPluginLoadContexts.ContainsKey(TinyPluginFixture.Id));
     }
 
     [Fact]
-    public void RecompileButtonRebuildsEveryPlugin()
+    public async Task RecompileButtonRebuildsEveryPlugin()
     {
         var (context, plugins, modules) = Create();
         using var _ = context;
@@ -137,7 +137,7 @@ public class PluginContextTests : IClassFixture<TinyPluginFixture>
         var builtAt = File.GetLastWriteTimeUtc(assembly);
         var tab = context.Render<PluginContextTab>();
 
-        Button(tab, "重新编译所有插件").Click();
+        await Button(tab, "重新编译所有插件").ClickAsync(new());
 
         tab.WaitForAssertion(() => Assert.DoesNotContain("ant-btn-loading", Button(tab, "重新编译所有插件").ClassName), BuildTimeout);
         Assert.True(File.GetLastWriteTimeUtc(assembly) > builtAt);
