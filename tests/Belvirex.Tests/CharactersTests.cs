@@ -38,7 +38,7 @@ public class CharactersTests
     [Fact]
     public async Task SidebarCreatesOnlyForANonBlankName_KeepsItAsTyped_AndFollowsTheList()
     {
-        using var context = TestHost.CreateContext();
+        await using var context = TestHost.CreateContext();
         var characters = context.Services.GetRequiredService<CharacterSystem>();
         var navigation = context.Services.GetRequiredService<NavigationManager>();
         var name = "猫:娘/问?Cat" + Guid.NewGuid().ToString("N")[..6];
@@ -86,9 +86,9 @@ public class CharactersTests
     }
 
     [Fact]
-    public void RootGoesToSystemOnlyOnceACharacterExists()
+    public async Task RootGoesToSystemOnlyOnceACharacterExists()
     {
-        using var context = TestHost.CreateContext();
+        await using var context = TestHost.CreateContext();
         var characters = context.Services.GetRequiredService<CharacterSystem>();
         var navigation = context.Services.GetRequiredService<NavigationManager>();
         Assert.Empty(characters.GetAllCharacters());
@@ -117,7 +117,7 @@ public class CharactersTests
         var birthday = new DateTime(2000, 1, 2, 3, 4, 5);
         try
         {
-            using (var context = TestHost.CreateContext())
+            await using (var context = TestHost.CreateContext())
             {
                 var characters = context.Services.GetRequiredService<CharacterSystem>();
                 context.Services.GetRequiredService<ModuleSystem>().GetModuleFolder().Strings.Add(moduleId);
@@ -167,7 +167,7 @@ public class CharactersTests
     [Fact]
     public async Task DeleteAsksFirst_ThenRemovesTheFolderAndTheAvatar_AndGoesToSystem()
     {
-        using var context = TestHost.CreateContext();
+        await using var context = TestHost.CreateContext();
         var characters = context.Services.GetRequiredService<CharacterSystem>();
         var navigation = context.Services.GetRequiredService<NavigationManager>();
         var name = "删除" + Guid.NewGuid().ToString("N")[..6];
@@ -203,7 +203,7 @@ public class CharactersTests
     [Fact]
     public async Task FinishPageOpensOrCreatesTheCharacter_AndOpensTheSystemTabs()
     {
-        using var context = TestHost.CreateContext();
+        await using var context = TestHost.CreateContext();
         var characters = context.Services.GetRequiredService<CharacterSystem>();
         var modules = context.Services.GetRequiredService<ModuleSystem>();
         var navigation = context.Services.GetRequiredService<NavigationManager>();
@@ -249,9 +249,9 @@ public class CharactersTests
     }
 
     [Fact]
-    public void WorkspaceFindsTheCharacterByItsEscapedRouteName_AndWaitsOnAnUnknownName()
+    public async Task WorkspaceFindsTheCharacterByItsEscapedRouteName_AndWaitsOnAnUnknownName()
     {
-        using var context = TestHost.CreateContext();
+        await using var context = TestHost.CreateContext();
         var characters = context.Services.GetRequiredService<CharacterSystem>();
         var navigation = context.Services.GetRequiredService<NavigationManager>();
         var name = "a:b/c?d#" + Guid.NewGuid().ToString("N")[..6];

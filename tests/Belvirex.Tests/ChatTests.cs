@@ -157,7 +157,7 @@ public class ChatTests
     public async Task LlmStepNeedsEndpointAndKey_AndSavesOnNext()
     {
         using var model = new FakeModel();
-        using var context = CreateContext(model);
+        await using var context = CreateContext(model);
         var storage = context.Services.GetRequiredService<StorageSystem>();
         storage.SetObject(LlmSettings.StorageKey, new LlmSettings());
         var advanced = false;
@@ -183,7 +183,7 @@ public class ChatTests
     public async Task ActivationStartsModulesInLaunchOrderWithConfiguration_StopDisposesThemInReverse()
     {
         using var model = new FakeModel();
-        using var context = CreateContext(model);
+        await using var context = CreateContext(model);
         var system = context.Services.GetRequiredService<ChatActivitySystem>();
         var character = NewCharacter(context, typeof(LateModule), typeof(EarlyModule));
         character.Modules.Add("No.Such.Module");
@@ -223,7 +223,7 @@ public class ChatTests
     public async Task FailedActivationDisposesWhatWasMadeAndShowsTheError()
     {
         using var model = new FakeModel();
-        using var context = CreateContext(model);
+        await using var context = CreateContext(model);
         var system = context.Services.GetRequiredService<ChatActivitySystem>();
         var storage = context.Services.GetRequiredService<StorageSystem>();
         var broken = NewCharacter(context, typeof(LateModule), typeof(EarlyModule), typeof(BrokenModule));
@@ -257,7 +257,7 @@ public class ChatTests
     public async Task ChatBoardSendsTrimmedPrefixedText_StreamsReasoningAndReply_SkipsBlank_ClearsAndKeepsDraft()
     {
         using var model = new FakeModel();
-        using var context = CreateContext(model);
+        await using var context = CreateContext(model);
         var system = context.Services.GetRequiredService<ChatActivitySystem>();
         var service = context.Services.GetRequiredService<ChatMessageService>();
         var character = NewCharacter(context);
@@ -382,7 +382,7 @@ public class ChatTests
     public async Task ContextTabFiltersEditsAndDeletes_ReplyWaitsForTheEdit_HistoryReloadsAfterRestart()
     {
         using var model = new FakeModel();
-        using var context = CreateContext(model);
+        await using var context = CreateContext(model);
         var system = context.Services.GetRequiredService<ChatActivitySystem>();
         var service = context.Services.GetRequiredService<ChatMessageService>();
         var character = NewCharacter(context);
@@ -429,9 +429,6 @@ public class ChatTests
         finally
         {
             await Cleanup(context, character);
-            // The deleted item's popconfirm still shows and hides on the renderer. The context's own dispose would hand
-            // the components' disposal to that thread, beside the services' disposal, over AntDesign's unlocked listener lists.
-            await context.DisposeComponentsAsync();
         }
     }
 
@@ -439,7 +436,7 @@ public class ChatTests
     public async Task AutoActivateOverlayStartsMarkedCharactersAtOnce()
     {
         using var model = new FakeModel();
-        using var context = CreateContext(model);
+        await using var context = CreateContext(model);
         var system = context.Services.GetRequiredService<ChatActivitySystem>();
         var character = NewCharacter(context);
         character.AutoActivate = true;
@@ -461,7 +458,7 @@ public class ChatTests
     public async Task WorkspaceActivateButtonStartsTheCharacter_AndTurnsIntoStopWhichStopsIt()
     {
         using var model = new FakeModel();
-        using var context = CreateContext(model);
+        await using var context = CreateContext(model);
         var system = context.Services.GetRequiredService<ChatActivitySystem>();
         var character = NewCharacter(context);
         try
@@ -488,7 +485,7 @@ public class ChatTests
     public async Task FunctionViewListsTheCharactersModules_AndWhileItRunsTheRunningOnes()
     {
         using var model = new FakeModel();
-        using var context = CreateContext(model);
+        await using var context = CreateContext(model);
         var system = context.Services.GetRequiredService<ChatActivitySystem>();
         var character = NewCharacter(context, typeof(LateModule), typeof(EarlyModule));
         try

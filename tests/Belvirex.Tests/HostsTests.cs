@@ -17,7 +17,7 @@ namespace Belvirex.Tests;
 /// environment installers. Downloads come from an HTTP server on 127.0.0.1 in the test; the programs the
 /// code asks are the test's own scripts, put first on PATH.
 /// </summary>
-public sealed class HostsTests : IDisposable
+public sealed class HostsTests : IAsyncLifetime
 {
     private readonly string folder = Directory.CreateDirectory(Path.Combine(TestHost.RootFolder, "hosts-" + Guid.NewGuid().ToString("N"))).FullName;
     private readonly string? originalPath = Environment.GetEnvironmentVariable("PATH");
@@ -26,12 +26,14 @@ public sealed class HostsTests : IDisposable
 
     public HostsTests() => Environment.SetEnvironmentVariable("PATH", folder + ":" + originalPath);
 
-    public void Dispose()
+    public Task InitializeAsync() => Task.CompletedTask;
+
+    public async Task DisposeAsync()
     {
         Environment.SetEnvironmentVariable("PATH", originalPath);
         ClientEnvironment.Configuration = null;
         server.Dispose();
-        context.Dispose();
+        await context.DisposeAsync();
     }
 
     [Fact]

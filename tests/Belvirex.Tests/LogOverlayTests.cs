@@ -8,7 +8,7 @@ public class LogOverlayTests
     [Fact]
     public async Task LoggedErrorReachesErrorTabAndBadge_ClearEmptiesIt()
     {
-        using var context = TestHost.CreateContext();
+        await using var context = TestHost.CreateContext();
         var overlay = context.Render<LogOverlay>();
 
         BelvirexLog.LogError("装载失败");
@@ -26,7 +26,7 @@ public class LogOverlayTests
     [Fact]
     public async Task ErrorsAreTrimmedToTheMax()
     {
-        using var context = TestHost.CreateContext();
+        await using var context = TestHost.CreateContext();
         var overlay = context.Render<LogOverlay>();
 
         for (var i = 0; i < 35; i++)
@@ -43,9 +43,9 @@ public class LogOverlayTests
     }
 
     [Fact]
-    public void ExportStripsAnsiColours()
+    public async Task ExportStripsAnsiColours()
     {
-        using var context = TestHost.CreateContext();
+        await using var context = TestHost.CreateContext();
         var overlay = context.Render<LogOverlay>();
 
         BelvirexLog.LogInfo("导出这一行");

@@ -56,16 +56,19 @@ public class TestEditor : ComponentBase
 /// Registers the test module types the way plug-in loading does; the shared module tree is put back
 /// as it was after each test.
 /// </summary>
-public class ModuleTests : IDisposable
+public class ModuleTests : IAsyncLifetime
 {
     private static readonly string FolderFile = Path.Combine(BelvirexPath.StorageFolderPath, "Settings", "ModuleFolder.json");
     private static readonly string ModuleId = ModuleSystem.GetModuleID(typeof(TestModule));
     private readonly string? savedFolder = File.Exists(FolderFile) ? File.ReadAllText(FolderFile) : null;
     private readonly List<BunitContext> contexts = [];
 
-    public void Dispose()
+    public Task InitializeAsync() => Task.CompletedTask;
+
+    public async Task DisposeAsync()
     {
-        contexts.ForEach(c => c.Dispose());
+        foreach (var context in contexts)
+            await context.DisposeAsync();
         if (savedFolder == null)
             File.Delete(FolderFile);
         else

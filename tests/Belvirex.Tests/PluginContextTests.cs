@@ -71,7 +71,7 @@ public class PluginContextTests : IClassFixture<TinyPluginFixture>
     public async Task SyncButtonLoadsThePluginAndTheTabShowsIt()
     {
         var (context, plugins, modules) = Create();
-        using var _ = context;
+        await using var _ = context;
         var tab = context.Render<PluginContextTab>();
 
         await Button(tab, "同步环境").ClickAsync(new());
@@ -89,7 +89,7 @@ public class PluginContextTests : IClassFixture<TinyPluginFixture>
     public async Task ReloadButtonReplacesTheModuleTypesAndReloadsDependents()
     {
         var (context, plugins, modules) = Create();
-        using var _ = context;
+        await using var _ = context;
         plugins.SyncPluginEnvironment();
         var oldType = modules.GetModule(TinyPluginFixture.ModuleId)!;
         var events = new List<string>();
@@ -115,7 +115,7 @@ public class PluginContextTests : IClassFixture<TinyPluginFixture>
     public async Task ModuleDetailReloadButtonReloadsTheModulesPlugin()
     {
         var (context, plugins, modules) = Create();
-        using var _ = context;
+        await using var _ = context;
         plugins.SyncPluginEnvironment();
         var oldType = modules.GetModule(TinyPluginFixture.ModuleId)!;
         var detail = context.Render<ModuleDetailView>(parameters => parameters.Add(view => view.ModuleType, oldType));
@@ -131,7 +131,7 @@ public class PluginContextTests : IClassFixture<TinyPluginFixture>
     public async Task RecompileButtonRebuildsEveryPlugin()
     {
         var (context, plugins, modules) = Create();
-        using var _ = context;
+        await using var _ = context;
         plugins.SyncPluginEnvironment();
         var assembly = Path.Combine(plugins.GetPluginDirectoryPath(TinyPluginFixture.Id), "bin", TinyPluginFixture.Id + ".dll");
         var builtAt = File.GetLastWriteTimeUtc(assembly);
@@ -146,10 +146,10 @@ public class PluginContextTests : IClassFixture<TinyPluginFixture>
     }
 
     [Fact]
-    public void SyncReportsBrokenAndMissingPluginsAndStillLoadsTheOthers()
+    public async Task SyncReportsBrokenAndMissingPluginsAndStillLoadsTheOthers()
     {
         var (context, plugins, modules) = Create();
-        using var _ = context;
+        await using var _ = context;
         var root = TinyPluginFixture.Root(context);
         var broken = "Belvirex.Test.Broken" + Guid.NewGuid().ToString("N");
         var dependent = "Belvirex.Test.Dependent" + Guid.NewGuid().ToString("N");

@@ -93,7 +93,7 @@ public class PluginMarketJobTests
         foreach (var package in market.Packages)
             foreach (var zip in Directory.GetFiles(plugins.PluginMarket.PluginPackagesCacheDirectory, package.Id + "-*"))
                 File.Delete(zip);
-        context.Dispose();
+        await context.DisposeAsync();
         market.Dispose();
     }
 

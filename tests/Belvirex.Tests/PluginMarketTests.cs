@@ -111,7 +111,7 @@ public class PluginMarketTests
         var newer = market.Add(NewId(), new DateTime(2026, 5, 1), ("1.0.0", null));
         newer.Author = "另一位作者";
         market.Add(NewId(), new DateTime(2026, 9, 1));
-        using var context = market.CreateContext();
+        await using var context = market.CreateContext();
         await context.Services.GetRequiredService<PluginSystem>().SyncOnlinePluginPackages();
 
         var tab = context.Render<PluginMarketTab>();

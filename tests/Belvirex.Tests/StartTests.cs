@@ -6,11 +6,11 @@ namespace Belvirex.Tests;
 public class StartTests
 {
     [Fact]
-    public void ADamagedCharacterFileShowsTheInitErrorAndClosingItLeavesAWorkingWindow()
+    public async Task ADamagedCharacterFileShowsTheInitErrorAndClosingItLeavesAWorkingWindow()
     {
         var folder = Directory.CreateDirectory(Path.Combine(BelvirexPath.StorageFolderPath, "Lumi" + Guid.NewGuid().ToString("N")[..6])).FullName;
         File.WriteAllText(Path.Combine(folder, "character.json"), """{ "Name": "Lumi", "StorageKey": "Lumi", """);
-        using var context = TestHost.CreateContext();
+        await using var context = TestHost.CreateContext();
         typeof(Program).GetProperty(nameof(Program.ServiceProvider))!.SetValue(null, context.Services);
         try
         {

@@ -24,7 +24,7 @@ public class WizardAndMirrorTests
     [Fact]
     public async Task MirrorTabAddsRenamesRemovesAndClears_EachSaved()
     {
-        using var context = TestHost.CreateContext();
+        await using var context = TestHost.CreateContext();
         var tab = context.Render<MirrorSettingsTab>();
 
         tab.FindAll("button").Single(b => b.TextContent.Contains("添加映射")).Click();
@@ -50,13 +50,13 @@ public class WizardAndMirrorTests
     }
 
     [Fact]
-    public void PathStepRefusesNonAsciiAndSavesAsciiForTheNextStart_ABlankPathMeaningTheDefault()
+    public async Task PathStepRefusesNonAsciiAndSavesAsciiForTheNextStart_ABlankPathMeaningTheDefault()
     {
         var settingsFile = Path.Combine(AppContext.BaseDirectory, "belvirex-path.json");
         var original = File.ReadAllText(settingsFile);
         try
         {
-            using var context = TestHost.CreateContext();
+            await using var context = TestHost.CreateContext();
             var step = context.Render<PathSetup>();
             // The edit box only shows for a non-ASCII folder, which this run's folders are not, so the
             // step's save is driven as its button would.
@@ -100,7 +100,7 @@ public class WizardAndMirrorTests
         HttpClient.DefaultProxy = new WebProxy("http://127.0.0.1:9");
         try
         {
-            using var context = TestHost.CreateContext();
+            await using var context = TestHost.CreateContext();
             var advanced = false;
             var step = context.Render<MirrorSetup>(p => p.Add(s => s.OnNextStep, () => advanced = true));
             step.WaitForAssertion(() => Assert.Contains("重新测速", step.Markup));
