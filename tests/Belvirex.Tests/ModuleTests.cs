@@ -32,6 +32,25 @@ public class TestEditorModule : IConfigurable<TestConfig>
 [Module(Name = "无配置测试模块")]
 public class TestPlainModule;
 
+public struct TestPoint
+{
+    public int X { get; set; }
+}
+
+public class TestFormConfig
+{
+    public string Fixed { get; } = "只读值";
+    public TestPoint Point { get; set; }
+    public Dictionary<string, string> Names { get; set; } = [];
+    public string[] Tags { get; set; } = ["甲", "乙"];
+}
+
+[Module(Name = "表单测试模块")]
+public class TestFormModule : IConfigurable<TestFormConfig>
+{
+    public object Configuration { get; set; } = new TestFormConfig();
+}
+
 public class TestGlobalUI : ComponentBase
 {
     protected override void BuildRenderTree(RenderTreeBuilder builder) => builder.AddMarkupContent(0, "<div id=\"test-global-ui\"></div>");
@@ -148,6 +167,31 @@ public class ModuleTests : IAsyncLifetime
             .Add(v => v.ChatActivity, new ChatActivity(character, null!, new ModuleContainer([new TestEditorModule()]))));
         Assert.Contains("编辑器:详情角色:默认问候:True", editor.Markup);
         Assert.Contains("value=\"默认问候\"", editor.Markup);
+    }
+
+    [Fact]
+    public async Task ModuleForm_ShowsAGetOnlyValueAsText_EditsAStructsField_AndGrowsAndShrinksAnArray()
+    {
+        var context = await StartAsync(typeof(TestFormModule));
+        var character = new Character { Name = "表单角色" };
+        var running = new TestFormModule();
+        // The dictionary is shown as a nested group, without its indexer.
+        var cut = context.Render<ModuleDetailView>(p => p
+            .Add(v => v.ModuleType, typeof(TestFormModule))
+            .Add(v => v.Character, character)
+            .Add(v => v.ChatActivity, new ChatActivity(character, null!, new ModuleContainer([running]))));
+        TestFormConfig Form() => (TestFormConfig)running.Configuration;
+
+        Assert.Contains("只读值", cut.Markup);
+        Assert.DoesNotContain(cut.FindAll("input"), i => i.GetAttribute("value") == "只读值");
+        // The struct's X is the only number box: the dictionary's Count is get-only.
+        await Assert.Single(cut.FindAll("input.ant-input-number-input")).ChangeAsync(new ChangeEventArgs { Value = "5" });
+        Assert.Equal(5, Form().Point.X);
+
+        await cut.FindAll("button").Single(b => b.TextContent.Contains("添加")).ClickAsync(new MouseEventArgs());
+        Assert.Equal(["甲", "乙", ""], Form().Tags);
+        await cut.FindAll("input").First(i => i.GetAttribute("value") == "甲").ParentElement!.QuerySelector("button")!.ClickAsync(new MouseEventArgs());
+        Assert.Equal(["乙", ""], Form().Tags);
     }
 
     [Fact]

@@ -186,7 +186,7 @@ public class AutoFormUI : ComponentBase
         foreach (var prop in props)
         {
             // Write-only properties are skipped because they cannot be shown; read-only ones are
-            // kept and may throw later when an editor calls SetValue.
+            // kept, and a simple value among them is shown as text, as no editor can set it.
             if (prop.CanRead)
                 properties.Add(prop);
         }
@@ -238,9 +238,12 @@ public class AutoFormUI : ComponentBase
         NotifyChanged();
     }
 
-    private void SetNestedValue(object parent, PropertyInfo prop, object value)
+    private void SetNestedValue(object parent, PropertyInfo prop, object value, PropertyInfo owner)
     {
         prop.SetValue(parent, value);
+        // A struct is edited in a boxed copy, which is then stored back into the property holding it.
+        if (parent.GetType().IsValueType)
+            owner.SetValue(Configuration, parent);
         NotifyChanged();
     }
 
@@ -333,8 +336,8 @@ public class AutoFormUI : ComponentBase
         var value = prop.GetValue(Configuration);
         if (value is not IList list)
         {
-            // An array has fixed size, so Add on the created or existing array throws
-            // NotSupportedException; only List<T> properties really grow.
+            // An array has a fixed size, so AddListItem and RemoveListItem replace it with a
+            // resized copy; a List<T> grows and shrinks in place.
             if (prop.PropertyType.IsArray)
                 list = Array.CreateInstance(prop.PropertyType.GetElementType(), 0);
             else
@@ -352,7 +355,10 @@ public class AutoFormUI : ComponentBase
         object newItem = IsSimpleType(elementType) 
             ? (elementType == typeof(string) ? "" : Activator.CreateInstance(elementType)) 
             : Activator.CreateInstance(elementType);
-        list.Add(newItem);
+        if (list is Array)
+            prop.SetValue(Configuration, new ArrayList(list) { newItem }.ToArray(elementType));
+        else
+            list.Add(newItem);
         NotifyChanged();
     }
 
@@ -363,7 +369,14 @@ public class AutoFormUI : ComponentBase
         // change already removed.
         if (list != null && index >= 0 && index < list.Count)
         {
-            list.RemoveAt(index);
+            if (list is Array)
+            {
+                var items = new ArrayList(list);
+                items.RemoveAt(index);
+                prop.SetValue(Configuration, items.ToArray(list.GetType().GetElementType()!));
+            }
+            else
+                list.RemoveAt(index);
             NotifyChanged();
         }
     }
@@ -372,9 +385,11 @@ public class AutoFormUI : ComponentBase
     /// Removes by equality, so for element types that override Equals the first equal item goes,
     /// not necessarily the clicked row.
     /// </summary>
-    private void RemoveNestedListItem(IList list, object item)
+    private void RemoveNestedListItem(PropertyInfo prop, IList list, object item)
     {
-        if (list != null)
+        if (list is Array)
+            RemoveListItem(prop, list.IndexOf(item));
+        else if (list != null)
         {
             list.Remove(item);
             NotifyChanged();
@@ -390,6 +405,17 @@ public class AutoFormUI : ComponentBase
             var value = prop.GetValue(Configuration);
             var type = prop.PropertyType;
             var actualType = Nullable.GetUnderlyingType(type) ?? type;
+
+            // A get-only property has no setter for the editors below, so a simple value is shown
+            // read-only.
+            if (!prop.CanWrite && IsSimpleType(actualType))
+            {
+                __builder.OpenElement(30, "span");
+                __builder.AddAttribute(31, "style", "color: rgba(0,0,0,0.45); font-style: italic;");
+                __builder.AddContent(32, value?.ToString() ?? "null");
+                __builder.CloseElement();
+                return;
+            }
 
             if (actualType == typeof(bool))
             {
@@ -597,7 +623,7 @@ public class AutoFormUI : ComponentBase
                         builder3.AddComponentParameter(46, "Danger", true);
                         // context is the row item, removed by equality through
                         // RemoveNestedListItem.
-                        builder3.AddComponentParameter(47, "OnClick", EventCallback.Factory.Create<MouseEventArgs>(this, () => RemoveNestedListItem(list, context)));
+                        builder3.AddComponentParameter(47, "OnClick", EventCallback.Factory.Create<MouseEventArgs>(this, () => RemoveNestedListItem(prop, list, context)));
                         builder3.AddAttribute(48, "ChildContent", (RenderFragment)(builder4 =>
                         {
                             builder4.AddContent(49, "删除");
@@ -644,7 +670,8 @@ public class AutoFormUI : ComponentBase
 
             // Nested groups show only one level deep: RenderNestedField gives no editor to
             // collections or objects inside them.
-            var subProperties = type.GetProperties(BindingFlags.Public | BindingFlags.Instance).Where(p => p.CanRead).ToList();
+            // Indexers are left out: they cannot be read without an index.
+            var subProperties = type.GetProperties(BindingFlags.Public | BindingFlags.Instance).Where(p => p.CanRead && p.GetIndexParameters().Length == 0).ToList();
             if (subProperties.Count == 0)
             {
                 // Fixed markup is used because the text carries no user data.
@@ -680,7 +707,7 @@ public class AutoFormUI : ComponentBase
                 }));
                 __builder.AddAttribute(21, "ChildContent", (RenderFragment)(builder2 =>
                 {
-                    builder2.AddContent(22, RenderNestedField(value, subProp));
+                    builder2.AddContent(22, RenderNestedField(value, subProp, prop));
                 }));
                 __builder.CloseComponent();
             }
@@ -693,7 +720,7 @@ public class AutoFormUI : ComponentBase
     /// Mirrors RenderField but writes into the parent object given, so edits change the nested
     /// instance held by Configuration.
     /// </summary>
-    private RenderFragment RenderNestedField(object parent, PropertyInfo prop)
+    private RenderFragment RenderNestedField(object parent, PropertyInfo prop, PropertyInfo owner)
     {
         return __builder =>
         {
@@ -702,11 +729,20 @@ public class AutoFormUI : ComponentBase
             var type = prop.PropertyType;
             var actualType = Nullable.GetUnderlyingType(type) ?? type;
 
+            if (!prop.CanWrite && IsSimpleType(actualType))
+            {
+                __builder.OpenElement(28, "span");
+                __builder.AddAttribute(29, "style", "color: rgba(0,0,0,0.45); font-style: italic;");
+                __builder.AddContent(30, value?.ToString() ?? "null");
+                __builder.CloseElement();
+                return;
+            }
+
             if (actualType == typeof(bool))
             {
                 __builder.OpenComponent<AntDesign.Switch>(0);
                 __builder.AddComponentParameter(1, "Checked", (bool)(value ?? false));
-                __builder.AddComponentParameter(2, "CheckedChanged", EventCallback.Factory.Create<bool>(this, (bool v) => SetNestedValue(parent, prop, v)));
+                __builder.AddComponentParameter(2, "CheckedChanged", EventCallback.Factory.Create<bool>(this, (bool v) => SetNestedValue(parent, prop, v, owner)));
                 __builder.CloseComponent();
                 return;
             }
@@ -715,7 +751,7 @@ public class AutoFormUI : ComponentBase
             {
                 __builder.OpenComponent<AntDesign.InputNumber<int>>(3);
                 __builder.AddComponentParameter(4, "Value", (int)(value ?? 0));
-                __builder.AddComponentParameter(5, "ValueChanged", EventCallback.Factory.Create<int>(this, (int v) => SetNestedValue(parent, prop, v)));
+                __builder.AddComponentParameter(5, "ValueChanged", EventCallback.Factory.Create<int>(this, (int v) => SetNestedValue(parent, prop, v, owner)));
                 __builder.CloseComponent();
                 return;
             }
@@ -724,7 +760,7 @@ public class AutoFormUI : ComponentBase
             {
                 __builder.OpenComponent<AntDesign.InputNumber<long>>(6);
                 __builder.AddComponentParameter(7, "Value", (long)(value ?? 0L));
-                __builder.AddComponentParameter(8, "ValueChanged", EventCallback.Factory.Create<long>(this, (long v) => SetNestedValue(parent, prop, v)));
+                __builder.AddComponentParameter(8, "ValueChanged", EventCallback.Factory.Create<long>(this, (long v) => SetNestedValue(parent, prop, v, owner)));
                 __builder.CloseComponent();
                 return;
             }
@@ -733,7 +769,7 @@ public class AutoFormUI : ComponentBase
             {
                 __builder.OpenComponent<AntDesign.InputNumber<float>>(9);
                 __builder.AddComponentParameter(10, "Value", (float)(value ?? 0f));
-                __builder.AddComponentParameter(11, "ValueChanged", EventCallback.Factory.Create<float>(this, (float v) => SetNestedValue(parent, prop, v)));
+                __builder.AddComponentParameter(11, "ValueChanged", EventCallback.Factory.Create<float>(this, (float v) => SetNestedValue(parent, prop, v, owner)));
                 __builder.AddComponentParameter(12, "Step", 0.1f);
                 __builder.CloseComponent();
                 return;
@@ -743,7 +779,7 @@ public class AutoFormUI : ComponentBase
             {
                 __builder.OpenComponent<AntDesign.InputNumber<double>>(13);
                 __builder.AddComponentParameter(14, "Value", (double)(value ?? 0.0));
-                __builder.AddComponentParameter(15, "ValueChanged", EventCallback.Factory.Create<double>(this, (double v) => SetNestedValue(parent, prop, v)));
+                __builder.AddComponentParameter(15, "ValueChanged", EventCallback.Factory.Create<double>(this, (double v) => SetNestedValue(parent, prop, v, owner)));
                 __builder.AddComponentParameter(16, "Step", 0.1);
                 __builder.CloseComponent();
                 return;
@@ -756,7 +792,7 @@ public class AutoFormUI : ComponentBase
                 {
                     __builder.OpenComponent<AntDesign.TextArea>(17);
                     __builder.AddComponentParameter(18, "Value", stringValue);
-                    __builder.AddComponentParameter(19, "ValueChanged", EventCallback.Factory.Create<string>(this, (string v) => SetNestedValue(parent, prop, v)));
+                    __builder.AddComponentParameter(19, "ValueChanged", EventCallback.Factory.Create<string>(this, (string v) => SetNestedValue(parent, prop, v, owner)));
                     __builder.AddComponentParameter(20, "AutoSize", true);
                     __builder.AddComponentParameter(21, "MinRows", 3u);
                     __builder.CloseComponent();
@@ -764,7 +800,7 @@ public class AutoFormUI : ComponentBase
                 }
                 __builder.OpenComponent<AntDesign.Input<string>>(22);
                 __builder.AddComponentParameter(23, "Value", stringValue);
-                __builder.AddComponentParameter(24, "ValueChanged", EventCallback.Factory.Create<string>(this, (string v) => SetNestedValue(parent, prop, v)));
+                __builder.AddComponentParameter(24, "ValueChanged", EventCallback.Factory.Create<string>(this, (string v) => SetNestedValue(parent, prop, v, owner)));
                 __builder.CloseComponent();
                 return;
             }
