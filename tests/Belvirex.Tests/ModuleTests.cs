@@ -131,6 +131,9 @@ public class ModuleTests : IAsyncLifetime
         await Node("对话类").MouseUpAsync(new MouseEventArgs());
         await Node("未命名分类").MouseDownAsync(new MouseEventArgs());
         await Node("对话类").MouseUpAsync(new MouseEventArgs());
+        // 对话类 dropped onto its own sub-category stays where it is.
+        await Node("对话类").MouseDownAsync(new MouseEventArgs());
+        await Node("未命名分类").MouseUpAsync(new MouseEventArgs());
 
         var restarted = Service<ModuleSystem>(await StartAsync()).GetModuleFolder();
         var category = Assert.Single(restarted.Folders, f => f.Name == "对话类");

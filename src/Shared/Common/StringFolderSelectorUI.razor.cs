@@ -117,6 +117,9 @@ namespace Belvirex.Components.Shared.Common
             // valid reference.
             if (obj.Node.DataItem is StringFolder folder)
             {
+                // A folder dropped onto itself or one of its own sub-folders would become its own
+                // descendant.
+                if (folder.Holds(targetFolder)) return;
                 orifinalFolder.Folders.Remove(folder);
                 targetFolder.Folders.Add(folder);
             }

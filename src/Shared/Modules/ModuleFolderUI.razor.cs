@@ -337,9 +337,9 @@ namespace Belvirex.Components.Shared.Modules
         private void OnEndDrag(StringFolder target)
         {
             if (draggingData == null || draggingParent == null) return;
-            // Dropping an item on itself does nothing, and the drag state stays set until the
-            // container's mouseup clears it.
-            if (target == draggingData) return;
+            // Dropping an item on itself, or a folder on one of its own sub-folders, does nothing,
+            // and the drag state stays set until the container's mouseup clears it.
+            if (target == draggingData || draggingData is StringFolder dragged && dragged.Holds(target)) return;
 
             // The item is removed from its old parent before it is added to the target. Dropping
             // into the same parent therefore moves it to the end of that list.
