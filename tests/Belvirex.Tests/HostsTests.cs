@@ -102,7 +102,7 @@ public sealed class HostsTests : IAsyncLifetime
     }
 
     [Fact]
-    public async Task Upgrade_FromTheOverview_DownloadsThroughTheMirror_RunsTheInstaller_AndEndsTheProgram()
+    public async Task Upgrade_FromTheOverview_DownloadsThroughTheMirror_RunsTheInstaller_AndEndsTheProgram_AfterAFailedDownloadGaveTheButtonBack()
     {
         UseSettings();
         var mirrors = BelvirexMirror.MirrorUrlMap.ToDictionary(m => m.Key, m => m.Value);
@@ -110,12 +110,16 @@ public sealed class HostsTests : IAsyncLifetime
         try
         {
             server.Files["/feed.json"] = Feed("1.1.0", "https://github.com/NORDEFEN/Belvirex/releases/download/v1.1.0/belvirex-setup.exe");
-            server.Files["/mirror/NORDEFEN/Belvirex/releases/download/v1.1.0/belvirex-setup.exe"] = Installer("client", 0);
-            // The mirror sends the installer without a length.
-            server.Chunked = true;
             await context.Services.GetRequiredService<ClientUpgrade>().FetchNewVersion();
             var tab = context.Render<OverviewTab>();
 
+            // The installer is not there yet: the download fails and the button comes back.
+            await tab.FindAll("button").Single(b => b.TextContent.Contains("立即升级")).ClickAsync(new());
+            tab.WaitForAssertion(() => Assert.Contains("立即升级", tab.Markup));
+
+            server.Files["/mirror/NORDEFEN/Belvirex/releases/download/v1.1.0/belvirex-setup.exe"] = Installer("client", 0);
+            // The mirror sends the installer without a length.
+            server.Chunked = true;
             tab.FindAll("button").Single(b => b.TextContent.Contains("立即升级")).Click();
 
             // The installer runs on its own, without a render to wake a render-bound wait.

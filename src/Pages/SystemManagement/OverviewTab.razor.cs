@@ -379,6 +379,10 @@ public class OverviewTab : ComponentBase
                 InvokeAsync(StateHasChanged);
             }));
         }
+        catch (Exception ex)
+        {
+            NotificationService.Error(new NotificationConfig { NotificationType = NotificationType.Error, Message = "升级失败: " + ex.Message });
+        }
         finally
         {
             // Reset in finally so the upgrade button replaces the progress bar again even if
