@@ -130,6 +130,32 @@ public class PluginMarketTests
     }
 
     [Fact]
+    public async Task MarketTabKeepsATagSelectedWhenASyncRespellsIt()
+    {
+        using var market = new TestMarket();
+        var tagged = market.Add(NewId(), DateTime.Now, ("1.0.0", null));
+        tagged.Tags = ["Voice"];
+        market.Add(NewId(), DateTime.Now, ("1.0.0", null));
+        await using var context = market.CreateContext();
+        var plugins = context.Services.GetRequiredService<PluginSystem>();
+        await plugins.SyncOnlinePluginPackages();
+        var tab = context.Render<PluginMarketTab>();
+        AngleSharp.Dom.IElement Tag(string text) => tab.FindAll(".ant-tag").Single(t => t.TextContent.Trim().EndsWith(text));
+
+        await Tag("Voice").ClickAsync(new());
+        Assert.Equal([tagged.Name], tab.FindAll(".plugin-name").Select(e => e.TextContent.Trim()));
+
+        tagged.Tags = ["voice"];
+        await plugins.SyncOnlinePluginPackages();
+        tab.Render();
+        // The selection shows on the new spelling, and the next click excludes the tag.
+        Assert.DoesNotContain("dashed", Tag("voice").GetAttribute("style"));
+        await Tag("voice").ClickAsync(new());
+        Assert.Equal("✕ voice", Tag("voice").TextContent.Trim());
+        Assert.DoesNotContain(tagged.Name, tab.FindAll(".plugin-name").Select(e => e.TextContent.Trim()));
+    }
+
+    [Fact]
     public async Task VersionRulesFollowTheClientMajorAndTheInstalledVersion()
     {
         using var market = new TestMarket();

@@ -36,9 +36,10 @@ namespace Belvirex.Components.Pages.SystemManagement
 		/// <summary>
 		/// Tag state: true means the plugin must have the tag, false means it must not, and an
 		/// absent key means the tag is ignored. Keys are the spellings taken from allTags, compared
-		/// with the default (case-sensitive) string comparer.
+		/// case-insensitively as allTags groups them, so a sync that changes a tag's first-seen
+		/// spelling keeps its selection.
 		/// </summary>
-		private readonly Dictionary<string, bool> selectedTags = new();
+		private readonly Dictionary<string, bool> selectedTags = new(StringComparer.OrdinalIgnoreCase);
 		private string tagSearchText = "";
 		private int currentPage = 1;
 		private int pageSize = 12;
