@@ -59,9 +59,9 @@ namespace Belvirex.Components.Pages.CharacterWorkspacePage
             }
 
             // The list is rendered from this copy rather than the live history, so rendering never
-            // enumerates the history while another operation mutates it.
-            chatHistoryMirror.Clear();
-            chatHistoryMirror.AddRange(ChatActivity!.ChatBot.ChatHistory);
+            // enumerates the history while another operation mutates it. A new copy replaces the
+            // old one, which a render on the renderer's thread may still be enumerating.
+            chatHistoryMirror = [.. ChatActivity!.ChatBot.ChatHistory];
             InvokeAsync(StateHasChanged);
         }
 
