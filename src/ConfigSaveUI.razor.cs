@@ -181,7 +181,7 @@ public class ConfigSaveUI : ComponentBase {
         try {
             // explorer's /select opens the containing folder with the file highlighted. The quotes
             // keep paths with spaces as one argument. This only works where explorer.exe exists.
-            System.Diagnostics.Process.Start("explorer.exe", $"/select,\"{configFilePath}\"");
+            System.Diagnostics.Process.Start("explorer.exe", $"/select,\"{configFilePath}\"").Dispose();
         }
         catch (Exception ex) {
             // A launch failure is shown to the user instead of being thrown out of the click

@@ -37,12 +37,19 @@ public partial class CharacterConfigUI
 
         // Runs the save off the render thread while isLoading sets both buttons loading, so
         // neither can be clicked again until this finishes.
-        await Task.Run(() => CharacterSystem.SaveCharacter(Character));
-
-        NotificationService.Success(new NotificationConfig
+        try
         {
-            Message = "角色配置已成功保存！"
-        });
+            await Task.Run(() => CharacterSystem.SaveCharacter(Character));
+
+            NotificationService.Success(new NotificationConfig
+            {
+                Message = "角色配置已成功保存！"
+            });
+        }
+        catch (Exception ex)
+        {
+            NotificationService.Error(new NotificationConfig { Message = "保存角色配置失败: " + ex.Message });
+        }
         isLoading = false;
         StateHasChanged();
     }
@@ -51,11 +58,18 @@ public partial class CharacterConfigUI
     {
         isLoading = true;
         // Reloads into the same Character instance, so the bound fields show the reloaded values.
-        await Task.Run(() => CharacterSystem.LoadCharacter(Character));
-        NotificationService.Success(new NotificationConfig
+        try
         {
-            Message = "角色配置已重新加载！"
-        });
+            await Task.Run(() => CharacterSystem.LoadCharacter(Character));
+            NotificationService.Success(new NotificationConfig
+            {
+                Message = "角色配置已重新加载！"
+            });
+        }
+        catch (Exception ex)
+        {
+            NotificationService.Error(new NotificationConfig { Message = "重新加载角色配置失败: " + ex.Message });
+        }
         isLoading = false;
         StateHasChanged();
     }

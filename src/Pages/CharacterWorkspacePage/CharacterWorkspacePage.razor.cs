@@ -294,8 +294,11 @@ public class CharacterWorkspacePage : ComponentBase, IDisposable
     protected override void OnParametersSet()
     {
         // The character is looked up again on every parameter change, so a route change to another
-        // name switches both character and activity.
+        // name switches both character and activity, and drops the stopping state of the old one.
+        var previous = character;
         character = CharacterSystem.GetAllCharacters().FirstOrDefault(c => c.Name == Name);
+        if (character != previous)
+            isStopping = false;
         activity = character is not null ? ChatActivitySystem.GetChatActivity(character) : null;
     }
 
@@ -347,7 +350,7 @@ public class CharacterWorkspacePage : ComponentBase, IDisposable
         // GetFullPath normalises the mixed '/' separators into a full path before it is handed to
         // explorer.exe.
         var path = Path.GetFullPath($"{BelvirexPath.StorageFolderPath}/{character.StorageKey}");
-        System.Diagnostics.Process.Start("explorer.exe", path);
+        System.Diagnostics.Process.Start("explorer.exe", path).Dispose();
     }
 
     private void ActivateCharacter()

@@ -377,6 +377,12 @@ public class PluginContextTab : ComponentBase, IDisposable
             // the details pane would disagree.
             selectedKeys = [selectedPluginId];
         }
+        else
+        {
+            selectedPluginId = null;
+            currentManifest = null;
+            selectedKeys = [];
+        }
     }
 
     /// <summary>
@@ -503,7 +509,7 @@ public class PluginContextTab : ComponentBase, IDisposable
             FileName = PluginContext.PluginRootDirectory,
             UseShellExecute = true
         };
-        Process.Start(psi);
+        Process.Start(psi)?.Dispose();
     }
 
     private void OpenCurrentPluginFolder()
@@ -517,6 +523,6 @@ public class PluginContextTab : ComponentBase, IDisposable
             FileName = pluginDir,
             UseShellExecute = true
         };
-        Process.Start(psi);
+        Process.Start(psi)?.Dispose();
     }
 }

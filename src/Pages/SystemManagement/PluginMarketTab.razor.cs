@@ -747,7 +747,7 @@ window.unwatchPluginMarketResize = () => {
 				FileName = PluginSystem.PluginMarket.PluginPackagesCacheDirectory,
 				UseShellExecute = true,
 			};
-			Process.Start(psi);
+			Process.Start(psi)?.Dispose();
 		}
 
 		/// <summary>

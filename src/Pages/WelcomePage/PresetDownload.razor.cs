@@ -60,6 +60,8 @@ public partial class PresetDownload
         catch (Exception t)
         {
             operException = t;
+            // Cleared before this render, which is the last one; finally runs only after it.
+            installProgress = null;
             StateHasChanged();
             return;
         }
