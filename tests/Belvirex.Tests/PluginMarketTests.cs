@@ -93,6 +93,9 @@ public class PluginMarketTests
 {
     private static string NewId() => "Test.Market." + Guid.NewGuid().ToString("N")[..8];
 
+    private static string[] Listed(IRenderedComponent<PluginMarketTab> tab) =>
+        tab.FindAll(".plugin-name").Select(e => e.TextContent.Trim()).ToArray();
+
     /// <summary>
     /// Puts a plug-in folder with only its manifest in place, as an installed plug-in looks on disk.
     /// </summary>
@@ -115,18 +118,17 @@ public class PluginMarketTests
         await context.Services.GetRequiredService<PluginSystem>().SyncOnlinePluginPackages();
 
         var tab = context.Render<PluginMarketTab>();
-        string[] Listed() => tab.FindAll(".plugin-name").Select(e => e.TextContent.Trim()).ToArray();
         // The package without releases is not listed.
-        Assert.Equal([newer.Name, older.Name], Listed());
+        Assert.Equal([newer.Name, older.Name], Listed(tab));
 
         await tab.InvokeAsync(() => tab.FindComponent<AutoComplete<string>>().Instance.OnInput.InvokeAsync(new ChangeEventArgs { Value = "另一" }));
-        Assert.Equal([newer.Name], Listed());
+        Assert.Equal([newer.Name], Listed(tab));
         await tab.InvokeAsync(() => tab.FindComponent<AutoComplete<string>>().Instance.OnInput.InvokeAsync(new ChangeEventArgs { Value = "" }));
 
         var search = tab.FindComponent<Search>().Instance;
         await tab.InvokeAsync(() => search.ValueChanged.InvokeAsync(older.Id));
         await tab.InvokeAsync(() => search.OnSearch.InvokeAsync(older.Id));
-        Assert.Equal([older.Name], Listed());
+        Assert.Equal([older.Name], Listed(tab));
     }
 
     [Fact]
@@ -143,7 +145,7 @@ public class PluginMarketTests
         AngleSharp.Dom.IElement Tag(string text) => tab.FindAll(".ant-tag").Single(t => t.TextContent.Trim().EndsWith(text));
 
         await Tag("Voice").ClickAsync(new());
-        Assert.Equal([tagged.Name], tab.FindAll(".plugin-name").Select(e => e.TextContent.Trim()));
+        Assert.Equal([tagged.Name], Listed(tab));
 
         tagged.Tags = ["voice"];
         await plugins.SyncOnlinePluginPackages();
@@ -152,7 +154,7 @@ public class PluginMarketTests
         Assert.DoesNotContain("dashed", Tag("voice").GetAttribute("style"));
         await Tag("voice").ClickAsync(new());
         Assert.Equal("✕ voice", Tag("voice").TextContent.Trim());
-        Assert.DoesNotContain(tagged.Name, tab.FindAll(".plugin-name").Select(e => e.TextContent.Trim()));
+        Assert.DoesNotContain(tagged.Name, Listed(tab));
     }
 
     [Fact]
