@@ -64,7 +64,7 @@ public class ConfigSaveUI : ComponentBase {
                     globalItem.AddComponentParameter(19, "OnConfirm", EventCallback.Factory.Create<MouseEventArgs>(this, SaveToGlobal));
                     globalItem.AddAttribute(20, "ChildContent", (RenderFragment)(confirmContent => {
                         confirmContent.OpenComponent<Button>(21);
-                        confirmContent.AddComponentParameter(22, "Type", (ButtonType?)ButtonType.Primary);
+                        confirmContent.AddComponentParameter(22, "Type", ButtonType.Primary);
                         confirmContent.AddComponentParameter(23, "Icon", IconType.Outline.Global);
                         confirmContent.AddAttribute(24, "ChildContent", (RenderFragment)(buttonContent => {
                             buttonContent.AddMarkupContent(25, "应用到全局");

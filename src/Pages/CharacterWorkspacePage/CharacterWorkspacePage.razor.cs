@@ -108,7 +108,7 @@ public class CharacterWorkspacePage : ComponentBase, IDisposable
         builder.AddComponentParameter(13, "Online", online);
         builder.CloseComponent();
         builder.OpenComponent<Text>(14);
-        builder.AddComponentParameter(15, "Type", (TextElementType?)TextElementType.Secondary);
+        builder.AddComponentParameter(15, "Type", TextElementType.Secondary);
         builder.AddComponentParameter(16, "Style", "font-size: 12px");
         builder.AddComponentParameter(17, "ChildContent", (RenderFragment)(content => content.AddContent(0, online ? "正在运行" : "待机中")));
         builder.CloseComponent();
@@ -182,7 +182,7 @@ public class CharacterWorkspacePage : ComponentBase, IDisposable
         if (activity == null)
         {
             builder.OpenComponent<Button>(8);
-            builder.AddComponentParameter(9, "Type", (ButtonType?)ButtonType.Primary);
+            builder.AddComponentParameter(9, "Type", ButtonType.Primary);
             builder.AddComponentParameter(10, "Block", true);
             builder.AddComponentParameter(11, "OnClick", EventCallback.Factory.Create<MouseEventArgs>(this, ActivateCharacter));
             builder.AddComponentParameter(12, "ChildContent", (RenderFragment)(content => content.AddContent(0, "激活角色")));

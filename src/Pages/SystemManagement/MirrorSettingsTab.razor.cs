@@ -43,7 +43,7 @@ public class MirrorSettingsTab : ComponentBase
         __builder.AddAttribute(8, "ChildContent", (RenderFragment)(b => b.AddContent(9, "镜像配置")));
         __builder.CloseComponent();
         __builder.OpenComponent<Text>(11);
-        __builder.AddComponentParameter(12, "Type", (TextElementType?)TextElementType.Secondary);
+        __builder.AddComponentParameter(12, "Type", TextElementType.Secondary);
         __builder.AddComponentParameter(13, "Style", "font-size: 12px;");
         __builder.AddAttribute(14, "ChildContent", (RenderFragment)(b => b.AddContent(15, "配置国内镜像源以加速下载。修改后重启生效。")));
         __builder.CloseComponent();
@@ -68,7 +68,7 @@ public class MirrorSettingsTab : ComponentBase
         __builder.AddAttribute(31, "ChildContent", (RenderFragment)(b => b.AddContent(32, "URL 镜像映射")));
         __builder.CloseComponent();
         __builder.OpenComponent<Text>(34);
-        __builder.AddComponentParameter(35, "Type", (TextElementType?)TextElementType.Secondary);
+        __builder.AddComponentParameter(35, "Type", TextElementType.Secondary);
         __builder.AddComponentParameter(36, "Style", "font-size: 12px; margin-bottom: 12px; display: block;");
         __builder.AddAttribute(37, "ChildContent", (RenderFragment)(b => b.AddContent(38, "左侧为原始地址，右侧为镜像地址。进行简单的字符串替换。")));
         __builder.CloseComponent();
@@ -108,7 +108,7 @@ public class MirrorSettingsTab : ComponentBase
             __builder.CloseElement();
         }
         __builder.OpenComponent<Button>(65);
-        __builder.AddComponentParameter(66, "Type", (ButtonType?)ButtonType.Dashed);
+        __builder.AddComponentParameter(66, "Type", ButtonType.Dashed);
         __builder.AddComponentParameter(67, "Block", true);
         __builder.AddComponentParameter(68, "Icon", IconType.Outline.Plus);
         __builder.AddComponentParameter(69, "OnClick", EventCallback.Factory.Create<MouseEventArgs>(this, OnAddUrlMap));
@@ -127,7 +127,7 @@ public class MirrorSettingsTab : ComponentBase
         __builder.AddAttribute(80, "ChildContent", (RenderFragment)(b => b.AddContent(81, "环境变量")));
         __builder.CloseComponent();
         __builder.OpenComponent<Text>(83);
-        __builder.AddComponentParameter(84, "Type", (TextElementType?)TextElementType.Secondary);
+        __builder.AddComponentParameter(84, "Type", TextElementType.Secondary);
         __builder.AddComponentParameter(85, "Style", "font-size: 12px; margin-bottom: 12px; display: block;");
         __builder.AddAttribute(86, "ChildContent", (RenderFragment)(b => b.AddContent(87, "启动 Python 进程时会自动设置这些环境变量。")));
         __builder.CloseComponent();
@@ -164,7 +164,7 @@ public class MirrorSettingsTab : ComponentBase
             __builder.CloseElement();
         }
         __builder.OpenComponent<Button>(114);
-        __builder.AddComponentParameter(115, "Type", (ButtonType?)ButtonType.Dashed);
+        __builder.AddComponentParameter(115, "Type", ButtonType.Dashed);
         __builder.AddComponentParameter(116, "Block", true);
         __builder.AddComponentParameter(117, "Icon", IconType.Outline.Plus);
         __builder.AddComponentParameter(118, "OnClick", EventCallback.Factory.Create<MouseEventArgs>(this, OnAddEnvVar));

@@ -68,7 +68,7 @@ public class OverviewTab : ComponentBase
         builder.CloseComponent();
         builder.CloseElement();
         builder.OpenComponent<Text>(29);
-        builder.AddComponentParameter(30, "Type", (TextElementType?)TextElementType.Secondary);
+        builder.AddComponentParameter(30, "Type", TextElementType.Secondary);
         builder.AddComponentParameter(31, "Style", "font-size: 12px; margin-top: 4px; display: block;");
         builder.AddAttribute(32, "ChildContent", (RenderFragment)(b => b.AddMarkupContent(33, "存放角色数据、对话记录等用户数据。重启后生效。")));
         builder.CloseComponent();
@@ -97,7 +97,7 @@ public class OverviewTab : ComponentBase
         builder.CloseComponent();
         builder.CloseElement();
         builder.OpenComponent<Text>(56);
-        builder.AddComponentParameter(57, "Type", (TextElementType?)TextElementType.Secondary);
+        builder.AddComponentParameter(57, "Type", TextElementType.Secondary);
         builder.AddComponentParameter(58, "Style", "font-size: 12px; margin-top: 4px; display: block;");
         builder.AddAttribute(59, "ChildContent", (RenderFragment)(b => b.AddMarkupContent(60, "存放浏览器数据、模型文件等运行时数据。重启后生效。")));
         builder.CloseComponent();
@@ -125,7 +125,7 @@ public class OverviewTab : ComponentBase
         builder.CloseComponent();
         builder.CloseElement();
         builder.OpenComponent<Text>(81);
-        builder.AddComponentParameter(82, "Type", (TextElementType?)TextElementType.Secondary);
+        builder.AddComponentParameter(82, "Type", TextElementType.Secondary);
         builder.AddComponentParameter(83, "Style", "font-size: 12px; margin-top: 4px; display: block;");
         builder.AddAttribute(84, "ChildContent", (RenderFragment)(b => b.AddMarkupContent(85, "开启后，系统启动时自动运行 Belvirex。")));
         builder.CloseComponent();
@@ -192,14 +192,14 @@ public class OverviewTab : ComponentBase
                         // Percent is a double parameter; a boxed int cannot be unboxed to double,
                         // so the cast is required.
                         item.AddComponentParameter(122, "Percent", (double)upgradeDownloadProgress);
-                        item.AddComponentParameter(123, "Status", (ProgressStatus?)ProgressStatus.Active);
+                        item.AddComponentParameter(123, "Status", ProgressStatus.Active);
                         item.AddComponentParameter(124, "Style", "flex: 1;");
                         item.CloseComponent();
                     }
                     else
                     {
                         item.OpenComponent<Button>(125);
-                        item.AddComponentParameter(126, "Type", (ButtonType?)ButtonType.Primary);
+                        item.AddComponentParameter(126, "Type", ButtonType.Primary);
                         item.AddComponentParameter(127, "Size", ButtonSize.Small);
                         item.AddComponentParameter(128, "OnClick", EventCallback.Factory.Create<MouseEventArgs>(this, StartClientUpdate));
                         item.AddAttribute(129, "ChildContent", (RenderFragment)(b => b.AddMarkupContent(130, "立即升级")));
@@ -216,7 +216,7 @@ public class OverviewTab : ComponentBase
         if (isUpgradeChecking)
         {
             builder.OpenComponent<Text>(134);
-            builder.AddComponentParameter(135, "Type", (TextElementType?)TextElementType.Secondary);
+            builder.AddComponentParameter(135, "Type", TextElementType.Secondary);
             builder.AddComponentParameter(136, "Style", "font-size: 12px;");
             builder.AddAttribute(137, "ChildContent", (RenderFragment)(b => b.AddMarkupContent(138, "正在检查更新...")));
             builder.CloseComponent();

@@ -362,7 +362,7 @@ namespace Belvirex.Components.Pages.SystemManagement
 			builder.AddComponentParameter(180, "Title", inspectingPlugin?.Name ?? "");
 			builder.AddComponentParameter(181, "Visible", inspectingPlugin != null);
 			builder.AddComponentParameter(182, "OnCancel", EventCallback.Factory.Create<MouseEventArgs>(this, () => inspectingPlugin = null));
-			builder.AddComponentParameter(183, "Footer", (OneOf<string, RenderFragment>?)null);
+			builder.AddComponentParameter(183, "Footer", null);
 			builder.AddComponentParameter(184, "Width", (OneOf<string, double>)640d);
 			builder.AddComponentParameter(185, "Centered", true);
 			builder.AddComponentParameter(186, "Style", "top: 40px;");
@@ -386,7 +386,7 @@ namespace Belvirex.Components.Pages.SystemManagement
 			builder.AddComponentParameter(195, "Title", $"购物车 ({cartItems.Count})");
 			builder.AddComponentParameter(196, "Visible", showCartModal);
 			builder.AddComponentParameter(197, "OnCancel", EventCallback.Factory.Create<MouseEventArgs>(this, () => showCartModal = false));
-			builder.AddComponentParameter(198, "Footer", (OneOf<string, RenderFragment>?)null);
+			builder.AddComponentParameter(198, "Footer", null);
 			builder.AddComponentParameter(199, "Width", (OneOf<string, double>)480d);
 			builder.AddComponentParameter(200, "Centered", true);
 			builder.AddAttribute(201, "ChildContent", (RenderFragment)(modal =>
@@ -440,7 +440,7 @@ namespace Belvirex.Components.Pages.SystemManagement
 			builder.AddComponentParameter(209, "Title", "使用须知");
 			builder.AddComponentParameter(210, "Visible", showNoticeModal);
 			builder.AddComponentParameter(211, "OnCancel", EventCallback.Factory.Create<MouseEventArgs>(this, () => showNoticeModal = false));
-			builder.AddComponentParameter(212, "Footer", (OneOf<string, RenderFragment>?)null);
+			builder.AddComponentParameter(212, "Footer", null);
 			builder.AddComponentParameter(213, "Width", (OneOf<string, double>)560d);
 			builder.AddComponentParameter(214, "Centered", true);
 			builder.AddAttribute(215, "ChildContent", (RenderFragment)(modal =>

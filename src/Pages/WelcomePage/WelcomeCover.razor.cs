@@ -41,7 +41,7 @@ public class WelcomeCover : ComponentBase
         // The safety warning sits inside cover-body, so it scrolls with the feature text and stays
         // above the navigation bar.
         builder.OpenComponent<Alert>(10);
-        builder.AddAttribute(11, "Type", (AlertType?)AlertType.Error);
+        builder.AddAttribute(11, "Type", AlertType.Error);
         // The alert body is a render fragment with its own builder; sequence 13 belongs to that
         // inner builder and does not clash with the outer numbering.
         builder.AddAttribute(12, "ChildContent", (RenderFragment)(content =>
@@ -56,7 +56,7 @@ public class WelcomeCover : ComponentBase
         builder.OpenElement(15, "div");
         builder.AddAttribute(16, "class", "step-nav");
         builder.OpenComponent<Button>(17);
-        builder.AddAttribute(18, "Type", (ButtonType?)ButtonType.Primary);
+        builder.AddAttribute(18, "Type", ButtonType.Primary);
         builder.AddAttribute(19, "Size", ButtonSize.Large);
         // Binding with this as the receiver makes the click re-render this component after OnNext
         // finishes.

@@ -133,7 +133,7 @@ public class CharacterLoadingUI : ComponentBase, IDisposable
                     content.OpenComponent<AntDesign.Progress>(15);
                     content.AddComponentParameter(16, "Type", ProgressType.Circle);
                     content.AddComponentParameter(17, "Percent", percent);
-                    content.AddComponentParameter(18, "Status", (ProgressStatus?)ProgressStatus.Active);
+                    content.AddComponentParameter(18, "Status", ProgressStatus.Active);
                     content.CloseComponent();
                 }
                 else
@@ -164,7 +164,7 @@ public class CharacterLoadingUI : ComponentBase, IDisposable
                 // This whitespace puts a gap between the icon and the tip text.
                 content.AddMarkupContent(35, "\n                ");
                 content.OpenComponent<AntDesign.Text>(36);
-                content.AddComponentParameter(37, "Type", (TextElementType?)TextElementType.Secondary);
+                content.AddComponentParameter(37, "Type", TextElementType.Secondary);
                 RenderFragment tipContent = textBuilder => textBuilder.AddContent(39, currentTip);
                 content.AddAttribute(38, "ChildContent", tipContent);
                 content.CloseComponent();
@@ -172,7 +172,7 @@ public class CharacterLoadingUI : ComponentBase, IDisposable
                 content.CloseElement();
 
                 content.OpenComponent<AntDesign.Text>(41);
-                content.AddComponentParameter(42, "Type", (TextElementType?)TextElementType.Secondary);
+                content.AddComponentParameter(42, "Type", TextElementType.Secondary);
                 content.AddComponentParameter(43, "Style", "font-size: 12px; margin-top: 12px;");
                 RenderFragment noticeContent = textBuilder =>
                     textBuilder.AddMarkupContent(45, "\n            涉及模型加载，根据情况可能时间较长，请耐心等待...（注意观察任务管理器）\n        ");

@@ -167,7 +167,7 @@ public class PopupNotification : ComponentBase
             builder.OpenComponent<Progress>(21);
             // ProgressValue is passed as a percentage, e.g. 42 shows 42%.
             builder.AddComponentParameter(22, "Percent", (double)ProgressValue);
-            builder.AddComponentParameter(23, "Status", (ProgressStatus?)ProgressStatus.Active);
+            builder.AddComponentParameter(23, "Status", ProgressStatus.Active);
             builder.AddComponentParameter(24, "Style", "width: 100%;");
             builder.CloseComponent();
             builder.CloseElement();

@@ -56,7 +56,7 @@ public class PluginCardUI : ComponentBase, IDisposable {
         builder.OpenComponent<Badge>(5);
         // Warning marks an available update and Processing covers the rest. Dot is tied to
         // installed.
-        builder.AddComponentParameter(6, "Status", (BadgeStatus?)(hasUpdate ? BadgeStatus.Warning : BadgeStatus.Processing));
+        builder.AddComponentParameter(6, "Status", hasUpdate ? BadgeStatus.Warning : BadgeStatus.Processing);
         builder.AddComponentParameter(7, "Dot", installed);
         builder.AddAttribute(8, "ChildContent", (RenderFragment)(badgeContent => {
             badgeContent.OpenElement(9, "div");
@@ -91,7 +91,7 @@ public class PluginCardUI : ComponentBase, IDisposable {
         builder.AddComponentParameter(27, "Title", IsInCart ? "移出购物车" : "添加到购物车");
         builder.AddAttribute(28, "ChildContent", (RenderFragment)(tooltipContent => {
             tooltipContent.OpenComponent<Button>(29);
-            tooltipContent.AddComponentParameter(30, "Type", (ButtonType?)(IsInCart ? ButtonType.Primary : ButtonType.Default));
+            tooltipContent.AddComponentParameter(30, "Type", IsInCart ? ButtonType.Primary : ButtonType.Default);
             tooltipContent.AddComponentParameter(31, "Size", ButtonSize.Small);
             tooltipContent.AddComponentParameter(32, "OnClick", EventCallback.Factory.Create<MouseEventArgs>(this, ToggleCart));
             // Stops the cart click bubbling to the card's onclick, which would otherwise also
@@ -113,7 +113,7 @@ public class PluginCardUI : ComponentBase, IDisposable {
         builder.OpenElement(40, "div");
         builder.AddAttribute(41, "class", "plugin-meta");
         builder.OpenComponent<Text>(42);
-        builder.AddComponentParameter(43, "Type", (TextElementType?)TextElementType.Secondary);
+        builder.AddComponentParameter(43, "Type", TextElementType.Secondary);
         builder.AddComponentParameter(44, "Style", "font-size: 11px; display: -webkit-box; -webkit-line-clamp: 2; -webkit-box-orient: vertical; overflow: hidden; text-overflow: ellipsis;");
         builder.AddAttribute(45, "ChildContent", (RenderFragment)(textContent => {
             // A blank or whitespace description falls back to the package Id so the meta line is

@@ -76,7 +76,7 @@ namespace Belvirex.Components.Shared.Plugins
                 builder.AddMarkupContent(16, "\r\n            ");
 
                 builder.OpenComponent<Text>(17);
-                builder.AddComponentParameter(18, "Type", (TextElementType?)TextElementType.Secondary);
+                builder.AddComponentParameter(18, "Type", TextElementType.Secondary);
                 builder.AddComponentParameter(19, "Style", "font-size: 12px;");
                 builder.AddAttribute(20, "ChildContent", (RenderFragment)(content => content.AddMarkupContent(21, "\r\n                点击插件卡片上的 + 按钮添加插件\r\n            ")));
                 builder.CloseComponent();
@@ -133,7 +133,7 @@ namespace Belvirex.Components.Shared.Plugins
                     builder.AddMarkupContent(46, "\r\n                    ");
 
                     builder.OpenComponent<Button>(47);
-                    builder.AddComponentParameter(48, "Type", (ButtonType?)ButtonType.Link);
+                    builder.AddComponentParameter(48, "Type", ButtonType.Link);
                     builder.AddComponentParameter(49, "Danger", true);
                     builder.AddComponentParameter(50, "Size", ButtonSize.Small);
                     builder.AddComponentParameter(51, "OnClick", EventCallback.Factory.Create<MouseEventArgs>(this, () => RemoveFromCart(item)));
@@ -165,7 +165,7 @@ namespace Belvirex.Components.Shared.Plugins
                 builder.AddMarkupContent(64, "\r\n            ");
 
                 builder.OpenComponent<Button>(65);
-                builder.AddComponentParameter(66, "Type", (ButtonType?)ButtonType.Primary);
+                builder.AddComponentParameter(66, "Type", ButtonType.Primary);
                 builder.AddComponentParameter(67, "OnClick", EventCallback.Factory.Create<MouseEventArgs>(this, InstallSelected));
                 builder.AddComponentParameter(68, "Loading", isOperating);
                 builder.AddComponentParameter(69, "Disabled", InstallableCount == 0);

@@ -100,7 +100,7 @@ public class PluginDetailView : ComponentBase
             builder.OpenElement(52, "div");
             builder.AddAttribute(53, "style", "margin-top: 8px;");
             builder.OpenComponent<Text>(54);
-            builder.AddComponentParameter(55, "Type", (TextElementType?)TextElementType.Secondary);
+            builder.AddComponentParameter(55, "Type", TextElementType.Secondary);
             builder.AddComponentParameter(56, "Style", "font-size: 13px;");
             builder.AddAttribute(57, "ChildContent", (RenderFragment)(b =>
             {
@@ -127,7 +127,7 @@ public class PluginDetailView : ComponentBase
             b.OpenComponent<Button>(70);
             // The button's colour follows the IsInCart parameter, but its label follows the
             // isInCart copy taken in OnParametersSet. Both agree only after a parameter pass.
-            b.AddComponentParameter(71, "Type", (ButtonType?)(IsInCart ? ButtonType.Primary : ButtonType.Default));
+            b.AddComponentParameter(71, "Type", IsInCart ? ButtonType.Primary : ButtonType.Default);
             b.AddComponentParameter(72, "OnClick", EventCallback.Factory.Create<MouseEventArgs>(this, ToggleCart));
             b.AddAttribute(73, "ChildContent", (RenderFragment)(content =>
             {
@@ -199,7 +199,7 @@ public class PluginDetailView : ComponentBase
         builder.AddMarkupContent(29, "\r\n");
 
         builder.OpenComponent<Text>(30);
-        builder.AddComponentParameter(31, "Type", (TextElementType?)TextElementType.Secondary);
+        builder.AddComponentParameter(31, "Type", TextElementType.Secondary);
         builder.AddComponentParameter(32, "Style", "margin-top: 4px; display: block;");
         builder.AddAttribute(33, "ChildContent", (RenderFragment)(b => b.AddContent(34, PluginPackage.Id)));
         builder.CloseComponent();
@@ -313,7 +313,7 @@ public class PluginDetailView : ComponentBase
         builder.AddMarkupContent(114, "\r\n");
 
         builder.OpenComponent<Text>(115);
-        builder.AddComponentParameter(116, "Type", (TextElementType?)TextElementType.Secondary);
+        builder.AddComponentParameter(116, "Type", TextElementType.Secondary);
         builder.AddComponentParameter(117, "Style", "font-size: 12px;");
         builder.AddAttribute(118, "ChildContent", (RenderFragment)(b => b.AddContent(119, release.Value.Date)));
         builder.CloseComponent();
