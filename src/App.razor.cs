@@ -94,10 +94,9 @@ public class Routes : ComponentBase
                     builder2.AddComponentParameter(14, "Value", ex);
                     builder2.AddComponentParameter(15, "Title", "系统崩溃");
                     // Dismissing the crash window exits the process with code 0.
-                    builder2.AddComponentParameter(16, "ValueChanged", EventCallback.Factory.Create<System.Exception>(this, new System.Action(() => {
+                    builder2.AddComponentParameter(16, "ValueChanged", EventCallback.Factory.Create<System.Exception>(this, () => {
                         Electron.App.Exit(0);
-                        return;
-                    })));
+                    }));
                     builder2.CloseComponent();
                 };
             }));

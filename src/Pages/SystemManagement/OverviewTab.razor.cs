@@ -370,14 +370,14 @@ public class OverviewTab : ComponentBase
         await InvokeAsync(StateHasChanged);
         try
         {
-            await ClientUpgrade.ApplyNewVersion(new Action<int>(progress =>
+            await ClientUpgrade.ApplyNewVersion(progress =>
             {
                 upgradeDownloadProgress = progress;
                 // The progress callback is invoked by ClientUpgrade, possibly outside the
                 // renderer's context, so the re-render is marshalled through InvokeAsync. It is
                 // not awaited, so a slow render does not hold up the download.
                 InvokeAsync(StateHasChanged);
-            }));
+            });
         }
         catch (Exception ex)
         {

@@ -31,8 +31,8 @@ namespace Belvirex.Components.Shared.Common
         protected override void BuildRenderTree(RenderTreeBuilder builder)
         {
             builder.OpenComponent<Modal>(0);
-            builder.AddComponentParameter(1, "OnOk", EventCallback.Factory.Create<MouseEventArgs>(this, new Action(OnConfirm)));
-            builder.AddComponentParameter(2, "OnCancel", EventCallback.Factory.Create<MouseEventArgs>(this, new Action(OnCancel)));
+            builder.AddComponentParameter(1, "OnOk", EventCallback.Factory.Create<MouseEventArgs>(this, OnConfirm));
+            builder.AddComponentParameter(2, "OnCancel", EventCallback.Factory.Create<MouseEventArgs>(this, OnCancel));
             builder.AddComponentParameter(3, "Visible", Visible);
             RenderFragment modalContent = modalBuilder =>
             {
