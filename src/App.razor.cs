@@ -44,8 +44,7 @@ public class App : ComponentBase
         __builder.OpenElement(19, "body");
         __builder.OpenComponent<Routes>(20);
         // Prerendering is off, so startup only begins after the first interactive render.
-        Microsoft.AspNetCore.Components.IComponentRenderMode b = new Microsoft.AspNetCore.Components.Web.InteractiveServerRenderMode(false);
-        __builder.AddComponentRenderMode(b);
+        __builder.AddComponentRenderMode(new Microsoft.AspNetCore.Components.Web.InteractiveServerRenderMode(false));
         __builder.CloseComponent();
         __builder.AddMarkupContent(21, "\r\n");
         __builder.OpenElement(22, "script");

@@ -11,8 +11,7 @@ namespace Belvirex.Components.Layout
 
         protected override void OnInitialized()
         {
-            var uri = new Uri(NavigationManager.Uri);
-            var path = uri.AbsolutePath;
+            var path = new Uri(NavigationManager.Uri).AbsolutePath;
 
             // Only the root path is redirected, and only when at least one character exists; other
             // deep links are left as they are.

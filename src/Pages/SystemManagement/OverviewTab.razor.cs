@@ -297,9 +297,8 @@ public class OverviewTab : ComponentBase
                 // Queries the "Belvirex" task as CSV without a header and counts it as enabled when
                 // the name appears in the output. Any exception is treated as disabled, so a
                 // missing schtasks or a failed query shows the switch off.
-                var process = BelvirexUtility.Command("schtasks", "/query /tn \"Belvirex\" /fo csv /nh");
-                var output = process.StandardOutput;
-                return output.Contains("Belvirex");
+                var result = BelvirexUtility.Command("schtasks", "/query /tn \"Belvirex\" /fo csv /nh");
+                return result.StandardOutput.Contains("Belvirex");
             }
             catch
             {

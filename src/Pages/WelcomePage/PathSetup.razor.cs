@@ -42,12 +42,10 @@ public partial class PathSetup
 
         // Lookup order is Process, then User, then Machine. Only a null result falls through, and
         // when none is set the default is UserProfile/.cache/modelscope/hub.
-        var modelScopeCacheDir = Environment.GetEnvironmentVariable("MODELSCOPE_CACHE", EnvironmentVariableTarget.Process)
+        modelScopePath = Environment.GetEnvironmentVariable("MODELSCOPE_CACHE", EnvironmentVariableTarget.Process)
             ?? Environment.GetEnvironmentVariable("MODELSCOPE_CACHE", EnvironmentVariableTarget.User)
             ?? Environment.GetEnvironmentVariable("MODELSCOPE_CACHE", EnvironmentVariableTarget.Machine)
             ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".cache", "modelscope", "hub");
-
-        modelScopePath = modelScopeCacheDir;
 
         // 初始化编辑值
         newRuntimePath = runtimePath;

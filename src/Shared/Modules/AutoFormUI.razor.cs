@@ -659,7 +659,7 @@ public class AutoFormUI : ComponentBase
                 __builder.AddComponentParameter(1, "Size", ButtonSize.Small);
                 // Needs a public parameterless constructor on the property type; a failure here
                 // throws out of the click handler.
-                __builder.AddComponentParameter(2, "OnClick", EventCallback.Factory.Create<MouseEventArgs>(this, () => { var newValue = Activator.CreateInstance(type); SetValue(prop, newValue); }));
+                __builder.AddComponentParameter(2, "OnClick", EventCallback.Factory.Create<MouseEventArgs>(this, () => SetValue(prop, Activator.CreateInstance(type))));
                 __builder.AddAttribute(3, "ChildContent", (RenderFragment)(builder2 =>
                 {
                     builder2.AddContent(4, "初始化");
