@@ -18,13 +18,13 @@ public class GlobalUIOverlay : ComponentBase, IDisposable
 
     protected override void BuildRenderTree(RenderTreeBuilder __builder)
     {
-        foreach (var (moduleTypes, componentType) in components)
+        foreach (var (moduleType, componentType) in components)
         {
             __builder.OpenComponent<DynamicComponent>(0);
             __builder.AddComponentParameter(1, nameof(DynamicComponent.Type), componentType);
             // Keyed by module type, so removing one module keeps the component instances of the
             // others.
-            __builder.SetKey(moduleTypes);
+            __builder.SetKey(moduleType);
             __builder.CloseComponent();
         }
     }

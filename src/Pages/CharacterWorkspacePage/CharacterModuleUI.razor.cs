@@ -40,9 +40,9 @@ namespace Belvirex.Components.Pages.CharacterWorkspacePage
             enabledModules = ChatActivity.Container.Instances.Select(o => ModuleSystem.GetModuleID(o.GetType())).ToHashSet();
         }
 
-        private Task OnCharacterChangedAsync(Character arg)
+        private Task OnCharacterChangedAsync(Character character)
         {
-            if (Character == arg)
+            if (Character == character)
             {
                 // The event may be raised outside the renderer's context, so the re-render is
                 // marshalled through InvokeAsync.

@@ -321,20 +321,20 @@ public class CharacterWorkspacePage : ComponentBase, IDisposable
 
     bool isStopping = false;
 
-    private void OnChatActivityDeactivating(ChatActivity obj)
+    private void OnChatActivityDeactivating(ChatActivity chatActivity)
     {
         // Only the activity this page already holds counts. Events for other characters leave the
         // page unchanged.
-        if (activity != obj)
+        if (activity != chatActivity)
             return;
 
         isStopping = true;
         InvokeAsync(StateHasChanged);
     }
 
-    private void OnChatActivityDeactivated(ChatActivity obj)
+    private void OnChatActivityDeactivated(ChatActivity chatActivity)
     {
-        if (activity != obj)
+        if (activity != chatActivity)
             return;
         
         isStopping = false;

@@ -342,7 +342,7 @@ public class PluginContextTab : ComponentBase, IDisposable
     /// <summary>
     /// The report contents are not used; any sync simply triggers a full reload of manifests.
     /// </summary>
-    private void OnPluginEnvironmentSynced(PluginSyncReport obj)
+    private void OnPluginEnvironmentSynced(PluginSyncReport report)
     {
         // The sync event may be raised from a thread-pool thread (SyncEnvironment runs the sync
         // inside Task.Run), so the reload and re-render are marshalled onto the renderer's

@@ -547,7 +547,7 @@ namespace Belvirex.Components.Pages.SystemManagement
 
 			authorOptions = allPlugins
 				.Select(p => p.Author)
-				.Where(p => !string.IsNullOrEmpty(p))
+				.Where(author => !string.IsNullOrEmpty(author))
 				.GroupBy(author => author, StringComparer.OrdinalIgnoreCase)
 				.OrderByDescending(g => g.Count())
 				.Select(g => g.Key)

@@ -21,7 +21,7 @@ public partial class Complete:ComponentBase {
     /// Shared by both character buttons. An existing character is opened as is; a default is
     /// created only when none exists.
     /// </summary>
-    void GoToCharacterOrSystem() {
+    void GoToCharacterOrCreateDefault() {
         //有角色直接跳转角色页
         Character? firstCharacter = CharacterSystem.GetAllCharacters().FirstOrDefault();
         if (firstCharacter != null) {

@@ -77,7 +77,7 @@ public partial class PresetDownload
         // skipped.
         foreach (var id in RecommendedPluginIds)
         {
-            var p = allPlugins.FirstOrDefault(p => p.Id == id);
+            var p = allPlugins.FirstOrDefault(plugin => plugin.Id == id);
             if (p != null)
             {
                 availablePlugins.Add(p);

@@ -104,37 +104,37 @@ namespace Belvirex.Components.Shared.Common
                 };
         }
 
-        void OnDrop(TreeEventArgs<object> obj)
+        void OnDrop(TreeEventArgs<object> args)
         {
             if (IsReadOnly) return; // 只读模式下禁止拖动
 
             // Drops are accepted only onto a folder node.
-            if (obj.TargetNode.DataItem is not StringFolder targetFolder) return; // 目标节点不是文件夹，则直接退出
+            if (args.TargetNode.DataItem is not StringFolder targetFolder) return; // 目标节点不是文件夹，则直接退出
             // The dragged node must have a parent folder, so the root can never be moved.
-            if (obj.Node.GetParentNode()?.DataItem is not StringFolder orifinalFolder) return; // 原节点没有父节点，则直接退出 
+            if (args.Node.GetParentNode()?.DataItem is not StringFolder originalFolder) return; // 原节点没有父节点，则直接退出 
 
             // The same instance moves from one list to the other, so anything holding it keeps a
             // valid reference.
-            if (obj.Node.DataItem is StringFolder folder)
+            if (args.Node.DataItem is StringFolder folder)
             {
                 // A folder dropped onto itself or one of its own sub-folders would become its own
                 // descendant.
                 if (folder.Holds(targetFolder)) return;
-                orifinalFolder.Folders.Remove(folder);
+                originalFolder.Folders.Remove(folder);
                 targetFolder.Folders.Add(folder);
             }
-            else if (obj.Node.DataItem is string str)
+            else if (args.Node.DataItem is string str)
             {
-                orifinalFolder.Strings.Remove(str);
+                originalFolder.Strings.Remove(str);
                 targetFolder.Strings.Add(str);
             }
         }
 
-        void OnCheck(TreeEventArgs<object> obj)
+        void OnCheck(TreeEventArgs<object> args)
         {
-            if (obj.Node.DataItem is StringFolder folder)
+            if (args.Node.DataItem is StringFolder folder)
             {
-                if (obj.Node.Checked)
+                if (args.Node.Checked)
                 {
                     // Checking a folder adds every item the folder enumerates. Items already in
                     // the set are ignored.
@@ -152,9 +152,9 @@ namespace Belvirex.Components.Shared.Common
                     }
                 }
             }
-            else if (obj.Node.DataItem is string str)
+            else if (args.Node.DataItem is string str)
             {
-                if (obj.Node.Checked)
+                if (args.Node.Checked)
                 {
                     IsChecking.Add(str);
                 }

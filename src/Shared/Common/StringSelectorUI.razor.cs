@@ -58,9 +58,9 @@ namespace Belvirex.Components.Shared.Common
             builder.CloseComponent();
         }
 
-        private void OnSelected(string obj)
+        private void OnSelected(string value)
         {
-            selected = obj;
+            selected = value;
         }
 
         private void OnConfirm()

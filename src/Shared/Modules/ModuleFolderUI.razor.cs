@@ -343,10 +343,10 @@ namespace Belvirex.Components.Shared.Modules
 
             // The item is removed from its old parent before it is added to the target. Dropping
             // into the same parent therefore moves it to the end of that list.
-            if (draggingData is StringFolder targetFolder)
+            if (draggingData is StringFolder draggedFolder)
             {
-                draggingParent.Folders.Remove(targetFolder);
-                target.Folders.Add(targetFolder);
+                draggingParent.Folders.Remove(draggedFolder);
+                target.Folders.Add(draggedFolder);
             }
             else if (draggingData is Type moduleType)
             {

@@ -21,7 +21,7 @@ using System.Threading.Tasks;
 public class PluginDetailView : ComponentBase
 {
     /// <summary>
-    /// Gets or sets the packageData
+    /// Gets or sets the plug-in package shown
     /// </summary>
     [Parameter]
     public PluginPackage PluginPackage { get; set; }

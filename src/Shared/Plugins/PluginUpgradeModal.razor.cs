@@ -33,11 +33,11 @@ public partial class PluginUpgradeModal : ComponentBase
 
         try
         {
-            var pluginDict = toUpgrade
+            var upgradeVersions = toUpgrade
                 .Select(item => new KeyValuePair<PluginPackage, string>(item.PluginPackage, item.NewVersion))
                 .ToList();
             // Task.Run keeps the install off the UI thread so the loading state can render.
-            await Task.Run(() => PluginSystem.InstallPlugins(pluginDict));
+            await Task.Run(() => PluginSystem.InstallPlugins(upgradeVersions));
             MessageService.SuccessAsync($"已升级 {toUpgrade.Count} 个插件");
             foreach (var item in toUpgrade)
             {
@@ -59,10 +59,10 @@ public partial class PluginUpgradeModal : ComponentBase
             {
                 // Every selected item goes back to its old version. If this fails, its error
                 // replaces the upgrade error.
-                var rollbackDict = toUpgrade
+                var rollbackVersions = toUpgrade
                     .Select(item => new KeyValuePair<PluginPackage, string>(item.PluginPackage, item.OldVersion))
                     .ToList();
-                await Task.Run(() => PluginSystem.InstallPlugins(rollbackDict));
+                await Task.Run(() => PluginSystem.InstallPlugins(rollbackVersions));
                 MessageService.WarningAsync($"已回滚 {toUpgrade.Count} 个插件");
                 await OnUpgradeComplete.InvokeAsync();
             }
