@@ -232,7 +232,7 @@ public class CharactersTests
             modules.SaveModuleFolder();
         }
 
-        // The tab contents are other issues' screens; only which tab is open counts here.
+        // The tab contents are tested elsewhere; only which tab is open counts here.
         context.ComponentFactories.AddStub<OverviewTab>();
         context.ComponentFactories.AddStub<MirrorSettingsTab>();
         context.ComponentFactories.AddStub<ModuleCenterTab>();

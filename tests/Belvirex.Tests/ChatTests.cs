@@ -165,8 +165,7 @@ public class ChatTests
         var next = () => step.FindAll("button").Single(b => b.TextContent.Contains("下一步"));
         Assert.True(next().HasAttribute("disabled"));
 
-        var inputs = step.FindAll("input");
-        Type(inputs[0], " " + model.Endpoint + " ");
+        Type(step.FindAll("input")[0], " " + model.Endpoint + " ");
         Assert.True(next().HasAttribute("disabled"));
         Type(step.FindAll("input")[1], "k");
         Assert.False(next().HasAttribute("disabled"));

@@ -246,21 +246,21 @@ public sealed class HostsTests : IAsyncLifetime
         {
             while (listener.IsListening)
             {
-                HttpListenerContext request;
-                try { request = await listener.GetContextAsync(); }
+                HttpListenerContext context;
+                try { context = await listener.GetContextAsync(); }
                 catch (Exception) { return; }
                 Requests++;
-                if (Files.TryGetValue(request.Request.Url!.AbsolutePath, out var body))
+                if (Files.TryGetValue(context.Request.Url!.AbsolutePath, out var body))
                 {
-                    request.Response.SendChunked = Chunked;
+                    context.Response.SendChunked = Chunked;
                     if (!Chunked)
-                        request.Response.ContentLength64 = body.Length;
+                        context.Response.ContentLength64 = body.Length;
                     foreach (var part in body.Chunk(64 * 1024))
-                        await request.Response.OutputStream.WriteAsync(part);
+                        await context.Response.OutputStream.WriteAsync(part);
                 }
                 else
-                    request.Response.StatusCode = 404;
-                request.Response.Close();
+                    context.Response.StatusCode = 404;
+                context.Response.Close();
             }
         }
 

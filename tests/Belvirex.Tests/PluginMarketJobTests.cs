@@ -50,8 +50,7 @@ public class PluginMarketJobTests
         try
         {
             Assert.Empty(pluginContext.SyncPluginEnvironment().Failed);
-            var bin = Path.Combine(folder, "bin");
-            build = Directory.GetFiles(bin).ToDictionary(Path.GetFileName, File.ReadAllBytes)!;
+            build = Directory.GetFiles(Path.Combine(folder, "bin")).ToDictionary(Path.GetFileName, File.ReadAllBytes)!;
         }
         finally
         {

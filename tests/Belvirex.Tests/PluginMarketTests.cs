@@ -32,15 +32,15 @@ public sealed class TestMarket : IDisposable
     {
         while (listener.IsListening)
         {
-            HttpListenerContext request;
-            try { request = await listener.GetContextAsync(); }
+            HttpListenerContext context;
+            try { context = await listener.GetContextAsync(); }
             catch { return; }
-            var path = request.Request.Url!.AbsolutePath.TrimStart('/');
+            var path = context.Request.Url!.AbsolutePath.TrimStart('/');
             var body = path == "index.json" ? Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(Packages)) : Files.GetValueOrDefault(path);
-            request.Response.StatusCode = body == null ? 404 : 200;
+            context.Response.StatusCode = body == null ? 404 : 200;
             if (body != null)
-                await request.Response.OutputStream.WriteAsync(body);
-            request.Response.Close();
+                await context.Response.OutputStream.WriteAsync(body);
+            context.Response.Close();
         }
     }
 

@@ -74,8 +74,8 @@ public class WizardAndMirrorTests
             static string NextStartStorage()
             {
                 var next = new System.Runtime.Loader.AssemblyLoadContext(null, true);
-                var path = next.LoadFromAssemblyPath(typeof(BelvirexPath).Assembly.Location).GetType(typeof(BelvirexPath).FullName!)!;
-                return (string)path.GetProperty(nameof(BelvirexPath.StorageFolderPath))!.GetValue(null)!;
+                var pathType = next.LoadFromAssemblyPath(typeof(BelvirexPath).Assembly.Location).GetType(typeof(BelvirexPath).FullName!)!;
+                return (string)pathType.GetProperty(nameof(BelvirexPath.StorageFolderPath))!.GetValue(null)!;
             }
             var asciiPath = Path.Combine(TestHost.RootFolder, "NextStorage");
             Save(asciiPath);
