@@ -38,8 +38,8 @@ public class AutoActivateOverlay : ComponentBase
         __builder.AddComponentParameter(2, "Visible", showCountdown);
         __builder.AddComponentParameter(3, "OnCancel", EventCallback.Factory.Create<MouseEventArgs>(this, CancelAutoActivate));
         __builder.AddComponentParameter(4, "OnOk", EventCallback.Factory.Create<MouseEventArgs>(this, ActivateNow));
-        __builder.AddComponentParameter(5, "OkText", (OneOf<string, RenderFragment>?)"立即启动");
-        __builder.AddComponentParameter(6, "CancelText", (OneOf<string, RenderFragment>?)"取消");
+        __builder.AddComponentParameter(5, "OkText", (OneOf<string, RenderFragment>)"立即启动");
+        __builder.AddComponentParameter(6, "CancelText", (OneOf<string, RenderFragment>)"取消");
         __builder.AddComponentParameter(7, "MaskClosable", false);
         __builder.AddComponentParameter(8, "Closable", false);
         __builder.AddComponentParameter(9, "WrapClassName", "modal-top");
