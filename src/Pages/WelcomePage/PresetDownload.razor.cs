@@ -57,9 +57,9 @@ public partial class PresetDownload
         {
             await PluginSystem.SyncOnlinePluginPackages();
         }
-        catch (Exception t)
+        catch (Exception e)
         {
-            operException = t;
+            operException = e;
             // Cleared before this render, which is the last one; finally runs only after it.
             installProgress = null;
             StateHasChanged();
@@ -126,11 +126,11 @@ public partial class PresetDownload
             installProgress = null;
             NotificationService.Success(new() { Message = $"已安装 {installedCount} 个推荐插件" });
         }
-        catch (Exception t)
+        catch (Exception e)
         {
             // installDone stays false, so the checklist and install button return for another try.
             installProgress = null;
-            operException = t;
+            operException = e;
         }
         StateHasChanged();
     }
